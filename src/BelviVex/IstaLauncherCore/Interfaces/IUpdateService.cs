@@ -1,0 +1,11 @@
+using System.ComponentModel;
+
+namespace IXVIVAN.BelviVex.IstaLauncherCore.Interfaces
+{
+    public interface IUpdateService : INotifyPropertyChanged
+    {
+        bool IsUpdateServiceEnabled { get; }
+
+        void Refresh();
+    }
+}

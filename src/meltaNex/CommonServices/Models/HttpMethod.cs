@@ -1,0 +1,11 @@
+using IXVIVAN.meltaNex.CommonServices.Models.Interfaces;
+
+namespace IXVIVAN.meltaNex.CommonServices.Models
+{
+    public enum HttpMethod
+    {
+        Get,
+        Post,
+        Put
+    }
+}

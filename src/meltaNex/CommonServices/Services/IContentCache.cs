@@ -1,0 +1,14 @@
+using System;
+
+namespace IXVIVAN.meltaNex.CommonServices.Services
+{
+    /// <summary>
+    /// Typed cache that keeps content together with a UTC timestamp, stored by the caller on write.
+    /// </summary>
+    interface IContentCache<T> : IContentCache
+    {
+        DateTime UtcTimeStamp { get; }
+        T ReadContent();
+        void WriteContent(T content, DateTime utcTimeStamp);
+    }
+}
