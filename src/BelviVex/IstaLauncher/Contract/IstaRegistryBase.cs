@@ -64,7 +64,7 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Contract
         /// Reads from HKLM; returns defaultValue when the key or value is missing, and closes the
         /// key after reading.
         /// </summary>
-        protected static object GetValue(string registryTreeNode, string name, object defaultValue)
+        protected static object GetValue(string registryTreeNode, string name, object defaultValue = null)
         {
             var result = defaultValue;
             var registryKey = Registry.LocalMachine.OpenSubKey(registryTreeNode);

@@ -1,0 +1,39 @@
+namespace IXVIVAN.BelviVex.IstaLauncher.Tests
+{
+    using System;
+    using System.IO;
+
+    /// <summary>
+    /// Gives each test run its own folders and its own Mono registry store, so that no test writes
+    /// under /etc or into another run's data.
+    /// </summary>
+    internal static class TestEnvironment
+    {
+        static TestEnvironment()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "istalauncher-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Root);
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")))
+            {
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+            }
+        }
+
+        public static string Root { get; }
+
+        public static string NewFolder(string name)
+        {
+            var folder = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        public static string WriteFile(string folder, string relativePath, string content)
+        {
+            var path = Path.Combine(folder, relativePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, content);
+            return path;
+        }
+    }
+}
