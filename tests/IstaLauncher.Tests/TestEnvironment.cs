@@ -1,3 +1,6 @@
+// The tests share one registry store and one process environment, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace IXVIVAN.BelviVex.IstaLauncher.Tests
 {
     using System;

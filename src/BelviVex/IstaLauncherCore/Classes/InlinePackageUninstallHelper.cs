@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using IXVIVAN.BelviVex.TricHelperLib;
 using IXVIVAN.BelviVex.TricLogging;
 using IXVIVAN.BelviVex.TricPackaging.Interfaces;
 

@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using IXVIVAN.BelviVex.IstaLauncher.Contract;
-using IXVIVAN.BelviVex.IstaLauncher.Contract.DataContracts;
 using IXVIVAN.BelviVex.IstaLauncherCore.Classes.Exceptions;
 using IXVIVAN.BelviVex.IstaLauncherCore.Interfaces;
 using IXVIVAN.BelviVex.TricLogging;

@@ -1,7 +1,6 @@
 using IXVIVAN.BelviVex.IstaLauncher.Contract;
 using IXVIVAN.BelviVex.IstaLauncherCore.Classes.Tasks;
 using IXVIVAN.BelviVex.IstaLauncherCore.Interfaces;
-using IXVIVAN.BelviVex.IstaLauncherCore.Properties;
 using IXVIVAN.BelviVex.TricLogging;
 using IXVIVAN.BelviVex.TricPackaging.Classes;
 using IXVIVAN.BelviVex.TricPackaging.Interfaces;

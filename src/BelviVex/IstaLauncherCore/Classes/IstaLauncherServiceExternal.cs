@@ -21,7 +21,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
         {
             var result = 99;
             try { 
-                var (package, returncode) = istaInstallationService.StartInstallationUpdateProcess(isShowProgress: true, isShowHintMessage: false, repairMode: true, isUseVerificationPackages: false, enableUpdateCheck: false, isShowInstallResultReports: true, isApplicationComingFromPortal: null);
+                var (package, returncode) = istaInstallationService.StartInstallationUpdateProcess(silentMode: false, repairMode: true);
                 result = returncode;
                 TricLogger.Info("IstaLauncherServiceExternal.StartUpdate()", "return code from StartInstallationUpdateProcess: {0}", result);
             }

@@ -1,7 +1,5 @@
 using IXVIVAN.BelviVex.IstaLauncher.Contract;
-using IXVIVAN.BelviVex.IstaLauncher.TriCache;
 using IXVIVAN.BelviVex.IstaLauncherCore.Interfaces;
-using IXVIVAN.BelviVex.TricCoreUtilities;
 using IXVIVAN.BelviVex.TricLogging;
 using IXVIVAN.BelviVex.TricPackaging.Classes;
 using IXVIVAN.BelviVex.TricPackaging.Interfaces;

@@ -70,7 +70,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
         /// meltaNexIstaPackages
         /// </exception>
         /// <exception cref="MissingMetaDataException"></exception>
-        public IEnumerable<IIstaPackage> RetrieveTopLevelPackages(string sharedStoragePath, IEnumerable<IILeanPackage> meltaNexIstaPackages, bool allVersions = false, IIstaVersion desiredVersion = null)
+        public IEnumerable<IIstaPackage> RetrieveTopLevelPackages(string sharedStoragePath, IEnumerable<IILeanPackage> meltaNexIstaPackages, bool onlineVersionCheck = false, IIstaVersion desiredVersion = null)
         {
             if (sharedStoragePath == null)
             {
@@ -102,7 +102,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
                 }
             }
 
-            if (allVersions)
+            if (onlineVersionCheck)
             {
                 var quickPackages = new List<IIstaPackage>();
                 foreach (var entry in istaPackageGroups)

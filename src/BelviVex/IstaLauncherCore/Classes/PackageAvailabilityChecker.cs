@@ -382,7 +382,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
                 return false;
             }
 
-            IstaSoftware istaSoftware = new IstaSoftware(installablePackages, true);
+            IstaSoftware istaSoftware = new IstaSoftware(installablePackages, true, null);
             bool newerThanCurrentSelection = IstaSoftwareHelper.IsNewPackage(package, istaSoftware.Info);
             return newerThanCurrentSelection;
         }

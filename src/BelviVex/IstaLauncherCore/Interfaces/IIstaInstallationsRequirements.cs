@@ -35,7 +35,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Interfaces
         /// Returns only the requirements that are not met. An empty dictionary means the machine
         /// qualifies.
         /// </summary>
-        Dictionary<InsufficientSystemRequirement, int[]> CheckSystemRequirements(bool isProgammingEnabled);
+        Dictionary<InsufficientSystemRequirement, int[]> CheckSystemRequirements(bool isProgammingEnabled = false);
 
         void DropConnectionToSharedStorageIfExists();
 

@@ -87,7 +87,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl
 
         private string GetFileExtensionByType()
         {
-            if (package.Type.InlineType == InlinePackageType.Package_ZIP)
+            if (package.Type.InlineType == InlinePackageType.ExecutionBreak)
             {
                 return ".zip";
             }

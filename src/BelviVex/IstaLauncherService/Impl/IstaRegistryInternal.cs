@@ -175,7 +175,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl
         {
             switch (inlineType)
             {
-                case InlinePackageType.RootSetup:
+                case InlinePackageType.ExecutionBreak:
                     SetExecutionBreakVersion(version);
                     break;
                 default:

@@ -35,11 +35,19 @@ public enum PackageTypeBase
     /// <summary>
     /// Only for this member is InlineType expected to carry a value.
     /// </summary>
-    InlinePackage
+    InlinePackage,
+    SwiSystem,
+    LogisticData,
+    EgsLogisticData
 }
 
 public enum InlinePackageType
 {
     ExecutionBreak = 0,
-    OnlinePatch
+    OnlinePatch,
+    SwiData,
+    SwiDataRSU,
+    SwiDataMR,
+    LogisticBase,
+    Tele
 }

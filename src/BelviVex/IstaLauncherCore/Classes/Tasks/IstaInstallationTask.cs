@@ -286,7 +286,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes.Tasks
         {
             // Faulted takes precedence over canceled; in every case progress is set to 1
             // afterwards.
-            this.State = taskToFinalize.IsFaulted ? InstallationTaskState.Failed : taskToFinalize.IsCanceled ? InstallationTaskState.Canceled : InstallationTaskState.Succeeded;
+            this.State = taskToFinalize.IsFaulted ? InstallationTaskState.Failed : taskToFinalize.IsCanceled ? InstallationTaskState.Canceled : InstallationTaskState.Done;
             this.Progress = 1;
         }
 

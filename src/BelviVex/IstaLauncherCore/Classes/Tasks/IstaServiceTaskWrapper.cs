@@ -201,7 +201,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes.Tasks
 
             switch (state)
             {
-                case InstallationTaskState.Succeeded:
+                case InstallationTaskState.Done:
                 case InstallationTaskState.Failed:
                 case InstallationTaskState.Canceled:
                     // Call all registered continuation functions

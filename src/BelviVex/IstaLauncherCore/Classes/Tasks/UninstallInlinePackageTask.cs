@@ -29,7 +29,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes.Tasks
             TricLogger.Info("IstaInstallationService.UninstallIsta()", "called. ");
             try
             {
-                if (type == InlinePackageType.SystemTS)
+                if (type == InlinePackageType.ExecutionBreak)
                 {
                     InlinePackageUninstallHelper.RemoveExecutionBreak();
                 }

@@ -432,7 +432,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl.IstaDatabaseUtils
             catch (SQLiteException exception)
             {
                 ////If the file is not encrypted the SQLiteException with ErrorCode 26 is thrown
-                if (exception.ResultCode == SQLiteErrorCode.NotADatabase)
+                if (exception.ResultCode == SQLiteErrorCode.NotADb)
                 {
                     string connectionString = BuildConnectionString(fileUri, true);
                     using (var connection = new SQLiteConnection(connectionString))

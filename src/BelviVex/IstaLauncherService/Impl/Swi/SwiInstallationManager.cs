@@ -1,6 +1,5 @@
 using IXVIVAN.BelviVex.IstaLauncher.Contract;
 using IXVIVAN.BelviVex.IstaLauncher.Contract.Exceptions;
-using IXVIVAN.BelviVex.IstaLauncherService.Classes;
 using IXVIVAN.BelviVex.TricLogging;
 using IXVIVAN.BelviVex.TricPackaging.Classes;
 using IXVIVAN.BelviVex.TricPackaging.Interfaces;
