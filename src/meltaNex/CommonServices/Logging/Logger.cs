@@ -2,9 +2,69 @@ using log4net;
 using log4net.Core;
 using log4net.Repository.Hierarchy;
 using System.Diagnostics;
+using System;
 
 namespace IXVIVAN.meltaNex.CommonServices.Logging
 {
+    /// <summary>
+    /// The log4net logger of CommonServices. The host configures log4net; until then nothing is written.
+    /// </summary>
+    public class Logger
+    {
+        private static readonly Logger instance = new Logger();
+
+        private readonly ILog log = LogManager.GetLogger(typeof(Logger).Assembly, "IXVIVAN.meltaNex.CommonServices");
+
+        public static Logger Instance()
+        {
+            return instance;
+        }
+
+        public static string GetCommonServiceVersionString()
+        {
+            return " Version: " + FileVersionInfo.GetVersionInfo(typeof(Logger).Assembly.Location).FileVersion;
+        }
+
+        public void Log(ICSEventId eventId, string source, string message, EventKind kind, LogLevel level, Exception exception = null)
+        {
+            log.Logger.Log(typeof(Logger), ToLevel(level), eventId.ToText() + " [" + kind + "] " + source + ": " + message, exception);
+        }
+
+        /// <summary>
+        /// Takes a LogLevel name, e.g. the outlet's CLIENT_LOG_LEVEL "Debug"; an unknown name keeps the current level.
+        /// </summary>
+        public void ChangeLogLevel(string level)
+        {
+            LogLevel logLevel;
+            if (!Enum.TryParse(level, true, out logLevel))
+            {
+                Log(ICSEventId.ICS0022, "Logger.ChangeLogLevel", "Unknown log level: " + level, EventKind.Technical, LogLevel.Warning);
+                return;
+            }
+
+            ((log4net.Repository.Hierarchy.Logger)log.Logger).Level = ToLevel(logLevel);
+            ((Hierarchy)log.Logger.Repository).RaiseConfigurationChanged(EventArgs.Empty);
+            Log(ICSEventId.ICS0022, "Logger.ChangeLogLevel", "Log level changed to " + logLevel, EventKind.Technical, LogLevel.Info);
+        }
+
+        private static Level ToLevel(LogLevel level)
+        {
+            switch (level)
+            {
+                case LogLevel.Debug:
+                    return Level.Debug;
+                case LogLevel.Warning:
+                    return Level.Warn;
+                case LogLevel.Error:
+                    return Level.Error;
+                case LogLevel.Fatal:
+                    return Level.Fatal;
+                default:
+                    return Level.Info;
+            }
+        }
+    }
+
     public enum EventKind
     {
         Technical,
