@@ -18,7 +18,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Helper
         /// </summary>
         /// <param name="dataToSerialize">The class that should be transformed.</param>
         /// <returns>A string.</returns>
-        public static string ObjectToString(object dataToSerialize)
+        public static string ObjectToString(this object dataToSerialize)
         {
             if (dataToSerialize == null)
             {
