@@ -796,7 +796,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
                     logger?.Log(ICSEventId.ICSNone, nameof(FileIO) + "." + nameof(SetSelectedDrive), "Creating ISPI Data folder: " + fullDataPath, EventKind.Technical, LogLevel.Info);
                 }
 
-                Environment.SetEnvironmentVariable("ISPIDATA", fullDataPath, EnvironmentVariableTarget.Machine);
+                System.Environment.SetEnvironmentVariable("ISPIDATA", fullDataPath, EnvironmentVariableTarget.Machine);
 
                 var logger1 = Logger.Instance();
                 logger1?.Log(ICSEventId.ICSNone, nameof(FileIO) + "." + nameof(SetSelectedDrive), "Setting environment variable ISPIDATA to " + fullDataPath, EventKind.Technical, LogLevel.Info);

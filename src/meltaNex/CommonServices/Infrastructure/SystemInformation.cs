@@ -329,8 +329,8 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
             }
             catch (Exception ex) when (ex is ArgumentException || ex is PlatformNotSupportedException)
             {
-                Logger logger = Logger.Instance();
-                logger?.Log(ICSEventId.ICS0001, "SystemInformation.GetSerial", "No serial number Information available ", Logging.EventKind.Technical, Logging.LogLevel.Error, ex);
+                Logger logger4 = Logger.Instance();
+                logger4?.Log(ICSEventId.ICS0001, "SystemInformation.GetSerial", "No serial number Information available ", Logging.EventKind.Technical, Logging.LogLevel.Error, ex);
             }
 
             return "0";

@@ -53,7 +53,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Models
       CacheSettings.InventoryPathV01,
       CacheSettings.TargetOutlet,
       CacheSettings.TargetOutletV02
-    }).SelectMany<CacheSetting, KeyValuePair<WebServiceCall, CacheSetting>>((Func<CacheSetting, IEnumerable<KeyValuePair<WebServiceCall, CacheSetting>>>) (cacheSetting => ((IEnumerable<WebServiceCall>) cacheSetting.WebServiceCalls).Select<WebServiceCall, KeyValuePair<WebServiceCall, CacheSetting>>((Func<WebServiceCall, KeyValuePair<WebServiceCall, CacheSetting>>) (webServiceCall => new KeyValuePair<WebServiceCall, CacheSetting>(webServiceCall, cacheSetting))))).ToDictionary<KeyValuePair<WebServiceCall, CacheSetting>, WebServiceCall, CacheSetting>((Func<KeyValuePair<WebServiceCall, CacheSetting>, WebServiceCall>) (pair => pair.Key), (Func<KeyValuePair<WebServiceCall, CacheSetting>, CacheSetting>) (pair => pair.Value));
+    }).SelectMany<CacheSetting, KeyValuePair<WebServiceCall, CacheSetting>>((Func<CacheSetting, IEnumerable<KeyValuePair<WebServiceCall, CacheSetting>>>) (cacheSetting => ((IEnumerable<WebServiceCall>) cacheSetting.WebServiceCalls).Select<WebServiceCall, KeyValuePair<WebServiceCall, CacheSetting>>((Func<WebServiceCall, KeyValuePair<WebServiceCall, CacheSetting>>) (webServiceCall => new KeyValuePair<WebServiceCall, CacheSetting> { Key = webServiceCall, Value = cacheSetting })))).ToDictionary<KeyValuePair<WebServiceCall, CacheSetting>, WebServiceCall, CacheSetting>((Func<KeyValuePair<WebServiceCall, CacheSetting>, WebServiceCall>) (pair => pair.Key), (Func<KeyValuePair<WebServiceCall, CacheSetting>, CacheSetting>) (pair => pair.Value));
 
     /// <summary>
     /// The same URLs appear as literals in the settings above, so a change must be made in both

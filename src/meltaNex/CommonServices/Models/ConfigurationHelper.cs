@@ -95,8 +95,8 @@ namespace IXVIVAN.meltaNex.CommonServices.Models
                 downloadManagerConfiguration.IsContinuousWorkingPermitted = clientConfiguration.IsContinuousWorkingPermitted;
                 // USER_CONFIG when the user changed the shared storage, otherwise CENTRAL_SERVER.
                 downloadManagerConfiguration.SharedStorageSource = clientConfiguration.IsSharedStorageModifiedByUser
-                    ? ISPIAdminConfiguration.ActionSource.USER_CONFIG
-                    : ISPIAdminConfiguration.ActionSource.CENTRAL_SERVER;
+                    ? ISPIAdminConfiguration.ActionSource.User
+                    : ISPIAdminConfiguration.ActionSource.Server;
                 // The path comes from the parameter, not from clientConfiguration. It is applied
                 // only when a configuration was given.
                 downloadManagerConfiguration.SharedStoragePath = sharedStoragePath;

@@ -864,7 +864,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                 // Authorization header.
                 webrequest.Headers.Add("x-jwt-authorization", "Bearer " + JSONWebToken);
 
-                foreach (KeyValuePair<string, string> appInfoHeader in SystemInformation.CreateAdditionalAppInfoHeaders(null))
+                foreach (var appInfoHeader in SystemInformation.CreateAdditionalAppInfoHeaders(null))
                 {
                     webrequest.Headers.Add(appInfoHeader.Key, appInfoHeader.Value);
                 }
@@ -894,7 +894,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
             catch (NotSupportedException nex)
             {
                 var logger2 = Logger;
-                logger2?.Log(ICSEventId.ICS0020, @"BdrCommonService.CreateSecureWebRequest",
+                logger2?.Log(ICSEventId.ICS0125, @"BdrCommonService.CreateSecureWebRequest",
                     @"The request URL has an invalid scheme (url: " + uri + @"):  {ex}", EventKind.Technical,
                     LogLevel.Error, nex);
                 throw;

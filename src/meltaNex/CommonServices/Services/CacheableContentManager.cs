@@ -453,7 +453,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
 
             // Delete content
             string message = "Offline Days reached: " + (clientConfigurationManager.ClientConfiguration.Outlet?.MaxOfflineDays ?? 14) + " LastTimeOnline: "
-                             + clientConfigurationManager.GetLastTimeOnline() + " CurrentTime: " + DateTime.Now + Environment.NewLine + "StackTrace: " + Environment.StackTrace;
+                             + clientConfigurationManager.GetLastTimeOnline() + " CurrentTime: " + DateTime.Now + System.Environment.NewLine + "StackTrace: " + System.Environment.StackTrace;
             this.Log(ICSEventId.ICS0046, message, EventKind.Technical, LogLevel.Warning, null, "DeleteCachedContent");
             CommonServiceHelper.EventLog(message, EventLogEntryType.Warning);
             // After the files are deleted the configuration is rebuilt from scratch and the outlet

@@ -5,18 +5,11 @@ using System.Threading;
 using IXVIVAN.meltaNex.CommonServices.Exceptions;
 using IXVIVAN.meltaNex.CommonServices.Infrastructure;
 using IXVIVAN.meltaNex.CommonServices.Interfaces;
-using IXVIVAN.meltaNex.CommonServices.LoggingAnalyzer;
 using IXVIVAN.meltaNex.CommonServices.Models;
-using IXVIVAN.meltaNex.CommonServices.Models.Extensions;
 using IXVIVAN.meltaNex.CommonServices.Models.Helper;
 using IXVIVAN.meltaNex.CommonServices.Services.Helper;
-using IXVIVAN.meltaNex.CommonServices.Services.Models;
-using IXVIVAN.meltaNex.CommonServices.VCI;
-using IXVIVAN.Rheingold.Psdz.Model.Ecu;
 using IXVIVAN.meltaNex.CommonServices.Logging;
-using BackupService = IXVIVAN.meltaNex.CommonServices.Services.Helper.BackupService;
 using System.Linq;
-using IXVIVAN.ISPI.ISTAGUI.CommonServices.Models.DatabaseHandling;
 
 namespace IXVIVAN.meltaNex.CommonServices.Services
 {

@@ -155,7 +155,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                 // Application info headers are added after Authorization; a header name repeated
                 // among them is combined with the earlier value, not replaced.
                 foreach (var header in
-                         SystemInformation.CreateAdditionalAppInfoHeaders())
+                         SystemInformation.CreateAdditionalAppInfoHeaders(null))
                 {
                     request.Headers.Add(header.Key, header.Value);
                 }

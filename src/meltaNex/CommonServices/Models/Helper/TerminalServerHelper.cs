@@ -36,7 +36,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Models.Helper
 			{
 				// In TerminalServer mode always the Environment Variable "ISPITS" is set to "true".
 
-				String ispitsterminalserver = Environment.GetEnvironmentVariable("ISPITS", System.EnvironmentVariableTarget.Machine);
+				String ispitsterminalserver = System.Environment.GetEnvironmentVariable("ISPITS", System.EnvironmentVariableTarget.Machine);
 
 				if (!string.IsNullOrEmpty(ispitsterminalserver))
 				{
