@@ -21,18 +21,11 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
         public IstaLauncherServiceClient(IInstallationProcessCallback installationProcessCallback)
         {
             callbackHandler = new IstaLauncherServiceCallbackHandler(installationProcessCallback);
-            // Timeouts are unbounded because an install or download can run for a long time; a
-            // finite timeout would fault the channel mid-install. The message size limit is raised
-            // so large task lists and results fit.
-            var netNamedPipeBinding = new NetNamedPipeBinding()
-            {
-                ReceiveTimeout = TimeSpan.MaxValue,
-                SendTimeout = TimeSpan.MaxValue,
-                MaxReceivedMessageSize = int.MaxValue
-            };
+            // The binding (unbounded timeouts, raised message size) fits the configured address.
+            var address = IstaLauncherServiceEndpoint.Address;
             // The callback handler is bound to the factory, so progress callbacks from the service
             // reach whichever listener is currently set on it.
-            duplexChannelFactory = new DuplexChannelFactory<IIstaLauncherService>(callbackHandler, netNamedPipeBinding, new EndpointAddress("net.pipe://localhost/IstaLauncherWindowsService/IstaLauncherService"));
+            duplexChannelFactory = new DuplexChannelFactory<IIstaLauncherService>(callbackHandler, IstaLauncherServiceEndpoint.CreateBinding(address), new EndpointAddress(address));
         }
 
         public IEnumerable<IIstaLauncherServiceTask> GetServiceTasks(IEnumerable<IIstaPackage> istaPackages)
@@ -238,7 +231,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
         /// A faulted channel must be aborted, because Close on it throws and would hide the
         /// original exception thrown from the try block.
         /// </summary>
-        private static void CloseChannel(IIstaLauncherService channel)
+        private void CloseChannel(IIstaLauncherService channel)
         {
             var communicationObject = channel as ICommunicationObject;
             if (communicationObject == null)
@@ -251,7 +244,16 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
             }
             else
             {
-                communicationObject.Close();
+                try
+                {
+                    // The binding's close timeout is passed on, as Mono's duplex channel takes
+                    // none from it; there a close always runs that time out and then throws.
+                    communicationObject.Close(duplexChannelFactory.Endpoint.Binding.CloseTimeout);
+                }
+                catch (TimeoutException)
+                {
+                    communicationObject.Abort();
+                }
             }
         }
 
