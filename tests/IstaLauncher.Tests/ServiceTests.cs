@@ -46,14 +46,19 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             using (var connection = new SQLiteConnection("Data Source=" + path))
             {
                 connection.Open();
-                var sql = "CREATE TABLE RG_VERSION_STREAMDATAPRIMITIVE (VERSION TEXT, LANGUAGE TEXT, CREATIONDATE DATETIME);" +
-                          "CREATE TABLE STREAMDATAPRIMITIVE (ID INTEGER, DATA TEXT);" +
-                          "CREATE TABLE DELTA_INFO (WSI_ID INTEGER, TABLE_NAME TEXT, COLUMN_NAME TEXT, STATE TEXT);" +
-                          "INSERT INTO RG_VERSION_STREAMDATAPRIMITIVE VALUES ('" + version + "', 'DEDE', '2024-01-01 00:00:00');" +
-                          string.Concat(rows.Select(row => row + ";"));
-                using (var command = new SQLiteCommand(sql, connection))
+                var statements = new[]
                 {
-                    command.ExecuteNonQuery();
+                    "CREATE TABLE RG_VERSION_STREAMDATAPRIMITIVE (VERSION TEXT, LANGUAGE TEXT, CREATIONDATE DATETIME)",
+                    "CREATE TABLE STREAMDATAPRIMITIVE (ID INTEGER, DATA TEXT)",
+                    "CREATE TABLE DELTA_INFO (WSI_ID INTEGER, TABLE_NAME TEXT, COLUMN_NAME TEXT, STATE TEXT)",
+                    "INSERT INTO RG_VERSION_STREAMDATAPRIMITIVE VALUES ('" + version + "', 'DEDE', '2024-01-01 00:00:00')"
+                };
+                foreach (var sql in statements.Concat(rows))
+                {
+                    using (var command = new SQLiteCommand(sql, connection))
+                    {
+                        command.ExecuteNonQuery();
+                    }
                 }
             }
         }

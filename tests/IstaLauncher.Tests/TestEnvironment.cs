@@ -5,6 +5,8 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
 {
     using System;
     using System.IO;
+    using System.Net;
+    using System.Net.Sockets;
 
     /// <summary>
     /// Gives each test run its own folders and its own Mono registry store, so that no test writes
@@ -29,6 +31,15 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             var folder = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(folder);
             return folder;
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public static string WriteFile(string folder, string relativePath, string content)

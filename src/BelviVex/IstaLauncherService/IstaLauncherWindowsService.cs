@@ -1,5 +1,9 @@
 using System;
+using System.Collections.ObjectModel;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
 using System.ServiceProcess;
 using IXVIVAN.BelviVex.IstaLauncher.Contract;
 using IXVIVAN.BelviVex.IstaLauncherService.Impl;
@@ -27,7 +31,8 @@ namespace IXVIVAN.BelviVex.IstaLauncherService
 
             Address = address;
             serviceHost = new ServiceHost(new IstaLaucherServiceImpl());
-            serviceHost.AddServiceEndpoint(typeof(IIstaLauncherService), IstaLauncherServiceEndpoint.CreateBinding(address), address);
+            serviceHost.Description.Behaviors.Add(new FaultAsReplyBehavior());
+            IstaLauncherServiceEndpoint.AddKnownTypes(serviceHost.AddServiceEndpoint(typeof(IIstaLauncherService), IstaLauncherServiceEndpoint.CreateBinding(address), address));
             serviceHost.Open();
             TricLogger.Info("IstaLauncherWindowsService.StartHost()", "Listening on {0}", address);
         }
@@ -61,6 +66,45 @@ namespace IXVIVAN.BelviVex.IstaLauncherService
         protected override void OnStop()
         {
             StopHost();
+        }
+
+        /// <summary>
+        /// Sends a fault with its operation's reply action. Mono's duplex client takes only a
+        /// message with a reply action as the answer to its call; a fault with the fault action
+        /// never reaches the caller, which then waits forever. The typed detail is found by its
+        /// element either way.
+        /// </summary>
+        private sealed class FaultAsReplyBehavior : IServiceBehavior, IErrorHandler
+        {
+            public void AddBindingParameters(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase, Collection<ServiceEndpoint> endpoints, BindingParameterCollection bindingParameters)
+            {
+            }
+
+            public void ApplyDispatchBehavior(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+            {
+                foreach (ChannelDispatcher dispatcher in serviceHostBase.ChannelDispatchers)
+                {
+                    dispatcher.ErrorHandlers.Add(this);
+                }
+            }
+
+            public void Validate(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+            {
+            }
+
+            public bool HandleError(Exception error)
+            {
+                return false;
+            }
+
+            public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
+            {
+                var action = OperationContext.Current?.IncomingMessageHeaders.Action;
+                if (error is FaultException faultException && action != null)
+                {
+                    fault = Message.CreateMessage(version, faultException.CreateMessageFault(), action + "Response");
+                }
+            }
         }
     }
 }

@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
+using System.Linq;
+using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
 
 namespace IXVIVAN.BelviVex.IstaLauncher.Contract
 {
@@ -47,6 +51,36 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Contract
                 SendTimeout = TimeSpan.MaxValue,
                 MaxReceivedMessageSize = int.MaxValue
             };
+        }
+
+        /// <summary>
+        /// Gives every operation's serializer the contract's known types (the package classes
+        /// behind IIstaPackage). Mono's message formatter leaves them out for synchronous
+        /// operations, so without this no package crosses the channel there.
+        /// </summary>
+        public static void AddKnownTypes(ServiceEndpoint endpoint)
+        {
+            foreach (var operation in endpoint.Contract.Operations)
+            {
+                operation.Behaviors.Remove<DataContractSerializerOperationBehavior>();
+                operation.Behaviors.Add(new KnownTypesSerializerBehavior(operation));
+            }
+        }
+
+        private sealed class KnownTypesSerializerBehavior : DataContractSerializerOperationBehavior
+        {
+            private readonly OperationDescription operation;
+
+            public KnownTypesSerializerBehavior(OperationDescription operation)
+                : base(operation)
+            {
+                this.operation = operation;
+            }
+
+            public override XmlObjectSerializer CreateSerializer(Type type, string name, string ns, IList<Type> knownTypes)
+            {
+                return base.CreateSerializer(type, name, ns, (knownTypes ?? new List<Type>()).Union(operation.KnownTypes).ToList());
+            }
         }
     }
 }

@@ -17,8 +17,9 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Contract
             // Falls back to a relative default when the key or value is absent.
             var istaBaseFolder = GetValue(IstaRegistryTreeNode, "InstallLocation", @"IXVIVAN\ISPI\TRIC\ISTA") as string;
             // Leading slashes are trimmed so a value like "\IXVIVAN\..." is treated as relative
-            // and combined below instead of counting as rooted.
-            istaBaseFolder = string.IsNullOrEmpty(istaBaseFolder) ? @"IXVIVAN\ISPI\TRIC\ISTA" : istaBaseFolder.TrimStart(new [] { '\\', '/' });
+            // and combined below instead of counting as rooted; where '/' is the root (Unix) it
+            // stays.
+            istaBaseFolder = string.IsNullOrEmpty(istaBaseFolder) ? @"IXVIVAN\ISPI\TRIC\ISTA" : istaBaseFolder.TrimStart(new [] { '\\', Path.DirectorySeparatorChar == '\\' ? '/' : '\\' });
 
             // A relative value is placed under Common Files; on a 64-bit system the x86 folder is
             // used, e.g. "C:\Program Files (x86)\Common Files\IXVIVAN\ISPI\TRIC\ISTA".

@@ -26,6 +26,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
             // The callback handler is bound to the factory, so progress callbacks from the service
             // reach whichever listener is currently set on it.
             duplexChannelFactory = new DuplexChannelFactory<IIstaLauncherService>(callbackHandler, IstaLauncherServiceEndpoint.CreateBinding(address), new EndpointAddress(address));
+            IstaLauncherServiceEndpoint.AddKnownTypes(duplexChannelFactory.Endpoint);
         }
 
         public IEnumerable<IIstaLauncherServiceTask> GetServiceTasks(IEnumerable<IIstaPackage> istaPackages)
@@ -252,7 +253,8 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
                 }
                 catch (TimeoutException)
                 {
-                    communicationObject.Abort();
+                    // By then Mono has closed the channel's connection. Abort is not called: there
+                    // it would also abort the channel factory that the next call needs.
                 }
             }
         }

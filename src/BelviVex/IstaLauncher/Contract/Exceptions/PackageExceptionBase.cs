@@ -1,14 +1,17 @@
 using System;
 using System.Runtime.Serialization;
+using IXVIVAN.BelviVex.TricPackaging.Classes;
 using IXVIVAN.BelviVex.TricPackaging.Interfaces;
 
 namespace IXVIVAN.BelviVex.IstaLauncher.Contract.Exceptions
 {
     /// <summary>
     /// Base for per-package errors; the package is stored under the name "package" for
-    /// serialization.
+    /// serialization. The package class is a known type here because a fault detail's serializer
+    /// takes none from the contract under Mono.
     /// </summary>
     [Serializable]
+    [KnownType(typeof(IstaPackage))]
     public abstract class PackageExceptionBase : Exception
     {
         protected PackageExceptionBase(IIstaPackage package)

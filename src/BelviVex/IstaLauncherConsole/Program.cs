@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.ServiceModel.Web;
+using System.Threading;
+using IXVIVAN.BelviVex.IstaLauncherCore.Classes;
+using IXVIVAN.BelviVex.IstaLauncherCore.Interfaces;
+using IXVIVAN.BelviVex.TricPackaging.Classes;
+
+namespace IXVIVAN.BelviVex.IstaLauncherConsole
+{
+    /// <summary>
+    /// The launcher's console front end: one verb per job of the installation service.
+    /// </summary>
+    public static class Program
+    {
+        private const string Usage =
+            "Usage: IstaLauncher <verb> [options]\n" +
+            "  install [--repair] [--swi] [--version V] [--silent] [--launcher]   install, update or repair ISTA\n" +
+            "  check                          check for updates\n" +
+            "  versions                       list installable versions\n" +
+            "  uninstall                      uninstall ISTA\n" +
+            "  remove-swi                     remove the programming (SWI) data\n" +
+            "  remove-inline                  remove the inline (ExecutionBreak) data\n" +
+            "  beta on|off                    take part in the beta test or leave it\n" +
+            "  register-url URL               reserve a URL for the launcher\n" +
+            "  schedule [--days Monday,Friday] [--time HH:MM] [--auto on|off]   scheduled update settings\n" +
+            "  resident                       stay open: update checks, scheduler and the external update service";
+
+        public static int Main(string[] args)
+        {
+            return Run(args, Console.In, Console.Out);
+        }
+
+        public static int Run(string[] args, TextReader input, TextWriter output)
+        {
+            var verb = args.FirstOrDefault();
+            var callback = new ConsoleCallback(input, output);
+            using (var service = new IstaLauncherObjFactory().CreateInstallationService(callback))
+            {
+                switch (verb)
+                {
+                    case "install":
+                        return Install(service, callback, args);
+                    case "check":
+                        return Report(callback, service.StartInstallationUpdateProcess(silentMode: true, onlyCheckForUpdates: true));
+                    case "versions":
+                        var versions = service.GetInstallableSoftwareList().ToList();
+                        callback.Print(versions.Any() ? "Installable versions: " + string.Join(", ", versions) : "No other version is installable.");
+                        return 0;
+                    case "uninstall":
+                        service.UninstallIsta();
+                        return WaitForSession(service, callback);
+                    case "remove-swi":
+                        service.RemoveSwiData();
+                        return 0;
+                    case "remove-inline":
+                        service.RemoveInlineData();
+                        callback.Print("The inline data were removed.");
+                        return 0;
+                    case "beta":
+                        // The setting is bound like a window's check box: its property is set.
+                        service.BetaTestSettings.GetType().GetProperty(nameof(IBetaTestSettings.IsSelected)).SetValue(service.BetaTestSettings, args.ElementAtOrDefault(1) == "on");
+                        callback.Print("Beta test: {0}", service.BetaTestSettings.IsSelected ? "on" : "off");
+                        return 0;
+                    case "register-url":
+                        service.RegisterURL(args[1]);
+                        return 0;
+                    case "schedule":
+                        return Schedule(service, callback, args);
+                    case "resident":
+                        return Resident(service, callback, input);
+                    default:
+                        output.WriteLine(Usage);
+                        return 2;
+                }
+            }
+        }
+
+        private static int Install(IIstaInstallationService service, ConsoleCallback callback, string[] args)
+        {
+            var version = Option(args, "--version");
+            var result = service.StartInstallationUpdateProcess(
+                silentMode: args.Contains("--silent"),
+                repairMode: args.Contains("--repair"),
+                checkForIstaLauncherUpdates: args.Contains("--launcher"),
+                installSwiData: args.Contains("--swi"),
+                versionToInstall: version == null ? null : new IstaVersion(version));
+            Report(callback, result);
+            return result.Item1 ? WaitForSession(service, callback) : result.Item2;
+        }
+
+        private static int Report(ConsoleCallback callback, Tuple<bool, int> result)
+        {
+            callback.Print("Result: {0} (code {1})", result.Item1 ? "started" : "not started", result.Item2);
+            return result.Item2;
+        }
+
+        /// <summary>
+        /// Prints the session's progress until it has ended.
+        /// </summary>
+        private static int WaitForSession(IIstaInstallationService service, ConsoleCallback callback)
+        {
+            var session = service.IstaInstallationSession;
+            if (session == null)
+            {
+                return 1;
+            }
+
+            PropertyChangedEventHandler onChanged = (sender, eventArgs) =>
+            {
+                if (eventArgs.PropertyName == nameof(IIstaInstallationSession.CurrentTask) && session.CurrentTask != null)
+                {
+                    callback.Print("{0} {1} ({2:P0})", session.CurrentTask.Action, session.CurrentTask.Package?.PackageName, session.Progress);
+                }
+            };
+            session.PropertyChanged += onChanged;
+            callback.SessionCompleted.WaitOne();
+            session.PropertyChanged -= onChanged;
+            return session.Tasks.All(task => task.State == IstaLauncher.Contract.InstallationTaskState.Done) ? 0 : 1;
+        }
+
+        private static int Schedule(IIstaInstallationService service, ConsoleCallback callback, string[] args)
+        {
+            var scheduler = service.UpdateScheduler;
+            var days = Option(args, "--days");
+            if (days != null)
+            {
+                var selected = days.Split(',').Select(day => (DayOfWeek)Enum.Parse(typeof(DayOfWeek), day.Trim(), true)).ToList();
+                foreach (DayOfWeek day in Enum.GetValues(typeof(DayOfWeek)))
+                {
+                    if (selected.Contains(day)) scheduler.SetDay(day); else scheduler.ClearDay(day);
+                }
+            }
+
+            var time = Option(args, "--time");
+            if (time != null)
+            {
+                var parts = time.Split(':');
+                scheduler.SetUpdateTime(int.Parse(parts[0]), int.Parse(parts[1]));
+            }
+
+            var auto = Option(args, "--auto");
+            if (auto == "on") scheduler.Activate();
+            if (auto == "off") scheduler.Deactivate();
+
+            service.SaveUpdateSchedulerSettings(doneByUser: true);
+            callback.Print("Scheduled update: {0} at {1:D2}:{2:D2}, automatic: {3}", string.Join(",", scheduler.UpdateDays), scheduler.UpdateHour, scheduler.UpdateMinute, scheduler.IsActive);
+            return 0;
+        }
+
+        /// <summary>
+        /// What the front end does while it is open: the cyclic update check, the update
+        /// scheduler and the external update service, until Ctrl+C or the end of input.
+        /// </summary>
+        private static int Resident(IIstaInstallationService service, ConsoleCallback callback, TextReader input)
+        {
+            var stop = new ManualResetEvent(false);
+            Console.CancelKeyPress += (sender, eventArgs) =>
+            {
+                eventArgs.Cancel = true;
+                stop.Set();
+            };
+            new Thread(() =>
+            {
+                while (input.ReadLine() != null)
+                {
+                }
+
+                stop.Set();
+            }) { IsBackground = true }.Start();
+
+            service.StartUpdateChecker();
+            WebServiceHost host = null;
+            var port = new IstaLauncherConfiguration().GetUpdateServicePort();
+            if (port.HasValue)
+            {
+                var address = new Uri($"http://localhost:{port}/");
+                service.RegisterURL($"http://+:{port}/");
+                host = new WebServiceHost(new IstaLauncherServiceExternal(service), address);
+                host.Description.Behaviors.Find<ServiceBehaviorAttribute>().InstanceContextMode = InstanceContextMode.Single;
+                host.AddServiceEndpoint(typeof(IIstaLauncherServiceExternal), new WebHttpBinding(), string.Empty);
+                host.Open();
+                callback.Print("External update service: POST {0}StartUpdate", address);
+            }
+
+            callback.Print("Resident; scheduled update active: {0}. Ctrl+C or end of input stops it.", service.UpdateScheduler.IsActive);
+            stop.WaitOne();
+            host?.Close();
+            return 0;
+        }
+
+        private static string Option(IList<string> args, string name)
+        {
+            var index = args.IndexOf(name);
+            return index >= 0 && index + 1 < args.Count ? args[index + 1] : null;
+        }
+    }
+}
