@@ -349,6 +349,11 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
                         throw;
                     }
                 }
+                else if (httpWebRequest.Method != "GET")
+                {
+                    // Without a body Mono sends no Content-Length at all (.NET sends 0), and servers may answer 411.
+                    httpWebRequest.ContentLength = 0;
+                }
                 Logger.Instance().Log(ICSEventId.ICSNone, "CipherCommunication.SendAndGetResponse", string.Format("Sending http request to {0}", httpWebRequest.RequestUri), EventKind.Technical, LogLevel.Info);
                 LogRequestHeaders(httpWebRequest, dataToSend);
                 var httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
@@ -55,7 +56,8 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
 
             try
             {
-                string[] filesInPath = Directory.GetFiles(directoryPath);
+                // The files are named directoryPath + "\" + name: where '\' is no separator (Linux) they lie beside the folder.
+                string[] filesInPath = Directory.GetFiles(directoryPath).Concat(Directory.GetFiles(Path.GetDirectoryName(directoryPath)).Where(file => file.StartsWith(directoryPath + @"\", StringComparison.Ordinal))).ToArray();
                 foreach (string file in filesInPath)
                 {
                     if (!file.Contains("Environments.xml"))

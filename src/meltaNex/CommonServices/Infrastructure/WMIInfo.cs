@@ -19,13 +19,20 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
         /// </summary>
         internal static string GetWMIInfo(string wmiClass, string property, string whereCondition)
         {
-            using (var searcher = new ManagementObjectSearcher(new SelectQuery(wmiClass, whereCondition, new[] { property })))
-            using (var results = searcher.Get())
+            try
             {
-                foreach (ManagementBaseObject result in results)
+                using (var searcher = new ManagementObjectSearcher(new SelectQuery(wmiClass, whereCondition, new[] { property })))
+                using (var results = searcher.Get())
                 {
-                    return result[property]?.ToString() ?? string.Empty;
+                    foreach (ManagementBaseObject result in results)
+                    {
+                        return result[property]?.ToString() ?? string.Empty;
+                    }
                 }
+            }
+            catch (System.NotImplementedException)
+            {
+                // Mono implements no WMI: no instance is found.
             }
 
             return string.Empty;

@@ -185,7 +185,9 @@ namespace IXVIVAN.meltaNex.CommonServices.Models
                 {
                     // The machine variable is used only when the earlier steps gave nothing
                     // usable. Outside terminal server mode it is the only source.
-                    environmentPath = System.Environment.GetEnvironmentVariable("ISPIDATA", EnvironmentVariableTarget.Machine);
+                    environmentPath = System.Environment.GetEnvironmentVariable("ISPIDATA", EnvironmentVariableTarget.Machine)
+                        // Mono keeps no machine scope on Linux: there the machine's variables are the process's.
+                        ?? (System.Environment.OSVersion.Platform == PlatformID.Unix ? System.Environment.GetEnvironmentVariable("ISPIDATA") : null);
                 }
 
                 //step 3: Validate path that must be a directory and lies on an existing drive
