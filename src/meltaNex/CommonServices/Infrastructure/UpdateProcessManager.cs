@@ -106,7 +106,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
 					}
 					string iSPIAdminClientRegPath = registryAccess.GetISPIAdminClientRegPath();
 					string directory = registryAccess.GetLocalMachineValueIfKeyExists(iSPIAdminClientRegPath, "InstallLocation", RegistryView.Default);
-					result = Path.Combine(directory.Replace('/', '\\'), "Updater.exe");
+					result = Path.Combine(directory.Replace('/', Path.DirectorySeparatorChar), "Updater.exe");
 				}
 			}
 			catch (Exception ex) when (ex is SecurityException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is CommonServiceException)

@@ -114,20 +114,24 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl.Swi
 
             DeleteSwiDirectories(GetSwiDirectories(installDescription).Where(iswiDirectory => string.Equals("delete", iswiDirectory.Operation, StringComparison.OrdinalIgnoreCase)), swiTargetDir);
 
-            TricLogger.Info("SwiInstallationManager.InstallSwiData", "Setting folder permission to {0}", swiTargetDir);
+            // Windows ACLs only: under Mono GetAccessControl throws PlatformNotSupportedException.
+            if (Environment.OSVersion.Platform != PlatformID.Unix)
+            {
+                TricLogger.Info("SwiInstallationManager.InstallSwiData", "Setting folder permission to {0}", swiTargetDir);
 
-            var newFolderInfo = new System.IO.DirectoryInfo(swiTargetDir);
-            var newFolderSecurity = newFolderInfo.GetAccessControl();
+                var newFolderInfo = new System.IO.DirectoryInfo(swiTargetDir);
+                var newFolderSecurity = newFolderInfo.GetAccessControl();
 
-            AclUtils.CanonicalizeDacl(newFolderSecurity);
+                AclUtils.CanonicalizeDacl(newFolderSecurity);
 
-            newFolderSecurity.ResetAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                                                                       FileSystemRights.FullControl,
-                                                                       InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
-                                                                       PropagationFlags.None,
-                                                                       AccessControlType.Allow));
+                newFolderSecurity.ResetAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                                                                           FileSystemRights.FullControl,
+                                                                           InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                                                                           PropagationFlags.None,
+                                                                           AccessControlType.Allow));
 
-            newFolderInfo.SetAccessControl(newFolderSecurity);
+                newFolderInfo.SetAccessControl(newFolderSecurity);
+            }
 
             istapVersionFromDescriptionFile = installDescription.VersionInfo?.Description;
 
