@@ -148,10 +148,8 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
         private static string RunSetup(Action<OnlineUpdateMeltaNexService> start)
         {
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\IXVIVAN\ISPI\MELTANEX\ISPI Admin Client", "InstallLocation", AppDomain.CurrentDomain.BaseDirectory);
-            // The Admin Client's working folder for its setups: Mono reads no machine-wide ISPIDATA,
-            // so it lies in the common application data folder, and Mono's process start reads its
-            // '\' as '/'.
-            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IXVIVAN/ISPI/temp/MELTANEX/ISPI Admin Client"));
+            // The Admin Client's working folder for its setups (Mono's process start reads its '\' as '/').
+            Directory.CreateDirectory(Path.Combine(IXVIVAN.meltaNex.CommonServices.Models.ConfigurationHelper.FindISPIDataPath(), "IXVIVAN/ISPI/temp/MELTANEX/ISPI Admin Client"));
             File.WriteAllText(StubsLog, string.Empty);
 
             start(new OnlineUpdateMeltaNexService(null));

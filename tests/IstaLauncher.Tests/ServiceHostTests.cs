@@ -38,8 +38,8 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
         {
             host.StopHost();
 
-            // Mono's WCF client leaves an ambient transaction on the calling thread; a later
-            // test's SQLite connection would enlist in it and never commit.
+            // Mono's WCF leaves an ambient transaction on the calling thread; a later test's
+            // SQLite connection would enlist in it and never commit.
             System.Transactions.Transaction.Current = null;
         }
 

@@ -40,10 +40,10 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             Assert.Equal(3, tasks.Select(task => task.TaskId).Distinct().Count());
         }
 
-        private static void CreateStreamDatabase(string path, string version, params string[] rows)
+        internal static void CreateStreamDatabase(string path, string version, params string[] rows)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using (var connection = new SQLiteConnection("Data Source=" + path))
+            using (var connection = new SQLiteConnection("Data Source=" + path + ";Enlist=False"))
             {
                 connection.Open();
                 var statements = new[]
@@ -63,9 +63,9 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             }
         }
 
-        private static string ReadStreamDatabase(string path)
+        internal static string ReadStreamDatabase(string path)
         {
-            using (var connection = new SQLiteConnection("Data Source=" + path))
+            using (var connection = new SQLiteConnection("Data Source=" + path + ";Enlist=False"))
             {
                 connection.Open();
                 using (var command = new SQLiteCommand("SELECT group_concat(ID || '=' || DATA, ',') FROM (SELECT * FROM STREAMDATAPRIMITIVE ORDER BY ID)" +

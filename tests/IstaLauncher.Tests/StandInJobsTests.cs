@@ -36,7 +36,7 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             TestEnvironment.WriteFile(share, "IXVIVAN_ISPI_ISTA-LAUNCHER_1.2.0.0.msi", "launcher");
             TestEnvironment.WriteFile(share, "SWI-DATA_4.50.10.istapkg", "not granted to the outlet");
             var dataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "backend-data.json");
-            server = new BackendServer(FreePort(), share, dataFile, uploads);
+            server = new BackendServer(TestEnvironment.FreePort(), share, dataFile, uploads);
             server.Start();
             System.Environment.SetEnvironmentVariable("ISPIDATA", TestEnvironment.NewFolder("ispidata"));
             NewProgramRun();
@@ -74,7 +74,7 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             var rights = Service.LoadUsageRightsTyped();
             Assert.Equal("Beispiel Mitte", rights.Outlet.Name);
             Assert.Contains(rights.Outlet.Properties, p => p.Name == "MAX_OFFLINE_DAYS" && p.Value == "14");
-            Assert.Equal(new[] { "IXVIVAN_ISPI_ISTA-META", "ISTA-DATA", "IXVIVAN_ISPI_ISTA-LAUNCHER" }, rights.PackageRights.Select(r => r.PackageName));
+            Assert.Equal(new[] { "IXVIVAN_ISPI_ISTA-META", "ISTA-DATA", "IXVIVAN_ISPI_ISTA-LAUNCHER", "ISTA-SWI", "ISTA-SYSTEM" }, rights.PackageRights.Select(r => r.PackageName));
         }
 
         [Fact]
@@ -154,19 +154,13 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
         }
 
         /// <summary>A new CommonService on the files of this test's ISPIDATA, as a new process would have.</summary>
-        private static void NewProgramRun()
+        internal static void NewProgramRun()
         {
+            // The ended run's daily cleanup timer would otherwise fire into this run's files.
+            var instance = typeof(CommonService).GetField("commonService", BindingFlags.NonPublic | BindingFlags.Static);
+            ((IDisposable)typeof(CommonService).GetField("cleanupTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(instance.GetValue(null) ?? Service))?.Dispose();
             InfrastructureHelper.CommonServicesFilePath = null;
-            typeof(CommonService).GetField("commonService", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            instance.SetValue(null, null);
         }
     }
 }

@@ -33,6 +33,17 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             return folder;
         }
 
+        /// <summary>
+        /// Runs WCF work on a thread of its own: Mono's WCF leaves a transaction scope on the thread
+        /// that opens a host or calls a service, which a later test's SQLite connection would meet.
+        /// </summary>
+        public static void OnOwnThread(Action action)
+        {
+            var thread = new System.Threading.Thread(() => action());
+            thread.Start();
+            thread.Join();
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

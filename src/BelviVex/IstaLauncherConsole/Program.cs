@@ -69,11 +69,12 @@ namespace IXVIVAN.BelviVex.IstaLauncherConsole
                         return 0;
                     case "register-url":
                         service.RegisterURL(args[1]);
+                        callback.Print("URL reserved: {0}", args[1]);
                         return 0;
                     case "schedule":
                         return Schedule(service, callback, args);
                     case "resident":
-                        return Resident(service, callback, input);
+                        return Resident(service, callback);
                     default:
                         output.WriteLine(Usage);
                         return 2;
@@ -96,7 +97,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherConsole
 
         private static int Report(ConsoleCallback callback, Tuple<bool, int> result)
         {
-            callback.Print("Result: {0} (code {1})", result.Item1 ? "started" : "not started", result.Item2);
+            callback.Print("Result: {0}, code {1}", result.Item1, result.Item2);
             return result.Item2;
         }
 
@@ -155,9 +156,10 @@ namespace IXVIVAN.BelviVex.IstaLauncherConsole
 
         /// <summary>
         /// What the front end does while it is open: the cyclic update check, the update
-        /// scheduler and the external update service, until Ctrl+C or the end of input.
+        /// scheduler and the external update service, until Ctrl+C. The console's input stays
+        /// free for the questions of the runs they start.
         /// </summary>
-        private static int Resident(IIstaInstallationService service, ConsoleCallback callback, TextReader input)
+        private static int Resident(IIstaInstallationService service, ConsoleCallback callback)
         {
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, eventArgs) =>
@@ -165,33 +167,35 @@ namespace IXVIVAN.BelviVex.IstaLauncherConsole
                 eventArgs.Cancel = true;
                 stop.Set();
             };
-            new Thread(() =>
-            {
-                while (input.ReadLine() != null)
-                {
-                }
-
-                stop.Set();
-            }) { IsBackground = true }.Start();
 
             service.StartUpdateChecker();
-            WebServiceHost host = null;
-            var port = new IstaLauncherConfiguration().GetUpdateServicePort();
-            if (port.HasValue)
-            {
-                var address = new Uri($"http://localhost:{port}/");
-                service.RegisterURL($"http://+:{port}/");
-                host = new WebServiceHost(new IstaLauncherServiceExternal(service), address);
-                host.Description.Behaviors.Find<ServiceBehaviorAttribute>().InstanceContextMode = InstanceContextMode.Single;
-                host.AddServiceEndpoint(typeof(IIstaLauncherServiceExternal), new WebHttpBinding(), string.Empty);
-                host.Open();
-                callback.Print("External update service: POST {0}StartUpdate", address);
-            }
-
-            callback.Print("Resident; scheduled update active: {0}. Ctrl+C or end of input stops it.", service.UpdateScheduler.IsActive);
+            var host = StartExternalService(service, callback);
+            callback.Print("Resident; scheduled update active: {0}. Ctrl+C stops it.", service.UpdateScheduler.IsActive);
             stop.WaitOne();
             host?.Close();
             return 0;
+        }
+
+        /// <summary>
+        /// Hosts the external update service on the configured port, whose URL the service
+        /// reserves first: a POST to its StartUpdate starts a repair run.
+        /// </summary>
+        public static WebServiceHost StartExternalService(IIstaInstallationService service, ConsoleCallback callback)
+        {
+            var port = new IstaLauncherConfiguration().GetUpdateServicePort();
+            if (!port.HasValue)
+            {
+                return null;
+            }
+
+            service.RegisterURL($"http://+:{port}/");
+            var address = new Uri($"http://localhost:{port}/");
+            var host = new WebServiceHost(new IstaLauncherServiceExternal(service), address);
+            host.Description.Behaviors.Find<ServiceBehaviorAttribute>().InstanceContextMode = InstanceContextMode.Single;
+            host.AddServiceEndpoint(typeof(IIstaLauncherServiceExternal), new WebHttpBinding(), string.Empty);
+            host.Open();
+            callback.Print("External update service: POST {0}StartUpdate", address);
+            return host;
         }
 
         private static string Option(IList<string> args, string name)

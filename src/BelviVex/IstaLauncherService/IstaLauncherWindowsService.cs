@@ -102,7 +102,14 @@ namespace IXVIVAN.BelviVex.IstaLauncherService
                 var action = OperationContext.Current?.IncomingMessageHeaders.Action;
                 if (error is FaultException faultException && action != null)
                 {
-                    fault = Message.CreateMessage(version, faultException.CreateMessageFault(), action + "Response");
+                    // Mono gives a fault made from a reason alone an empty code, which it cannot write.
+                    var messageFault = faultException.CreateMessageFault();
+                    if (string.IsNullOrEmpty(messageFault.Code.Name))
+                    {
+                        messageFault = MessageFault.CreateFault(new FaultCode("Sender"), faultException.Reason);
+                    }
+
+                    fault = Message.CreateMessage(version, messageFault, action + "Response");
                 }
             }
         }

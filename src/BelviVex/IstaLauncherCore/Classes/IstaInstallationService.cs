@@ -517,8 +517,8 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
                         var iStaMainPartitionLocation = this.istaInstallationsRequirements.GetIstaPackagePath();
                         var istaInstallationLocation = this.istaInstallationsRequirements.IstaRegistry.GetIstaInstallationLocation();
 
-                        DriveInfo iStaMainPartitionLocationDrive = new DriveInfo(iStaMainPartitionLocation);
-                        DriveInfo downloadLocationDrive = new DriveInfo(downloadLocation);
+                        DriveInfo iStaMainPartitionLocationDrive = new DriveInfo(Path.GetPathRoot(iStaMainPartitionLocation));
+                        DriveInfo downloadLocationDrive = new DriveInfo(Path.GetPathRoot(downloadLocation));
 
                         // Downloads and packages must be on the same drive letter. The comparison
                         // uses the DriveInfo root name, for example "C:\", and ignores case.

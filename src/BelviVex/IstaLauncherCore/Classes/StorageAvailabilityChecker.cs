@@ -19,8 +19,8 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
 		/// <param name="driveName">Name of the drive with path.</param>
 		public void CheckSpaceForDownload(IEnumerable<IIstaPackage> packages, string driveName, string driveNameInstall)
 		{
-			var driveToDownload = new DriveInfo(driveName);
-			var driveInstall = new DriveInfo(driveNameInstall);
+			var driveToDownload = new DriveInfo(Path.GetPathRoot(driveName));
+			var driveInstall = new DriveInfo(Path.GetPathRoot(driveNameInstall));
 
 			// present the needed memory for the download in decompressed state as a worst case calculation
 			var requiredPackageSize = packages.Sum(iistaPackage => iistaPackage.TargetSize) * 2;

@@ -185,7 +185,10 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes.IstaDatabaseUtils
             var sqliteConnStrBuilder = new SQLiteConnectionStringBuilder
             {
                 DataSource = dbUri.LocalPath,
-                ReadOnly = readOnly
+                ReadOnly = readOnly,
+                // The update manages its own transactions; under Mono a WCF callback can leave an
+                // ambient one on the thread, which must not swallow the update.
+                Enlist = false
             };
 
             var dbInfo = GetDatabaseInformation(dbUri);

@@ -309,7 +309,10 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl.IstaDatabaseUtils
             var connectionString = new System.Data.SQLite.SQLiteConnectionStringBuilder
             {
                 DataSource = dbUri.LocalPath,
-                ReadOnly = readOnly
+                ReadOnly = readOnly,
+                // The update manages its own transactions; under Mono a WCF callback can leave an
+                // ambient one on the thread, which must not swallow the update.
+                Enlist = false
             };
             if (!string.IsNullOrWhiteSpace(password))
             {
