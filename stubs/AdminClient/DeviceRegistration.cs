@@ -34,6 +34,9 @@ namespace IXVIVAN.Stubs.AdminClient
                 }
             }
 
+            // The working folder of the setups that the Admin Client runs.
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(ConfigurationHelper.FindISPIDataPath(), "IXVIVAN/ISPI/temp/MELTANEX/ISPI Admin Client"));
+
             var commonService = CommonService.Instance;
             var configuration = commonService.ClientConfiguration;
             configuration.ClientId = MachineIdentifier.GetMachineGuid();

@@ -147,6 +147,19 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
         }
 
         [Fact]
+        public void DataOfALanguageNoLongerSubscribedAreRemoved()
+        {
+            OfferData();
+            Registry.SetValue(IstaKey, "DataVersion", "4.50.10");
+            Registry.SetValue(IstaKey, "DataVersion_fr-FR", "4.50.10");
+            var french = TestEnvironment.WriteFile(Path.Combine(install, "SQLiteDBs"), "XMLVALUEPRIMITIVE_FRFR.sqlite", "fr");
+
+            Assert.Contains("Deinstalling ISTA Database fr-FR: Done", Launcher(string.Empty, "install"));
+            Assert.False(File.Exists(french));
+            Assert.Null(Registry.GetValue(IstaKey, "DataVersion_fr-FR", null));
+        }
+
+        [Fact]
         public void VersionsListsTheSystemVersionsOnTheShare()
         {
             OfferData();

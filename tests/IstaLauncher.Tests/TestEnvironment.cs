@@ -14,6 +14,16 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
     /// </summary>
     internal static class TestEnvironment
     {
+        /// <summary>
+        /// Runs when the test assembly loads, before any test touches the registry: Mono fixes its
+        /// registry store at the first access.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Initialize()
+        {
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(TestEnvironment).TypeHandle);
+        }
+
         static TestEnvironment()
         {
             Root = Path.Combine(Path.GetTempPath(), "istalauncher-tests-" + Guid.NewGuid().ToString("N"));
@@ -60,5 +70,14 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             File.WriteAllText(path, content);
             return path;
         }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>The compiler's marker for a module initializer, which net48 does not declare.</summary>
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
     }
 }

@@ -28,7 +28,8 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Contract
         /// Timeouts are unbounded because an install or download can run for a long time; a
         /// finite timeout would fault the channel mid-install. The message size limit is raised
         /// so large task lists and results fit. A net.tcp channel gets a short close timeout,
-        /// because under Mono its Close waits that long and then throws.
+        /// because under Mono its Close waits that long and then throws; the connection itself
+        /// closes well within it.
         /// </summary>
         public static Binding CreateBinding(Uri address)
         {
@@ -40,7 +41,7 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Contract
                 {
                     ReceiveTimeout = TimeSpan.FromMilliseconds(int.MaxValue),
                     SendTimeout = TimeSpan.FromMilliseconds(int.MaxValue),
-                    CloseTimeout = TimeSpan.FromMilliseconds(1),
+                    CloseTimeout = TimeSpan.FromMilliseconds(100),
                     MaxReceivedMessageSize = int.MaxValue
                 };
             }

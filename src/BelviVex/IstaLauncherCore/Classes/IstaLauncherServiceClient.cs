@@ -251,10 +251,11 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
                     // none from it; there a close always runs that time out and then throws.
                     communicationObject.Close(duplexChannelFactory.Endpoint.Binding.CloseTimeout);
                 }
-                catch (TimeoutException)
+                catch (Exception exception) when (exception is TimeoutException || exception is ArgumentOutOfRangeException)
                 {
-                    // By then Mono has closed the channel's connection. Abort is not called: there
-                    // it would also abort the channel factory that the next call needs.
+                    // By then Mono has closed the channel's connection; it reports a close that ran
+                    // past its timeout as either. Abort is not called: there it would also abort the
+                    // channel factory that the next call needs.
                 }
             }
         }

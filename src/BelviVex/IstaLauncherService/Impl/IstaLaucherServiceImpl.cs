@@ -558,8 +558,8 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl
         }
 
         /// <summary>
-        /// Only logistic data packages are removed through deinstall tasks. All other types are
-        /// silently skipped.
+        /// Only localized and logistic data packages are removed through deinstall tasks. All other
+        /// types are silently skipped.
         /// </summary>
         private static void AddUninstallingPackageTask(
             IList<IIstaLauncherServiceTask> serviceTasks,
@@ -569,6 +569,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl
             {
                 switch (package.Type.Value)
                 {
+                    case PackageTypeBase.DiagnoseLocalizedData:
                     case PackageTypeBase.LogisticData:
                     case PackageTypeBase.EgsLogisticData:
                         IIstaLauncherServiceTask task = new IstaLauncherServiceTask
