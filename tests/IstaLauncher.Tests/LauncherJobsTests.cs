@@ -182,6 +182,28 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
         }
 
         [Fact]
+        public void ScheduleWithoutAutoKeepsTheSavedAutomaticSetting()
+        {
+            Launcher(string.Empty, "schedule", "--days", "Sunday", "--time", "06:45", "--auto", "on");
+
+            Assert.Contains("Scheduled update: Sunday at 07:00, automatic: True", Launcher(string.Empty, "schedule", "--time", "07:00"));
+            Assert.True(new IstaRegistry().IsAutoUpdateEnabled());
+        }
+
+        [Fact]
+        public void AMalformedArgumentPrintsTheUsageAndChangesNothing()
+        {
+            var output = new StringWriter();
+            var code = 0;
+            TestEnvironment.OnOwnThread(() => code = IstaLauncherConsole.Program.Run(new[] { "schedule", "--days", "Funday", "--auto", "on" }, new StringReader(string.Empty), output));
+
+            Assert.Equal(2, code);
+            Assert.Contains("Usage: IstaLauncher <verb> [options]", output.ToString());
+            Assert.Empty(new IstaRegistry().GetUpdateDays());
+            Assert.False(new IstaRegistry().IsAutoUpdateEnabled());
+        }
+
+        [Fact]
         public void PostToTheExternalServiceStartsARepairRun()
         {
             OfferData();

@@ -63,23 +63,38 @@ namespace IXVIVAN.BelviVex.IstaLauncherConsole
                         callback.Print("The inline data were removed.");
                         return 0;
                     case "beta":
+                        if (args.ElementAtOrDefault(1) != "on" && args.ElementAtOrDefault(1) != "off")
+                        {
+                            return UsageError(output);
+                        }
+
                         // The setting is bound like a window's check box: its property is set.
                         service.BetaTestSettings.GetType().GetProperty(nameof(IBetaTestSettings.IsSelected)).SetValue(service.BetaTestSettings, args.ElementAtOrDefault(1) == "on");
                         callback.Print("Beta test: {0}", service.BetaTestSettings.IsSelected ? "on" : "off");
                         return 0;
                     case "register-url":
+                        if (args.Length < 2)
+                        {
+                            return UsageError(output);
+                        }
+
                         service.RegisterURL(args[1]);
                         callback.Print("URL reserved: {0}", args[1]);
                         return 0;
                     case "schedule":
-                        return Schedule(service, callback, args);
+                        return Schedule(service, callback, args, output);
                     case "resident":
                         return Resident(service, callback);
                     default:
-                        output.WriteLine(Usage);
-                        return 2;
+                        return UsageError(output);
                 }
             }
+        }
+
+        private static int UsageError(TextWriter output)
+        {
+            output.WriteLine(Usage);
+            return 2;
         }
 
         private static int Install(IIstaInstallationService service, ConsoleCallback callback, string[] args)
@@ -125,31 +140,54 @@ namespace IXVIVAN.BelviVex.IstaLauncherConsole
             return session.Tasks.All(task => task.State == IstaLauncher.Contract.InstallationTaskState.Done) ? 0 : 1;
         }
 
-        private static int Schedule(IIstaInstallationService service, ConsoleCallback callback, string[] args)
+        private static int Schedule(IIstaInstallationService service, ConsoleCallback callback, string[] args, TextWriter output)
         {
-            var scheduler = service.UpdateScheduler;
             var days = Option(args, "--days");
+            var selected = new List<DayOfWeek>();
+            foreach (var name in days?.Split(',') ?? new string[0])
+            {
+                DayOfWeek day;
+                if (!Enum.TryParse(name.Trim(), true, out day) || !Enum.IsDefined(typeof(DayOfWeek), day))
+                {
+                    return UsageError(output);
+                }
+                selected.Add(day);
+            }
+
+            var time = Option(args, "--time")?.Split(':');
+            int hour = 0, minute = 0;
+            var auto = Option(args, "--auto");
+            if ((time != null && (time.Length != 2 || !int.TryParse(time[0], out hour) || !int.TryParse(time[1], out minute)))
+                || (auto != null && auto != "on" && auto != "off")
+                || new[] { "--days", "--time", "--auto" }.Any(name => args.Contains(name) && Option(args, name) == null))
+            {
+                return UsageError(output);
+            }
+
+            // As the launcher does when it opens: the scheduler starts from the saved settings.
+            service.StartUpdateChecker();
+            var scheduler = service.UpdateScheduler;
+            var wasActive = scheduler.IsActive;
+            // Days and time are only taken while the scheduler is inactive.
+            scheduler.Deactivate();
             if (days != null)
             {
-                var selected = days.Split(',').Select(day => (DayOfWeek)Enum.Parse(typeof(DayOfWeek), day.Trim(), true)).ToList();
                 foreach (DayOfWeek day in Enum.GetValues(typeof(DayOfWeek)))
                 {
                     if (selected.Contains(day)) scheduler.SetDay(day); else scheduler.ClearDay(day);
                 }
             }
 
-            var time = Option(args, "--time");
-            if (time != null)
+            if (time != null && !scheduler.SetUpdateTime(hour, minute))
             {
-                var parts = time.Split(':');
-                scheduler.SetUpdateTime(int.Parse(parts[0]), int.Parse(parts[1]));
+                callback.Print("The update time {0} was not taken.", string.Join(":", time));
+                return 1;
             }
 
-            var auto = Option(args, "--auto");
-            if (auto == "on") scheduler.Activate();
-            if (auto == "off") scheduler.Deactivate();
+            if (auto == "on" || (auto == null && wasActive)) scheduler.Activate();
 
-            service.SaveUpdateSchedulerSettings(doneByUser: true);
+            // Without --auto the saved automatic setting stays as it is.
+            service.SaveUpdateSchedulerSettings(doneByUser: auto != null);
             callback.Print("Scheduled update: {0} at {1:D2}:{2:D2}, automatic: {3}", string.Join(",", scheduler.UpdateDays), scheduler.UpdateHour, scheduler.UpdateMinute, scheduler.IsActive);
             return 0;
         }
