@@ -193,13 +193,14 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
         [Fact]
         public void AMalformedArgumentPrintsTheUsageAndChangesNothing()
         {
+            Launcher(string.Empty, "schedule", "--days", "Tuesday", "--auto", "off");
             var output = new StringWriter();
             var code = 0;
             TestEnvironment.OnOwnThread(() => code = IstaLauncherConsole.Program.Run(new[] { "schedule", "--days", "Funday", "--auto", "on" }, new StringReader(string.Empty), output));
 
             Assert.Equal(2, code);
             Assert.Contains("Usage: IstaLauncher <verb> [options]", output.ToString());
-            Assert.Empty(new IstaRegistry().GetUpdateDays());
+            Assert.Equal("Tuesday", string.Join(",", new IstaRegistry().GetUpdateDays()));
             Assert.False(new IstaRegistry().IsAutoUpdateEnabled());
         }
 
