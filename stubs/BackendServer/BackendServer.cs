@@ -2,11 +2,13 @@
 // and technical services, ../shared/jobs.md §5 H1–H8). It answers plain JSON (no ciphering) that
 // it computes per request from a shared-storage folder and from one data file
 // (stubs/backend-data.json): package list, configurations, outlets, dealers, location-based
-// parameters, authorisation. Uploads are stored in a folder. The BDR backend is not served (README).
+// parameters, authorisation. Uploads are stored in a folder. Under bdr/ it stands in for the BDR
+// backend (BDRCommonServices): usage rights, package list and parameters of a session's outlet.
 namespace IXVIVAN.Stubs.BackendServer
 {
     using System;
     using System.Collections;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Globalization;
     using System.IO;
@@ -21,11 +23,12 @@ namespace IXVIVAN.Stubs.BackendServer
 
     public sealed class BackendServer : IDisposable
     {
-        private const string DevicePrefix = "deviceservices/rest/", TechnicalPrefix = "technicalServices/rest/";
+        private const string DevicePrefix = "deviceservices/rest/", TechnicalPrefix = "technicalServices/rest/", BdrPrefix = "bdr/";
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         private readonly HttpListener listener = new HttpListener();
         private readonly string sharedStorage, dataFile, uploadFolder;
         private readonly List<Route> routes;
+        private readonly ConcurrentDictionary<string, string> sessionsByToken = new ConcurrentDictionary<string, string>();
 
         public BackendServer(int port, string sharedStorage, string dataFile, string uploadFolder)
         {
@@ -36,7 +39,7 @@ namespace IXVIVAN.Stubs.BackendServer
             listener.Prefixes.Add(Address);
             routes = new List<Route>
             {
-                new Route("GET", DevicePrefix, "package_list_v06", 0, (r, p) => PackageList(Device(r))),
+                new Route("GET", DevicePrefix, "package_list_v06", 0, (r, p) => new { package = PackageList(Device(r)) }),
                 new Route("POST", DevicePrefix, "v1/configurations/basic/", 2, (r, p) => ConfigurationBasic(Device(r, p))),
                 new Route("POST", DevicePrefix, "v1/configurations/", 2, (r, p) => Configurations(Device(r, p))),
                 new Route("POST", DevicePrefix, "v1/location-based-parameter", 0, (r, p) => Data(Device(r).Data, "locationBasedParameters")),
@@ -48,6 +51,9 @@ namespace IXVIVAN.Stubs.BackendServer
                 new Route("GET", DevicePrefix, "v1/targetoutlet/", 2, (r, p) => TargetOutlet(Device(r), p, false)),
                 new Route("GET", DevicePrefix, "v2/targetoutlet/", 2, (r, p) => TargetOutlet(Device(r), p, true)),
                 new Route("POST", DevicePrefix, "device_v05/all_dealer_all_outlets", 0, (r, p) => Data(Device(r).Data, "dealers").Select(d => DistributionPartner(d, true))),
+                new Route("GET", BdrPrefix, "v1/usageRights/", 1, (r, p) => Configurations(Session(r, p[0]))),
+                new Route("GET", BdrPrefix, "v1/packages/", 0, (r, p) => PackageList(Session(r))),
+                new Route("GET", BdrPrefix, "v1/location-based-parameter", 0, (r, p) => Data(Session(r).Data, "locationBasedParameters")),
             };
         }
 
@@ -139,6 +145,39 @@ namespace IXVIVAN.Stubs.BackendServer
             return device;
         }
 
+        /// <summary>
+        /// The BDR caller: the outlet that the session names ("bdrSessions" in the data file). The
+        /// request must carry an "x-jwt-authorization: Bearer" token, which is not checked; the
+        /// usage-rights request links it to its session for the requests that name none.
+        /// </summary>
+        private Caller Session(HttpListenerRequest request, string sessionId = null)
+        {
+            var header = request.Headers["x-jwt-authorization"] ?? string.Empty;
+            var token = header.StartsWith("Bearer ", StringComparison.Ordinal) ? header.Substring(7).Trim() : string.Empty;
+            if (token.Length == 0 || (sessionId == null && !sessionsByToken.TryGetValue(token, out sessionId)))
+            {
+                throw new HttpError(401, "Unauthorized");
+            }
+
+            var data = ReadData();
+            var session = Data(data, "bdrSessions").FirstOrDefault(s => Text(s, "sessionId") == sessionId);
+            var caller = session == null ? null : FindOutlet(data, Text(session, "dpNr"), Text(session, "outletNr"));
+            if (caller == null)
+            {
+                throw new HttpError(404, "No session " + sessionId);
+            }
+
+            sessionsByToken[token] = sessionId;
+            return caller;
+        }
+
+        private static Caller FindOutlet(object data, string dpNr, string outletNr)
+        {
+            var dealer = Data(data, "dealers").FirstOrDefault(d => Text(d, "dpNr") == dpNr);
+            var outlet = dealer == null ? null : Data(dealer, "outlets").FirstOrDefault(o => Text(o, "outletNr") == outletNr);
+            return outlet == null ? null : new Caller { Data = data, Dealer = dealer, Outlet = outlet };
+        }
+
         private static string[] Credentials(HttpListenerRequest request)
         {
             var header = request.Headers["Authorization"] ?? string.Empty;
@@ -164,7 +203,7 @@ namespace IXVIVAN.Stubs.BackendServer
         /// versioned by the meta XML that lists it (or, for a meta XML or unlisted file, by its
         /// name "NAME_VERSION.ext"), with its MD5 and size.
         /// </summary>
-        private object PackageList(Caller device)
+        private List<object> PackageList(Caller device)
         {
             if (!Directory.Exists(sharedStorage))
             {
@@ -208,7 +247,7 @@ namespace IXVIVAN.Stubs.BackendServer
                 }
             }
 
-            return new { package = packages };
+            return packages;
         }
 
         private static string NameOf(string file)
@@ -262,9 +301,8 @@ namespace IXVIVAN.Stubs.BackendServer
         /// <summary>H8: any outlet of the data file; an unknown one is not found.</summary>
         private object TargetOutlet(Caller device, string[] dealerAndOutlet, bool v2)
         {
-            var dealer = Data(device.Data, "dealers").FirstOrDefault(d => Text(d, "dpNr") == dealerAndOutlet[0]);
-            var outlet = dealer == null ? null : Data(dealer, "outlets").FirstOrDefault(o => Text(o, "outletNr") == dealerAndOutlet[1]);
-            if (outlet == null)
+            var target = FindOutlet(device.Data, dealerAndOutlet[0], dealerAndOutlet[1]);
+            if (target == null)
             {
                 throw new HttpError(404, "No outlet " + string.Join("/", dealerAndOutlet));
             }
@@ -279,7 +317,7 @@ namespace IXVIVAN.Stubs.BackendServer
                 configBasic["kaiUrl"] = Address + "kai/";
             }
 
-            return new { configBasic, distributionPartner = DistributionPartner(dealer, false), outlet = Outlet(dealer, outlet) };
+            return new { configBasic, distributionPartner = DistributionPartner(target.Dealer, false), outlet = Outlet(target.Dealer, target.Outlet) };
         }
 
         private object DistributionPartner(object dealer, bool withOutlets)

@@ -66,7 +66,7 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             }
         }
 
-        private static string Run(string program, string arguments)
+        internal static string Run(string program, string arguments)
         {
             using (var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
             {

@@ -153,6 +153,41 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             Assert.Throws<ServerUnavailableException>(() => Service.FindPackageListTyped());
         }
 
+        [Fact]
+        public void BdrHostGetsTheRightsPackagesAndParametersOfItsSessionsOutlet()
+        {
+            BDRCommonServices.CreateInstance("BDR", server.Address + "bdr", "bdr-session-01", "user-4711", "org-12345", "token", NewBdrHostRun("bdr-session-01"));
+
+            var bdr = BDRCommonServices.Instance;
+            Assert.True(bdr.IsThisDeviceRegistered());
+            var outlet = bdr.LoadUsageRightsTyped().Outlet;
+            Assert.Equal(("12345", "01"), (outlet.DistributionPartnerNumber, outlet.OutletNr));
+            Assert.Equal(new[] { "ISTA-DATA_4.50.10.istapkg", "IXVIVAN_ISPI_ISTA-LAUNCHER_1.2.0.0.msi", "IXVIVAN_ISPI_ISTA-META_4.50.10.xml" }, bdr.FindPackageListTyped().DataPackageItems.Select(p => p.FileName));
+            Assert.Equal("+49 89 9999-0", bdr.GetLocationBasedParameterValue("ISTA", "SupportHotline"));
+        }
+
+        [Fact]
+        public void BdrSessionUnknownToTheBackendEndsInCommonServiceException()
+        {
+            var error = Assert.Throws<CommonServiceException>(() => BDRCommonServices.CreateInstance("BDR", server.Address + "bdr", "bdr-session-99", "user-4711", "org-12345", "token", NewBdrHostRun("bdr-session-99")));
+
+            Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)((WebException)error.InnerException).Response).StatusCode);
+            Assert.Null(BDRCommonServices.Instance);
+        }
+
+        /// <summary>
+        /// A new BDR host process: no BDR instance yet, and the client certificate it hands in, a
+        /// PFX made with openssl whose password is the session id.
+        /// </summary>
+        private static Base64Certificate NewBdrHostRun(string sessionId)
+        {
+            typeof(BDRCommonServices).GetProperty(nameof(BDRCommonServices.Instance)).SetValue(null, null);
+            var folder = TestEnvironment.NewFolder("bdr");
+            HostToolsTests.Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=BDR-host -keyout {folder}/key.pem -out {folder}/cert.pem");
+            HostToolsTests.Run("openssl", $"pkcs12 -export -legacy -in {folder}/cert.pem -inkey {folder}/key.pem -out {folder}/host.pfx -passout pass:{sessionId}");
+            return Convert.ToBase64String(File.ReadAllBytes(Path.Combine(folder, "host.pfx")));
+        }
+
         /// <summary>A new CommonService on the files of this test's ISPIDATA, as a new process would have.</summary>
         internal static void NewProgramRun()
         {

@@ -2,6 +2,7 @@
 // what the backend answered (README: "CommonServices example").
 //   CommonServicesExample.exe USER PASSWORD   the jobs; IsAuthorized with this password and a wrong one
 //   CommonServicesExample.exe expiry          waits for the library's offline check (1-600 s after start)
+//   CommonServicesExample.exe bdr URL SESSION USER ORG JWT PFX_FILE   the BDR host's jobs (BDRCommonServices)
 namespace IXVIVAN.meltaNex.CommonServicesExample
 {
     using System;
@@ -9,6 +10,7 @@ namespace IXVIVAN.meltaNex.CommonServicesExample
     using System.Linq;
     using System.Net;
     using System.Threading;
+    using IXVIVAN.meltaNex.CommonServices.Models;
     using IXVIVAN.meltaNex.CommonServices.Services;
 
     internal static class Program
@@ -17,6 +19,12 @@ namespace IXVIVAN.meltaNex.CommonServicesExample
 
         private static void Main(string[] args)
         {
+            if (args.Length == 7 && args[0] == "bdr")
+            {
+                Bdr(args);
+                return;
+            }
+
             Console.WriteLine("Environment {0} ({1}); last online {2:u}", Service.Environment, Service.EnvironmentUrl, Service.LastTimeOnline);
             if (args.Length == 1 && args[0] == "expiry")
             {
@@ -25,16 +33,10 @@ namespace IXVIVAN.meltaNex.CommonServicesExample
             }
 
             Job("Device registered", () => Service.IsThisDeviceRegistered());
-            Job("Package list", () => string.Concat(Service.FindPackageListTyped().DataPackageItems.Select(p => $"\n  {p.Name} {p.Version} {p.FileName} md5={p.CheckSum} size={p.FileSize}")));
+            Job("Package list", () => PackageList(Service));
             Job("Shared storage path", () => Service.SharedStoragePath);
             Job("Subscribed languages", () => Service.ConfigurationBasic.AboLanguages);
-            Job("Usage rights", () =>
-            {
-                var rights = Service.LoadUsageRightsTyped();
-                return $"outlet {rights.Outlet.DistributionPartnerNumber}/{rights.Outlet.OutletNr} '{rights.Outlet.Name}', properties "
-                    + string.Join(", ", rights.Outlet.Properties.Select(p => p.Name + "=" + p.Value)) + "; package rights "
-                    + string.Join(", ", rights.PackageRights.Select(r => $"{r.PackageName} {r.PackageVersion} until {r.UseEndDate}"));
-            });
+            Job("Usage rights", () => UsageRights(Service));
             Job("Location-based parameter ISTA/SupportHotline", () => Service.GetLocationBasedParameterValue("ISTA", "SupportHotline"));
             Job("Error report upload", () =>
             {
@@ -56,6 +58,43 @@ namespace IXVIVAN.meltaNex.CommonServicesExample
             });
             Job("All dealers and outlets", () => string.Concat(Service.GetAllDealersAllOutletsTyped().Select(d =>
                 $"\n  {d.DistributionPartnerNumber} '{d.Name}': " + string.Join(", ", d.Outlets.Select(o => o.OutletNr + " " + o.Name)))));
+        }
+
+        /// <summary>
+        /// What a BDR host does: it hands in its session, user, organisation, token and client
+        /// certificate (a PFX whose password is the session id), then reads rights, packages and
+        /// parameters.
+        /// </summary>
+        private static void Bdr(string[] args)
+        {
+            try
+            {
+                BDRCommonServices.CreateInstance("BDR", args[1], args[2], args[3], args[4], args[5], new Base64Certificate(Convert.ToBase64String(File.ReadAllBytes(args[6]))));
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("CreateInstance: {0}: {1} ({2})", e.GetType().Name, e.Message, e.InnerException?.Message);
+                return;
+            }
+
+            var service = BDRCommonServices.Instance;
+            Job("Device registered", () => service.IsThisDeviceRegistered());
+            Job("Usage rights", () => UsageRights(service));
+            Job("Package list", () => PackageList(service));
+            Job("Location-based parameter ISTA/SupportHotline", () => service.GetLocationBasedParameterValue("ISTA", "SupportHotline"));
+        }
+
+        private static string PackageList(BaseCommonServices service)
+        {
+            return string.Concat(service.FindPackageListTyped().DataPackageItems.Select(p => $"\n  {p.Name} {p.Version} {p.FileName} md5={p.CheckSum} size={p.FileSize}"));
+        }
+
+        private static string UsageRights(BaseCommonServices service)
+        {
+            var rights = service.LoadUsageRightsTyped();
+            return $"outlet {rights.Outlet.DistributionPartnerNumber}/{rights.Outlet.OutletNr} '{rights.Outlet.Name}', properties "
+                + string.Join(", ", rights.Outlet.Properties.Select(p => p.Name + "=" + p.Value)) + "; package rights "
+                + string.Join(", ", rights.PackageRights.Select(r => $"{r.PackageName} {r.PackageVersion} until {r.UseEndDate}"));
         }
 
         /// <summary>

@@ -191,10 +191,10 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                 // The PFX is decoded from Base64 and imported using the session id as its
                 // password. A bad Base64 string throws FormatException here and is not wrapped.
                 byte[] pfxdata = Convert.FromBase64String(base64Certificate.ToString());
-                X509Certificate2 clientCertificate = new X509Certificate2();
                 // DefaultKeySet keeps the private key in the default key store for the user, so it
-                // stays usable for TLS client authentication.
-                clientCertificate.Import(pfxdata, sessionId, X509KeyStorageFlags.DefaultKeySet);
+                // stays usable for TLS client authentication. The constructor imports as Import
+                // does; Mono refuses Import on an existing certificate.
+                X509Certificate2 clientCertificate = new X509Certificate2(pfxdata, sessionId, X509KeyStorageFlags.DefaultKeySet);
 
                 var logger = Logger.Instance();
                 logger?.Log(ICSEventId.ICSNone, "BdrCommonService.GetInstance", $"Initializing BDR services",
@@ -360,8 +360,8 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                     return packageList;
                 }
 
-                // The response and reader are not disposed here, so the connection stays held
-                // until the GC collects them.
+                // The stream is closed once read, which hands the connection back for the next
+                // request.
                 var response = (HttpWebResponse)GetSecureWebRequest(EnvironmentUrl + "v1/packages/", false).GetResponse();
 
                 var responseStream = response.GetResponseStream();
@@ -371,6 +371,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                 }
                 var stream = new StreamReader(responseStream, Encoding.UTF8);
                 packageList = stream.ReadToEnd();
+                responseStream.Close();
 
                 return packageList;
             }
@@ -575,6 +576,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
             }
 
             var result = new StreamReader(responseStream, Encoding.UTF8).ReadToEnd();
+            responseStream.Close();
 
             // The list is replaced as a whole, not merged, and the ChangeDate set below records
             // when that happened. When usageRightsJSON is empty, the parameters are set to null
@@ -722,6 +724,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                 }
                 var stream = new StreamReader(responseStream, Encoding.UTF8);
                 usageRightsJSON = stream.ReadToEnd();
+                responseStream.Close();
 
                 return usageRightsJSON;
             }
