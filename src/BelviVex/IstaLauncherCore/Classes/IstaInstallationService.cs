@@ -274,8 +274,8 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
         /// </summary>
         public void ClearCurrentSession()
         {
-            // Throws if no session was ever set.
-            if (!this.IstaInstallationSession.IsActive)
+            // Does nothing if no session was ever set.
+            if (this.IstaInstallationSession != null && !this.IstaInstallationSession.IsActive)
                 this.IstaInstallationSession = null;
         }
 
@@ -1078,10 +1078,10 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
                 if (doPreSelection)
                 {
                     // The installed type is kept only if that same type is offered again. The
-                    // newest version's type of the first offered list is then chosen.
+                    // newest version's type of that type's offered list is then chosen.
                     if (this.isSwiDataInstalled && availableSoftware.SwiDataPackagesByPackageType != null && availableSoftware.SwiDataPackagesByPackageType.Any(keyValuePair => keyValuePair.Key == currentSoftwareInfo.SwiDataPackageTypeVersions.FirstOrDefault().Key))
                     {
-                        var swiListForPreSelection = availableSoftware.SwiDataPackagesByPackageType.Values.FirstOrDefault();
+                        var swiListForPreSelection = availableSoftware.SwiDataPackagesByPackageType.FirstOrDefault(keyValuePair => keyValuePair.Key == currentSoftwareInfo.SwiDataPackageTypeVersions.FirstOrDefault().Key).Value;
                         isProgDataInstalled = swiListForPreSelection?.OrderByDescending(package => package.Version).FirstOrDefault()?.Type.Value;
                     }
                     else
