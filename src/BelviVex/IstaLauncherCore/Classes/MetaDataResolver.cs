@@ -194,7 +194,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
                 var installedPackageType = currentSoftwareInfo.ProductVersion != null ? PackageTypeBase.System : PackageTypeBase.SystemTs;
                 var installedVersion = installedPackageType == PackageTypeBase.System ? currentSoftwareInfo.ProductVersion : currentSoftwareInfo.TeleServiceProductVersion;
                 var installedPackage = distinctPackages.FirstOrDefault(iistaPackage => iistaPackage.Version.Equals(installedVersion) && iistaPackage.Type.Value == installedPackageType);
-                var installedPackageMeltaNex = meltaNexIstaPackages.FirstOrDefault(iileanPackage => iileanPackage.FileName.Equals(installedPackage.FileName));
+                var installedPackageMeltaNex = meltaNexIstaPackages.FirstOrDefault(iileanPackage => installedPackage != null && iileanPackage.FileName.Equals(installedPackage.FileName));
                 return new Tuple<IIstaPackage, IILeanPackage>(installedPackage, installedPackageMeltaNex);
             }
 
