@@ -102,6 +102,11 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
 
             SetIstaVersions("4.50.10");
             Assert.Empty(checker.GetInstallableSoftware(registry.GetIstaSoftwareInfo(), null).Packages);
+
+            // A required package on the share that the dealer's list leaves out is reported missing.
+            backend.Packages.RemoveAt(0);
+            SetIstaVersions("4.49.00");
+            Assert.Throws<MissingPackageException>(() => checker.GetInstallableSoftware(registry.GetIstaSoftwareInfo(), null));
         }
 
         [Fact]

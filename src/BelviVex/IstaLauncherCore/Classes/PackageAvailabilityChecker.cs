@@ -459,8 +459,8 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
                 }
 
                 // Reached when the file exists but the dependencies failed or the package is
-                // absent from the online list. In that second case the held exception may be null.
-                throw exceptionDuringDependencyResolution;
+                // absent from the online list. In that second case the package is reported as missing.
+                throw exceptionDuringDependencyResolution ?? new MissingPackageException(package);
             }
         }
 
