@@ -68,7 +68,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes.Tasks
             {
                 TricLogger.WarningException(nameof(IstaTaskGroup) + "." + nameof(DoTaskAction), ex);
                 // After a cancellation, the error of the first failed task is rethrown if there is
-                // one; otherwise the group continues and reports full progress.
+                // one; otherwise the cancellation itself is rethrown.
                 var taskException = this.tasks.Where(iistaInstallationTask =>
                                                     iistaInstallationTask.State == InstallationTaskState.Failed)
                                               .Select(iistaInstallationTask => iistaInstallationTask.Exception).FirstOrDefault();
@@ -76,6 +76,8 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes.Tasks
                 {
                     throw exception;
                 }
+
+                throw;
             }
 
             this.Progress = 1;
