@@ -143,8 +143,6 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl
                 {
                     GC.Collect();
 
-                    File.Delete(savedDbToOriginDbFiles[backupFilename]);
-
                     // best effort principle, should work but if it doesn't it is too late, 
                     // just attempt it a couple of times 
                     bool fileMoved = false;
@@ -159,8 +157,13 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl
 
                             if (File.Exists(backupFilename))
                             {
-                                File.Move(backupFilename, savedDbToOriginDbFiles[backupFilename]);
+                                File.Copy(backupFilename, savedDbToOriginDbFiles[backupFilename], true);
+                                File.Delete(backupFilename);
                                 fileMoved = true;
+                            }
+                            else
+                            {
+                                retries++;
                             }
                         }
                         catch (IOException ex)
@@ -306,6 +309,8 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl
                 {
                     File.Delete(destinationPath);
                 }
+
+                throw;
             }
         }
 
