@@ -96,6 +96,10 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl
 
                 throw new CorruptIstaPackageException(package);
             }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
             catch (Exception exception)
             {
                 TricLogger.Error("EntpackingPackageTask.StartDecompressingPackage", "Could not extract file '{0}' due to exception: '{1}'", packageFileName, exception);
