@@ -209,7 +209,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl
                         pkgTask.DoTaskAction();
 
                         // set isRebootRequired flag
-                        installationResult.IsRebootRequired = pkgTask.IsRebootRequired;
+                        installationResult.IsRebootRequired = installationResult.IsRebootRequired || pkgTask.IsRebootRequired;
 
                         callback.OnStateChanged(taskId, InstallationTaskState.Done);
 
