@@ -88,9 +88,14 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl
 
             if (dayOfWeek != null)
             {
-                // A null set writes a null value, while an empty set writes an empty string, so
+                // A null set removes the value, while an empty set writes an empty string, so
                 // the two are stored differently.
                 value = dayOfWeek.Any() ? string.Join(",", dayOfWeek.Select(day => day.ToString())) : string.Empty;
+            }
+            else
+            {
+                DeleteRegistryKeyName(IstaLauncherRegistryTreeNode, "IXVIVAN.BelviVex.IstaLauncher.UpdateDays");
+                return;
             }
 
             SetValue(IstaLauncherRegistryTreeNode, "IXVIVAN.BelviVex.IstaLauncher.UpdateDays", value);
