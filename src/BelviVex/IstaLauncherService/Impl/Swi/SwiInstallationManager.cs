@@ -125,7 +125,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl.Swi
                 AclUtils.CanonicalizeDacl(newFolderSecurity);
 
                 newFolderSecurity.ResetAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                                                                           FileSystemRights.FullControl,
+                                                                           FileSystemRights.ReadAndExecute,
                                                                            InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                                                                            PropagationFlags.None,
                                                                            AccessControlType.Allow));
