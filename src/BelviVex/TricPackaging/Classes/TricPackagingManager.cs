@@ -249,20 +249,21 @@ namespace IXVIVAN.BelviVex.TricPackaging.Classes
                 string fullPath = string.IsNullOrEmpty(workingDir)
                                       ? includePath
                                       : Path.Combine(workingDir, includePath);
+                int childDepth = depth;
                 if (depth >= 0)
                 {
                     if (depth == 0)
                     {
                         ReplaceInclude(includeElement, fullPath);
-                        break;
+                        continue;
                     }
 
-                    depth--;
+                    childDepth--;
                 }
 
                 try
                 {
-                    var includedDocument = LoadXmlDocument(fullPath, false, depth, releasedFiles);
+                    var includedDocument = LoadXmlDocument(fullPath, false, childDepth, releasedFiles);
                     includeElement.ReplaceWith(includedDocument.Root);
                 }
                 catch (FileNotFoundException)
