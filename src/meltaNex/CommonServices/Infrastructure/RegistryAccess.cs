@@ -107,6 +107,15 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
             }
         }
 
+        private static bool RegistryKeyExists(string path, RegistryView regView)
+        {
+            using (RegistryKey rootKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, regView))
+            using (RegistryKey key = rootKey.OpenSubKey(path, false))
+            {
+                return key != null;
+            }
+        }
+
         /// <summary>
         /// Gets the install location of ISPI admin client.
         /// </summary>
@@ -117,10 +126,12 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
         {
             try
             {
-                string registryBasePath = this.GetISPIAdminClientRegPath();
+                string registryBasePath = RegistryKeyExists(ISPIAdminClientRegistryBasePathISIDR1, regView) || !RegistryKeyExists(ISPIAdminClientRegistryBasePathISIDR2, regView)
+                    ? ISPIAdminClientRegistryBasePathISIDR1
+                    : ISPIAdminClientRegistryBasePathISIDR2;
 
-                // Unlike GetISPIAdminClientRegPath, which only checks the default view, the value
-                // is read in the given registry view.
+                // Unlike GetISPIAdminClientRegPath, which only checks the default view, the path
+                // is chosen and the value is read in the given registry view.
                 string isLocation = this.GetLocalMachineValueIfKeyExists(registryBasePath, "InstallLocation", regView);
                 if (logger != null)
                 {
