@@ -153,9 +153,9 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
             // caller's headers.
             if (AppInfoHeaderDictionary != null)
             {
-                // ToDictionary throws on duplicate keys, so a caller that already sets
-                // X-ICS-Version or X-APP-Name or X-APP-Version makes this call throw.
-                return headers.Concat(AppInfoHeaderDictionary).ToDictionary(keyValuePair => keyValuePair.Key, keyValuePair => keyValuePair.Value);
+                // A caller that already sets X-ICS-Version or X-APP-Name or X-APP-Version keeps
+                // its own value for that header.
+                return headers.Concat(AppInfoHeaderDictionary.Where(keyValuePair => !headers.ContainsKey(keyValuePair.Key))).ToDictionary(keyValuePair => keyValuePair.Key, keyValuePair => keyValuePair.Value);
             }
 
             Dictionary<string, string> tempHeaders = new Dictionary<string, string>();
@@ -178,7 +178,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
             AppInfoHeaderDictionary = tempHeaders;
 
             // A new dictionary is returned; the caller's dictionary is never changed.
-            headers = headers.Concat(tempHeaders).ToDictionary(keyValuePair => keyValuePair.Key, keyValuePair => keyValuePair.Value);
+            headers = headers.Concat(tempHeaders.Where(keyValuePair => !headers.ContainsKey(keyValuePair.Key))).ToDictionary(keyValuePair => keyValuePair.Key, keyValuePair => keyValuePair.Value);
 
             return headers;
         }
