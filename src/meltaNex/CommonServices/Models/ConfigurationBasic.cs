@@ -175,6 +175,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Models
     /// <summary>
     /// Class for ConfigurationBasic DataContract to be returned from TestableConfigurationService
     /// </summary>
+    [DataContract]
     public class ConfigurationBasicTO : ConfigurationBasic
     {
         #region properties
