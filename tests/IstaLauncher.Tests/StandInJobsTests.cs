@@ -1,6 +1,7 @@
 namespace IXVIVAN.BelviVex.IstaLauncher.Tests
 {
     using System;
+    using System.Collections.Generic;
     using System.Globalization;
     using System.IO;
     using System.Linq;
@@ -81,6 +82,11 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
         public void LocationBasedParameterMatchesTheOutletsCountryAndEnvironment()
         {
             Assert.Equal("+49 89 1234-0", Service.GetLocationBasedParameterValue("ISTA", "SupportHotline"));
+
+            // An entry without a country code is passed over, not a crash of the lookup.
+            var list = new LocationBasedParameterList { LocationBasedParameters = SerializationJSON.DeserializeJSON<List<LocationBasedParameter>>(
+                "[{\"namespace\":\"ISTA\",\"parameter\":\"SupportHotline\",\"value\":\"none\"},{\"namespace\":\"ISTA\",\"countryCode\":\"*\",\"environment\":\"prod\",\"parameter\":\"SupportHotline\",\"value\":\"+49 89 9999-0\"}]") };
+            Assert.Equal("+49 89 9999-0", list.GetLocationBasedParameter("DE", "prod", "ISTA", "SupportHotline").Value);
         }
 
         [Fact]

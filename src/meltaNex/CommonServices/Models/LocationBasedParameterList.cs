@@ -171,16 +171,15 @@ namespace IXVIVAN.meltaNex.CommonServices.Models
                             return true;
                         }
                 }
-                // A null CountryCode on an entry throws a NullReferenceException here, unlike
-                // matchString, which treats null as empty.
+                // A null CountryCode on an entry does not match "*" here.
                 if (DefaultMatching.CountryCode == defaultMatching &&
-                    locationBasedParameter.CountryCode.Equals("*") &&
+                    "*".Equals(locationBasedParameter.CountryCode) &&
                     environmentMatch)
                     {
                         return true;
                     }
                 if (DefaultMatching.EnvironmentAndCountryCode == defaultMatching &&
-                    locationBasedParameter.CountryCode.Equals("*") &&
+                    "*".Equals(locationBasedParameter.CountryCode) &&
                     defaultEnvironmentMatch)
                     {
                         return true;
