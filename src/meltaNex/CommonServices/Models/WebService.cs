@@ -163,7 +163,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Models
                 }
             },
             {
-                "deviceservices/rest/v1/DistributionTicket/getObsoletePackages",
+                "deviceservices/rest/v1/DistributionTicket/getObsoletePackages/",
                 new List<string>
                 {
                     "iBeamCentral-device/rest/DistributionTicket/getObsoletePackages/"
