@@ -569,14 +569,20 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
         {
             // A null stream returns without touching LocationBasedParameterList, so any earlier
             // list stays in place.
-            var responseStream = ((HttpWebResponse)GetSecureWebRequest(EnvironmentUrl + "v1/location-based-parameter", false).GetResponse()).GetResponseStream();
-            if (responseStream == null)
+            string result;
+            using (var response = (HttpWebResponse)GetSecureWebRequest(EnvironmentUrl + "v1/location-based-parameter", false).GetResponse())
             {
-                return;
-            }
+                var responseStream = response.GetResponseStream();
+                if (responseStream == null)
+                {
+                    return;
+                }
 
-            var result = new StreamReader(responseStream, Encoding.UTF8).ReadToEnd();
-            responseStream.Close();
+                using (var reader = new StreamReader(responseStream, Encoding.UTF8))
+                {
+                    result = reader.ReadToEnd();
+                }
+            }
 
             // The list is replaced as a whole, not merged, and the ChangeDate set below records
             // when that happened. When usageRightsJSON is empty, the parameters are set to null
