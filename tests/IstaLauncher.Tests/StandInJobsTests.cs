@@ -60,6 +60,17 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             {
                 Assert.Equal(string.Concat(md5.ComputeHash(File.ReadAllBytes(Path.Combine(share, data.FileName))).Select(b => b.ToString("x2"))), data.CheckSum);
             }
+
+            // A cached list older than the cache expiry gives way to the server's current list.
+            TestEnvironment.WriteFile(share, "ISTA-DATA_4.50.11.istapkg", "newer diagnosis data");
+            foreach (var access in Service.ClientConfiguration.LastWebserviceAccess.ToList())
+            {
+                Service.ClientConfiguration.AddOrUpdateLastAccess(access.Key, DateTime.UtcNow.AddDays(-2));
+            }
+
+            Service.SaveClientConfiguration();
+            NewProgramRun();
+            Assert.Contains("ISTA-DATA_4.50.11.istapkg", Service.FindPackageListTyped().DataPackageItems.Select(p => p.FileName));
         }
 
         [Fact]

@@ -123,7 +123,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                         primaryTask = task;
                         primaryTask.Start();
                     }
-                    else
+                    else if (primaryTask == null)
                     {
                         task.RunSynchronously();
                         if (task.Result != null)
@@ -476,7 +476,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
         public bool IsSupported(WebServiceCall webServiceCall)
         {
             // check for webservice stubbing
-            if (WebServiceStubHelper.StubWebService(webServiceCall, this.clientConfigurationManager.ClientConfiguration.SelectedEnvironment, this.clientConfigurationManager.ClientConfiguration.DistributionPartnerNumber, this.clientConfigurationManager.ClientConfiguration.OutletNr))
+            if (this.clientConfigurationManager.ClientConfiguration != null && WebServiceStubHelper.StubWebService(webServiceCall, this.clientConfigurationManager.ClientConfiguration.SelectedEnvironment, this.clientConfigurationManager.ClientConfiguration.DistributionPartnerNumber, this.clientConfigurationManager.ClientConfiguration.OutletNr))
             {
                 this.Log(ICSEventId.ICSNone, string.Format("CacheableContentManager.IsSupported(): Web service {0} is supported, because stubbing is activated for this web serivce.", webServiceCall), EventKind.Functional, LogLevel.Info, null, "IsSupported");
                 return true;
@@ -488,7 +488,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                 // The supported-services list itself goes through the same caches and retries.
                 supportedWebServices = this.GetCacheableContent<List<ServiceInfo>>(WebServiceCall.SupportedDeviceServicesV01, false, null, null, new string[0]);
             }
-            catch (BaseException exception)
+            catch (Exception exception) when (exception is BaseException || exception is SerializationException || exception is CryptographicException)
             {
                 this.Log(ICSEventId.ICSNone, string.Format("CacheableContentManager.IsSupported(): Web service {0} will be handled as supported, because of exception while getting supported web services.", webServiceCall), EventKind.Functional, LogLevel.Warning, exception, "IsSupported");
                 return true;
