@@ -1366,7 +1366,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                 && this.clientConfigurationManager.CheckDeviceContainsRegisterInfo(true)
                 && !string.IsNullOrWhiteSpace(newPath))
             {
-                var isDefault = this.configurationBasicManager.GetConfigurationBasicThreadSafe().SharedStoragePathIsDefault;
+                var isDefault = this.configurationBasicManager.GetConfigurationBasicThreadSafe()?.SharedStoragePathIsDefault == true;
 
                 // The existence check goes through a timeout helper, so an unreachable network
                 // path does not block indefinitely.
