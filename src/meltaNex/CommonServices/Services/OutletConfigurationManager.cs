@@ -72,6 +72,8 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                 if (OutletConfiguration == null)
                     return;
                 ClientConfiguration clientConfiguration = _clientConfigurationManager.ClientConfiguration;
+                if (clientConfiguration == null)
+                    return;
                 // The file name is built as partner number, dash, outlet number, for example
                 // "1234-56"; load and save must build it the same way to hit the same file.
                 string fileName =
