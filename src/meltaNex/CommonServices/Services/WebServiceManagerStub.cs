@@ -38,7 +38,8 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
 
             // Reads ClientConfiguration without syncing first, so the decision uses whatever
             // configuration is already loaded.
-            if (StubWebService(webService.Name, _clientConfigurationManager.ClientConfiguration.SelectedEnvironment, _clientConfigurationManager.ClientConfiguration.DistributionPartnerNumber, _clientConfigurationManager.ClientConfiguration.OutletNr))
+            var clientConfiguration = _clientConfigurationManager.ClientConfiguration;
+            if (clientConfiguration != null && StubWebService(webService.Name, clientConfiguration.SelectedEnvironment, clientConfiguration.DistributionPartnerNumber, clientConfiguration.OutletNr))
             {
                 var logger = Logger.Instance();
                 logger?.Log(ICSEventId.ICSNone, "WebServiceManagerStub.GetServerResponse<T>", $"Getting mock data", EventKind.Technical, LogLevel.Info);
