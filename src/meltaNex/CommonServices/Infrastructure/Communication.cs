@@ -27,11 +27,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
             // back to the system proxy whenever no user proxy has been set.
             get
             {
-                Logger justLogIt = Logger.Instance();
-                if (justLogIt != null)
-                {
-                    justLogIt.Log(ICSEventId.ICSNone, "Communication.Proxy.get", (this.userProxy != null) ? "From App" : "From System", EventKind.Technical, LogLevel.Info);
-                }
+                Logger.Instance()?.Log(ICSEventId.ICSNone, "Communication.Proxy.get", (this.userProxy != null) ? "From App" : "From System", EventKind.Technical, LogLevel.Info);
                 // The system proxy is fetched again on every read rather than cached, so callers
                 // that read Proxy twice may get two separate instances.
                 return this.userProxy ?? WebRequest.GetSystemWebProxy();
@@ -39,11 +35,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
             set
             {
                 this.userProxy = value;
-                Logger justLogIt = Logger.Instance();
-                if (justLogIt != null)
-                {
-                    justLogIt.Log(ICSEventId.ICSNone, "Communication.Proxy.set", "Set Proxy to: " + ObjectToStringHelper.ObjectToString(value), EventKind.Technical, LogLevel.Info);
-                }
+                Logger.Instance()?.Log(ICSEventId.ICSNone, "Communication.Proxy.set", "Set Proxy to: " + ObjectToStringHelper.ObjectToString(value), EventKind.Technical, LogLevel.Info);
             }
         }
 
@@ -68,29 +60,21 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
                     // bytes, then ':', then password bytes. For "bob" and a 4-character password,
                     // that is 3 + 1 + the password's byte count.
                     byte[] bytes = Encoding.UTF8.GetBytes(userName + ":");
-                    byte[] array = SecureStringHelper.GetAsByteArray(password);
-                    byte[] array2 = new byte[bytes.Length + array.Length];
-                    Array.Copy(bytes, 0, array2, 0, bytes.Length);
-                    Array.Copy(array, 0, array2, bytes.Length, array.Length);
-                    result = array2;
+                    byte[] passwordBytes = SecureStringHelper.GetAsByteArray(password);
+                    byte[] credentialBytes = new byte[bytes.Length + passwordBytes.Length];
+                    Array.Copy(bytes, 0, credentialBytes, 0, bytes.Length);
+                    Array.Copy(passwordBytes, 0, credentialBytes, bytes.Length, passwordBytes.Length);
+                    result = credentialBytes;
                 }
                 else
                 {
-                    Logger justLogIt = Logger.Instance();
-                    if (justLogIt != null)
-                    {
-                        justLogIt.Log(ICSEventId.ICS0123, "Communication.GetHttpWebRequestHeaderFieldAuthorizationFor", "Invalid Input Credentials", EventKind.Technical, LogLevel.Error);
-                    }
+                    Logger.Instance()?.Log(ICSEventId.ICS0123, "Communication.GetHttpWebRequestHeaderFieldAuthorizationFor", "Invalid Input Credentials", EventKind.Technical, LogLevel.Error);
                     throw new AuthorizationException(ICSEventId.ICS0123.ToText<ICSEventId>() + " Communication.GetHttpWebRequestHeaderFieldAuthorizationFor");
                 }
             }
             catch (Exception ex) when (!(ex is BaseException))
             {
-                Logger justLogIt = Logger.Instance();
-                if (justLogIt != null)
-                {
-                    justLogIt.Log(ICSEventId.ICS0001, "Communication.GetHttpWebRequestHeaderFieldAuthorizationFor", ex.Message, EventKind.Technical, LogLevel.Error, ex);
-                }
+                Logger.Instance()?.Log(ICSEventId.ICS0001, "Communication.GetHttpWebRequestHeaderFieldAuthorizationFor", ex.Message, EventKind.Technical, LogLevel.Error, ex);
                 throw new CommonServiceException(ICSEventId.ICS0001, ex);
             }
             return result;
@@ -109,12 +93,12 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
             }
             // Array.IndexOf on the key array uses exact string equality, so the header name must
             // match "meltaNexErrorCode" including case.
-            int num = Array.IndexOf(headers.AllKeys, "meltaNexErrorCode");
-            if (num < 0)
+            int errorCodeIndex = Array.IndexOf(headers.AllKeys, "meltaNexErrorCode");
+            if (errorCodeIndex < 0)
             {
                 return result;
             }
-            string[] values = headers.GetValues(num);
+            string[] values = headers.GetValues(errorCodeIndex);
             if (values != null)
             {
                 // If the header carries several values, only the first one is used.
@@ -137,31 +121,17 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
             // surface as AuthorizationException even when other input is missing too.
             if (string.IsNullOrEmpty(userName) || SecureStringHelper.IsNullOrEmpty(password))
             {
-                Logger justLogIt = Logger.Instance();
-                if (justLogIt != null)
-                {
-                    justLogIt.Log(ICSEventId.ICS0005, "Communication.SendFileToServer", "Invalid Input Credentials", EventKind.Technical, LogLevel.Error);
-                }
+                Logger.Instance()?.Log(ICSEventId.ICS0005, "Communication.SendFileToServer", "Invalid Input Credentials", EventKind.Technical, LogLevel.Error);
                 throw new AuthorizationException(ICSEventId.ICS0005.ToText<ICSEventId>() + " Communication.SendFileToServer");
             }
             if (string.IsNullOrEmpty(filePath) || string.IsNullOrEmpty(fullWebServiceAddress))
             {
-                Logger justLogIt = Logger.Instance();
-                if (justLogIt != null)
-                {
-                    justLogIt.Log(ICSEventId.ICS0123, "Communication.SendFileToServer", "Invalid Input", EventKind.Technical, LogLevel.Error);
-                }
+                Logger.Instance()?.Log(ICSEventId.ICS0123, "Communication.SendFileToServer", "Invalid Input", EventKind.Technical, LogLevel.Error);
                 throw new CommonServiceException(ICSEventId.ICS0123.ToText<ICSEventId>() + " Communication.SendFileToServer");
             }
-            // The normalized address is kept in text so that HandleWebException reports the same
-            // address that was actually used.
+            // HandleWebException reports the normalized address, the one that was actually used.
             fullWebServiceAddress = NormalizeAddress(fullWebServiceAddress);
-            string text = fullWebServiceAddress;
-            Logger justLogIt2 = Logger.Instance();
-            if (justLogIt2 != null)
-            {
-                justLogIt2.Log(ICSEventId.ICSNone, "Communication.SendFileToServer", "Sending file " + filePath + " to " + fullWebServiceAddress, EventKind.Technical, LogLevel.Info);
-            }
+            Logger.Instance()?.Log(ICSEventId.ICSNone, "Communication.SendFileToServer", "Sending file " + filePath + " to " + fullWebServiceAddress, EventKind.Technical, LogLevel.Info);
             using (WebUpload webUpload = new WebUpload())
             {
                 try
@@ -179,14 +149,10 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
                     {
                         result = UploadDataToServer(userName, password, "POST", webUpload, fullWebServiceAddress, null, filePath, "text/plain");
                     }
-                    catch (WebException ex2)
+                    catch (WebException webException)
                     {
-                        Logger justLogIt3 = Logger.Instance();
-                        if (justLogIt3 != null)
-                        {
-                            justLogIt3.Log(ICSEventId.ICS0009, "Communication.SendFileToServer", ex2.Message, EventKind.Technical, LogLevel.Error, ex2);
-                        }
-                        if (ex2.Status != WebExceptionStatus.ConnectionClosed)
+                        Logger.Instance()?.Log(ICSEventId.ICS0009, "Communication.SendFileToServer", webException.Message, EventKind.Technical, LogLevel.Error, webException);
+                        if (webException.Status != WebExceptionStatus.ConnectionClosed)
                         {
                             throw;
                         }
@@ -201,17 +167,13 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
                 {
                     // HandleWebException throws on every path, so the empty return below is never
                     // reached. It exists only to satisfy the compiler.
-                    HandleWebException(text, webException, "Communication.SendFileToServer");
+                    HandleWebException(fullWebServiceAddress, webException, "Communication.SendFileToServer");
                     return string.Empty;
                 }
-                catch (Exception ex3) when (!(ex3 is BaseException))
+                catch (Exception exception) when (!(exception is BaseException))
                 {
-                    Logger justLogIt3 = Logger.Instance();
-                    if (justLogIt3 != null)
-                    {
-                        justLogIt3.Log(ICSEventId.ICS0001, "Communication.SendFileToServer", ex3.Message, EventKind.Technical, LogLevel.Error, ex3);
-                    }
-                    throw new CommonServiceException(ICSEventId.ICS0001, ex3);
+                    Logger.Instance()?.Log(ICSEventId.ICS0001, "Communication.SendFileToServer", exception.Message, EventKind.Technical, LogLevel.Error, exception);
+                    throw new CommonServiceException(ICSEventId.ICS0001, exception);
                 }
             }
         }
@@ -231,29 +193,16 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
         {
             if (string.IsNullOrEmpty(userName) || SecureStringHelper.IsNullOrEmpty(password))
             {
-                Logger justLogIt = Logger.Instance();
-                if (justLogIt != null)
-                {
-                    justLogIt.Log(ICSEventId.ICS0005, "Communication.SendLoDToServer", "Invalid Input Credentials", EventKind.Technical, LogLevel.Error);
-                }
+                Logger.Instance()?.Log(ICSEventId.ICS0005, "Communication.SendLoDToServer", "Invalid Input Credentials", EventKind.Technical, LogLevel.Error);
                 throw new AuthorizationException(ICSEventId.ICS0005.ToText<ICSEventId>() + " Communication.SendLoDToServer");
             }
             if (string.IsNullOrEmpty(filePath) || string.IsNullOrEmpty(fullWebServiceAddress))
             {
-                Logger justLogIt = Logger.Instance();
-                if (justLogIt != null)
-                {
-                    justLogIt.Log(ICSEventId.ICS0123, "Communication.SendFileToServer", "Invalid Input", EventKind.Technical, LogLevel.Error);
-                }
+                Logger.Instance()?.Log(ICSEventId.ICS0123, "Communication.SendFileToServer", "Invalid Input", EventKind.Technical, LogLevel.Error);
                 throw new CommonServiceException(ICSEventId.ICS0123.ToText<ICSEventId>() + " Communication.SendLoDToServer");
             }
             fullWebServiceAddress = NormalizeAddress(fullWebServiceAddress);
-            string text = fullWebServiceAddress;
-            Logger justLogIt2 = Logger.Instance();
-            if (justLogIt2 != null)
-            {
-                justLogIt2.Log(ICSEventId.ICSNone, "Communication.SendLoDToServer", "Sending lod-file " + filePath + " to " + fullWebServiceAddress + " ", EventKind.Technical, LogLevel.Info);
-            }
+            Logger.Instance()?.Log(ICSEventId.ICSNone, "Communication.SendLoDToServer", "Sending lod-file " + filePath + " to " + fullWebServiceAddress + " ", EventKind.Technical, LogLevel.Info);
             using (WebUpload webUpload = new WebUpload())
             {
                 try
@@ -269,14 +218,10 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
                         // WebExceptionStatus.ConnectionClosed triggers a second attempt.
                         result = UploadLoDToServer(userName, password, "POST", webUpload, fullWebServiceAddress, requestId, filePath, partNr, checkSum, "text/plain");
                     }
-                    catch (WebException ex2)
+                    catch (WebException webException)
                     {
-                        Logger justLogIt3 = Logger.Instance();
-                        if (justLogIt3 != null)
-                        {
-                            justLogIt3.Log(ICSEventId.ICS0009, "Communication.SendLoDToServer", ex2.Message, EventKind.Technical, LogLevel.Error, ex2);
-                        }
-                        if (ex2.Status != WebExceptionStatus.ConnectionClosed)
+                        Logger.Instance()?.Log(ICSEventId.ICS0009, "Communication.SendLoDToServer", webException.Message, EventKind.Technical, LogLevel.Error, webException);
+                        if (webException.Status != WebExceptionStatus.ConnectionClosed)
                         {
                             throw;
                         }
@@ -290,17 +235,13 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
                 catch (WebException webException)
                 {
                     // HandleWebException always throws, so this return is never reached.
-                    HandleWebException(text, webException, "Communication.SendLoDToServer");
+                    HandleWebException(fullWebServiceAddress, webException, "Communication.SendLoDToServer");
                     return string.Empty;
                 }
-                catch (Exception ex3) when (!(ex3 is BaseException))
+                catch (Exception exception) when (!(exception is BaseException))
                 {
-                    Logger justLogIt3 = Logger.Instance();
-                    if (justLogIt3 != null)
-                    {
-                        justLogIt3.Log(ICSEventId.ICS0001, "Communication.SendLoDToServer", ex3.Message, EventKind.Technical, LogLevel.Error, ex3);
-                    }
-                    throw new CommonServiceException(ICSEventId.ICS0001, ex3);
+                    Logger.Instance()?.Log(ICSEventId.ICS0001, "Communication.SendLoDToServer", exception.Message, EventKind.Technical, LogLevel.Error, exception);
+                    throw new CommonServiceException(ICSEventId.ICS0001, exception);
                 }
             }
         }
@@ -342,50 +283,30 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
                         // A successful HTTP status can still carry an application error in the
                         // response header. That case is turned into a ServerException after the
                         // body has been read.
-                        string text = GetErrorCodeFromHeaders(webClient.ResponseHeaders);
-                        if (!string.IsNullOrEmpty(text))
+                        string errorCode = GetErrorCodeFromHeaders(webClient.ResponseHeaders);
+                        if (!string.IsNullOrEmpty(errorCode))
                         {
-                            ServerException exception = new ServerException(text);
-                            Logger justLogIt = Logger.Instance();
-                            if (justLogIt != null)
-                            {
-                                justLogIt.Log(ICSEventId.ICS0002, "Communication.UploadDataToServer", address + " : Server Error: " + exception.Message, EventKind.Technical, LogLevel.Error, exception);
-                            }
+                            ServerException exception = new ServerException(errorCode);
+                            Logger.Instance()?.Log(ICSEventId.ICS0002, "Communication.UploadDataToServer", address + " : Server Error: " + exception.Message, EventKind.Technical, LogLevel.Error, exception);
                             throw exception;
                         }
                         return result;
                     }
-                    catch (WebException ex2)
+                    catch (WebException webException)
                     {
-                        Logger justLogIt2 = Logger.Instance();
-                        if (justLogIt2 != null)
-                        {
-                            justLogIt2.Log(ICSEventId.ICS0009, "Communication.UploadDataToServer", "WebException: " + ex2.Message, EventKind.Technical, LogLevel.Error, ex2);
-                        }
+                        Logger.Instance()?.Log(ICSEventId.ICS0009, "Communication.UploadDataToServer", "WebException: " + webException.Message, EventKind.Technical, LogLevel.Error, webException);
                         throw;
                     }
-                    catch (Exception ex3) when (!(ex3 is BaseException))
+                    catch (Exception exception) when (!(exception is BaseException))
                     {
-                        Logger justLogIt2 = Logger.Instance();
-                        if (justLogIt2 != null)
-                        {
-                            justLogIt2.Log(ICSEventId.ICS0001, "Communication.UploadDataToServer", ex3.Message, EventKind.Technical, LogLevel.Error, ex3);
-                        }
-                        throw new CommonServiceException(ICSEventId.ICS0001, ex3);
+                        Logger.Instance()?.Log(ICSEventId.ICS0001, "Communication.UploadDataToServer", exception.Message, EventKind.Technical, LogLevel.Error, exception);
+                        throw new CommonServiceException(ICSEventId.ICS0001, exception);
                     }
                 }
-                Logger justLogIt3 = Logger.Instance();
-                if (justLogIt3 != null)
-                {
-                    justLogIt3.Log(ICSEventId.ICS0123, "Communication.UploadDataToServer", "Invalid Input", EventKind.Technical, LogLevel.Error);
-                }
+                Logger.Instance()?.Log(ICSEventId.ICS0123, "Communication.UploadDataToServer", "Invalid Input", EventKind.Technical, LogLevel.Error);
                 throw new CommonServiceException(ICSEventId.ICS0123.ToText<ICSEventId>() + " Communication.UploadDataToServer");
             }
-            Logger justLogIt4 = Logger.Instance();
-            if (justLogIt4 != null)
-            {
-                justLogIt4.Log(ICSEventId.ICS0005, "Communication.UploadDataToServer", "Invalid Input Credentials", EventKind.Technical, LogLevel.Error);
-            }
+            Logger.Instance()?.Log(ICSEventId.ICS0005, "Communication.UploadDataToServer", "Invalid Input Credentials", EventKind.Technical, LogLevel.Error);
             throw new AuthorizationException(ICSEventId.ICS0005.ToText<ICSEventId>() + " Communication.UploadDataToServer");
         }
 
@@ -419,63 +340,39 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
                         {
                             throw new WebException(ICSEventId.ICS0003.ToText<ICSEventId>(), WebExceptionStatus.UnknownError);
                         }
-                        string text = address + requestId.ToString();
+                        string uploadAddress = address + requestId.ToString();
                         // An empty but non-null filePath passes this check when requestId is
                         // non-zero, and reaches UploadFile.
                         if (filePath == null)
                         {
-                            Logger justLogIt = Logger.Instance();
-                            if (justLogIt != null)
-                            {
-                                justLogIt.Log(ICSEventId.ICS0123, "Communication.UploadLoDToServer", "filePath is null in Communication.UploadLoDToServer", EventKind.Technical, LogLevel.Error);
-                            }
+                            Logger.Instance()?.Log(ICSEventId.ICS0123, "Communication.UploadLoDToServer", "filePath is null in Communication.UploadLoDToServer", EventKind.Technical, LogLevel.Error);
                             throw new CommonServiceException(ICSEventId.ICS0123.ToText<ICSEventId>() + " filePath is null in Communication.UploadLoDToServer");
                         }
-                        string result = Encoding.UTF8.GetString(webClient.UploadFile(text, method, filePath));
-                        string text2 = GetErrorCodeFromHeaders(webClient.ResponseHeaders);
-                        if (!string.IsNullOrEmpty(text2))
+                        string result = Encoding.UTF8.GetString(webClient.UploadFile(uploadAddress, method, filePath));
+                        string errorCode = GetErrorCodeFromHeaders(webClient.ResponseHeaders);
+                        if (!string.IsNullOrEmpty(errorCode))
                         {
-                            ServerException exception = new ServerException(text2);
-                            Logger justLogIt2 = Logger.Instance();
-                            if (justLogIt2 != null)
-                            {
-                                justLogIt2.Log(ICSEventId.ICS0002, "Communication.UploadLoDToServer", text + "  Server Error: " + exception.Message, EventKind.Technical, LogLevel.Error, exception);
-                            }
+                            ServerException exception = new ServerException(errorCode);
+                            Logger.Instance()?.Log(ICSEventId.ICS0002, "Communication.UploadLoDToServer", uploadAddress + "  Server Error: " + exception.Message, EventKind.Technical, LogLevel.Error, exception);
                             throw exception;
                         }
                         return result;
                     }
-                    catch (WebException ex2)
+                    catch (WebException webException)
                     {
-                        Logger justLogIt3 = Logger.Instance();
-                        if (justLogIt3 != null)
-                        {
-                            justLogIt3.Log(ICSEventId.ICS0009, "Communication.UploadLoDToServer", "WebException: " + ex2.Message, EventKind.Technical, LogLevel.Error, ex2);
-                        }
+                        Logger.Instance()?.Log(ICSEventId.ICS0009, "Communication.UploadLoDToServer", "WebException: " + webException.Message, EventKind.Technical, LogLevel.Error, webException);
                         throw;
                     }
-                    catch (Exception ex3) when (!(ex3 is BaseException))
+                    catch (Exception exception) when (!(exception is BaseException))
                     {
-                        Logger justLogIt3 = Logger.Instance();
-                        if (justLogIt3 != null)
-                        {
-                            justLogIt3.Log(ICSEventId.ICS0001, "Communication.UploadLoDToServer", ex3.Message, EventKind.Technical, LogLevel.Error, ex3);
-                        }
-                        throw new CommonServiceException(ICSEventId.ICS0001, ex3);
+                        Logger.Instance()?.Log(ICSEventId.ICS0001, "Communication.UploadLoDToServer", exception.Message, EventKind.Technical, LogLevel.Error, exception);
+                        throw new CommonServiceException(ICSEventId.ICS0001, exception);
                     }
                 }
-                Logger justLogIt4 = Logger.Instance();
-                if (justLogIt4 != null)
-                {
-                    justLogIt4.Log(ICSEventId.ICS0123, "Communication.UploadLoDToServer", "Invalid Input", EventKind.Technical, LogLevel.Error);
-                }
+                Logger.Instance()?.Log(ICSEventId.ICS0123, "Communication.UploadLoDToServer", "Invalid Input", EventKind.Technical, LogLevel.Error);
                 throw new CommonServiceException(ICSEventId.ICS0123.ToText<ICSEventId>() + " Communication.UploadLoDToServer");
             }
-            Logger justLogIt5 = Logger.Instance();
-            if (justLogIt5 != null)
-            {
-                justLogIt5.Log(ICSEventId.ICS0005, "Communication.UploadLoDToServer", "Invalid Input Credentials", EventKind.Technical, LogLevel.Error);
-            }
+            Logger.Instance()?.Log(ICSEventId.ICS0005, "Communication.UploadLoDToServer", "Invalid Input Credentials", EventKind.Technical, LogLevel.Error);
             throw new AuthorizationException(ICSEventId.ICS0005.ToText<ICSEventId>() + " Communication.UploadLoDToServer");
         }
 
@@ -488,22 +385,14 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
         {
             if (address == null || webException == null)
             {
-                Logger justLogIt = Logger.Instance();
-                if (justLogIt != null)
-                {
-                    justLogIt.Log(ICSEventId.ICS0123, "Communication.HandleWebException", "Invalid Input", EventKind.Technical, LogLevel.Error);
-                }
+                Logger.Instance()?.Log(ICSEventId.ICS0123, "Communication.HandleWebException", "Invalid Input", EventKind.Technical, LogLevel.Error);
                 throw new CommonServiceException(ICSEventId.ICS0123.ToText<ICSEventId>() + " Communication.HandleWebException");
             }
             // The 404, 407, and 503 codes are detected by searching the exception message text, so
             // any other occurrence of those digits in the message also matches.
             if (webException.Status == WebExceptionStatus.ProtocolError && webException.Message.Contains("407"))
             {
-                Logger justLogIt = Logger.Instance();
-                if (justLogIt != null)
-                {
-                    justLogIt.Log(ICSEventId.ICS0008, source, "Proxy exception for webservice: " + address + " " + webException.Message, EventKind.Technical, LogLevel.Error, webException);
-                }
+                Logger.Instance()?.Log(ICSEventId.ICS0008, source, "Proxy exception for webservice: " + address + " " + webException.Message, EventKind.Technical, LogLevel.Error, webException);
                 string message = ICSEventId.ICS0008.ToText<ICSEventId>() + "-Proxy exception, see inner exception for details";
                 IWebProxy proxy = Proxy;
                 string proxyAddress;
@@ -518,11 +407,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
             }
             if (webException.Message.Contains("404"))
             {
-                Logger justLogIt = Logger.Instance();
-                if (justLogIt != null)
-                {
-                    justLogIt.Log(ICSEventId.ICS0003, source, "Service not found: " + address + " " + webException.Message, EventKind.Technical, LogLevel.Error, webException);
-                }
+                Logger.Instance()?.Log(ICSEventId.ICS0003, source, "Service not found: " + address + " " + webException.Message, EventKind.Technical, LogLevel.Error, webException);
                 throw new ServiceNotFoundException(ICSEventId.ICS0003.ToText<ICSEventId>() + "-Server not available", webException);
             }
             // Name-resolution and connect failures are grouped with 503 as "server unavailable".
@@ -531,25 +416,13 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
             {
                 if (IsAuthorizationFailure(webException))
                 {
-                    Logger justLogIt = Logger.Instance();
-                    if (justLogIt != null)
-                    {
-                        justLogIt.Log(ICSEventId.ICS0005, source, "Authorization error for :" + address, EventKind.Technical, LogLevel.Error, webException);
-                    }
+                    Logger.Instance()?.Log(ICSEventId.ICS0005, source, "Authorization error for :" + address, EventKind.Technical, LogLevel.Error, webException);
                     throw new AuthorizationException(ICSEventId.ICS0005.ToText<ICSEventId>() + "-Authorization failed", webException);
                 }
-                Logger justLogIt2 = Logger.Instance();
-                if (justLogIt2 != null)
-                {
-                    justLogIt2.Log(ICSEventId.ICS0009, source, "Unknown error for: " + address, EventKind.Technical, LogLevel.Error, webException);
-                }
+                Logger.Instance()?.Log(ICSEventId.ICS0009, source, "Unknown error for: " + address, EventKind.Technical, LogLevel.Error, webException);
                 throw new CommonServiceException(ICSEventId.ICS0009.ToText<ICSEventId>() + "-Unknown error, see inner Web exception for details", webException);
             }
-            Logger justLogIt3 = Logger.Instance();
-            if (justLogIt3 != null)
-            {
-                justLogIt3.Log(ICSEventId.ICS0007, source, "Server unavailable: " + address, EventKind.Technical, LogLevel.Error, webException);
-            }
+            Logger.Instance()?.Log(ICSEventId.ICS0007, source, "Server unavailable: " + address, EventKind.Technical, LogLevel.Error, webException);
             throw new ServerUnavailableException(ICSEventId.ICS0007.ToText<ICSEventId>() + "-Server not available", webException);
         }
 
