@@ -1,6 +1,6 @@
 // Stand-in for Updater.exe, the ISPI Admin Client's setup runner. CommonServices'
 // UpdateProcessManager.ExecuteSetup starts it (beside the entry assembly, else in the Admin Client's
-// InstallLocation) for the launcher's own update (J4) and the uninstall of ISTA (J6) as
+// InstallLocation) for the launcher's own update and the uninstall of ISTA as
 //     Updater.exe execute|execute_norestart "<program>" "<url>|<url>..." "<arguments>"
 // It logs the call, runs each .msi through the Windows Installer (here the stand-in libmsi.so,
 // mapped in Updater.exe.config) with the arguments as its command line, "uninstall" becoming

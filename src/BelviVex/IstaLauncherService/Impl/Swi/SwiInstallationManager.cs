@@ -63,7 +63,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl.Swi
                             swiTargetDir,
                             useMoveInsteadOfCopy);
 
-            //BCF-2573: current value of SWIVersionQueue is logged here, because the updated value will be saved below, if everything goes well.
+            // The current value of SWIVersionQueue is logged here, because the updated value will be saved below, if everything goes well.
             IIstaRegistryInternal istaRegistry = new IstaRegistryInternal();
             TricLogger.Info("SwiInstallationManager.InstallSwiData", "Current value SWIVersionQueue: {0}", istaRegistry.GetSWIVersionQueue());
 
@@ -139,7 +139,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl.Swi
             {
                 var swiVersion = installDescription.VersionInfo.Version;
                 istaRegistry.SetSWIVersionQueue(swiVersion);
-                //BCF-2573: value of SWIDataVersionQueue is logged here. The way method 'GetSWIVersionQueue()' works the updated version is logged here
+                // The value of SWIDataVersionQueue is logged here. The way method 'GetSWIVersionQueue()' works the updated version is logged here
                 TricLogger.Info("SwiInstallationManager.InstallSwiData", "Updated value of SWIDataVersionQueue {0}", istaRegistry.GetSWIVersionQueue());
             }
             else
