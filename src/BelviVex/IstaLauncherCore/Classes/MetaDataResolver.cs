@@ -128,14 +128,14 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
             IIstaVersion version;
             try
             {
-                IstaVersion version1 = new IstaVersion(0, 0, 0, 0);
+                IstaVersion parsedVersion = new IstaVersion(0, 0, 0, 0);
                 string[] versionSplits = versionString.Split('.');
                 if (versionSplits.Length >= 3)
                 {
-                    version1 = new IstaVersion(int.Parse(versionSplits[0]), int.Parse(versionSplits[1]), int.Parse(versionSplits[2].Substring(0, 2)), 0);
+                    parsedVersion = new IstaVersion(int.Parse(versionSplits[0]), int.Parse(versionSplits[1]), int.Parse(versionSplits[2].Substring(0, 2)), 0);
                 }
 
-                version = version1;
+                version = parsedVersion;
             }
             catch (Exception)
             {

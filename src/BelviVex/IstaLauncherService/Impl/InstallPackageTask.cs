@@ -86,26 +86,26 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl
                     DoSwiDataInstallation("data");
                     break;
                 case PackageTypeBase.SystemTs:
-                    string[] arguments1 = { "REBOOT=ReallySuppress", "MSIRMSHUTDOWN=2" };
-                    DoMsiInstallation("C:\\ista_teleservice_install.log", arguments1);
+                    string[] systemTsArguments = { "REBOOT=ReallySuppress", "MSIRMSHUTDOWN=2" };
+                    DoMsiInstallation("C:\\ista_teleservice_install.log", systemTsArguments);
                     break;
                 case PackageTypeBase.SystemPatch:
-                    IList<string> arguments2 = new List<string> { "CALLER=ISTALAUNCHER", "REBOOT=ReallySuppress",
+                    IList<string> systemPatchArguments = new List<string> { "CALLER=ISTALAUNCHER", "REBOOT=ReallySuppress",
                                                       "MSIRMSHUTDOWN=2", "LAUNCHER_FOUND=true" };
                     // isMsp marks the file as a patch rather than a full installer package.
-                    DoMsiInstallation("C:\\ista_install.log", arguments2, isMsp: true);
+                    DoMsiInstallation("C:\\ista_install.log", systemPatchArguments, isMsp: true);
                     break;
                 case PackageTypeBase.System:
-                    IList<string> arguments3 = new List<string> { "CALLER=ISTALAUNCHER", "REBOOT=ReallySuppress",
+                    IList<string> systemArguments = new List<string> { "CALLER=ISTALAUNCHER", "REBOOT=ReallySuppress",
                                                       "MSIRMSHUTDOWN=2" };
                     // Only a repair run of the full system package adds LAUNCHER_FOUND; the patch
                     // package always gets it.
                     if (repairMode)
                     {
-                        arguments3.Add("LAUNCHER_FOUND=true");
+                        systemArguments.Add("LAUNCHER_FOUND=true");
                     }
 
-                    DoMsiInstallation("C:\\ista_install.log", arguments3);
+                    DoMsiInstallation("C:\\ista_install.log", systemArguments);
                     break;
                 case PackageTypeBase.InlinePackage:
                     // Inline packages are handled by the helper with the download and install

@@ -70,7 +70,7 @@ namespace IXVIVAN.BelviVex.TricPackaging.Classes
         public bool CheckArchivePackage(string packageFileName)
         {
             TricLogger.Debug("TricPackagingManager.CheckArchivePackage", "Trying to check the  archive file '{0}'", packageFileName);
-            bool badPackage = false;
+            bool validPackage = false;
 
             try
             {
@@ -84,7 +84,7 @@ namespace IXVIVAN.BelviVex.TricPackaging.Classes
                     }
                     else
                     {
-                        badPackage = true;
+                        validPackage = true;
                     }
                 }
             }
@@ -93,7 +93,7 @@ namespace IXVIVAN.BelviVex.TricPackaging.Classes
                 TricLogger.WarningException("TricPackagingManager.CheckArchivePackage", exception);
             }
 
-            return badPackage;
+            return validPackage;
         }
 
         private void ExtractAllFileFromPackageFile(string fileName, string outPath, IProgressListener listener)
