@@ -136,7 +136,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                 // The primary task was started first in the loop but is only awaited here, after
                 // every newer cache returned null; waits at most 360000 ms (6 minutes), after
                 // which null is returned and the collector's exception, if any, is reported.
-                if (primaryTask != null && primaryTask.Wait(360000) && primaryTask.IsCompleted && primaryTask.Result != null)
+                if (primaryTask != null && primaryTask.Wait(ConstantValues.Constants.WebserviceResultTimeout) && primaryTask.IsCompleted && primaryTask.Result != null)
                 {
                     return primaryTask.Result;
                 }
@@ -164,7 +164,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
         /// <exception cref="CommonServiceException">Thrown if Content could not be loaded. Possibly an internal error occurred.</exception>
         public T GetCacheableContent<T>(WebServiceCall webServiceCall, bool forceUpdate = false, string username = null, SecureString password = null, params string[] param) where T : class
         {
-            T t = default(T);
+            T content = default(T);
             int triesTodo = maxTries;
             Exception exception = null;
 
@@ -213,7 +213,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                 try
                 {
                     Exception ex = null;
-                    t = GetContent(primarySource, dt, forceUpdate, out ex, memoryCache, fileCache);
+                    content = GetContent(primarySource, dt, forceUpdate, out ex, memoryCache, fileCache);
                     if (ex != null)
                     {
                         exception = ex;
@@ -227,7 +227,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
 
                 // A forced update never retries; a null result there ends the loop and leads to
                 // the throw below.
-                if (t != null || forceUpdate)
+                if (content != null || forceUpdate)
                 {
                     break;
                 }
@@ -235,7 +235,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
             }
 
             // The last recorded web-service error is preferred over the generic exception.
-            return t ?? throw (exception ?? new CommonServiceException("Content could not be loaded. Possibly an internal error occured."));
+            return content ?? throw (exception ?? new CommonServiceException("Content could not be loaded. Possibly an internal error occured."));
         }
 
         /// <summary>
@@ -251,11 +251,11 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
             string result;
             lock (mutexLock)
             {
-                int num = 0;
+                int counter = 0;
                 string name = webService.Name.ToString() + webService.AllParameters;
-                if (mutexCounters.TryGetValue(name, out num))
+                if (mutexCounters.TryGetValue(name, out counter))
                 {
-                    name += string.Format("_MTX{0}", num);
+                    name += string.Format("_MTX{0}", counter);
                 }
                 result = name;
             }
@@ -266,20 +266,20 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
         /// Increments the counter for the additional named mutex.
         /// </summary>
         /// <param name="webService"></param>
-        /// <param name="value"></param>
-        private void IncrementMutexCounter(WebService webService, string value)
+        /// <param name="mutexName"></param>
+        private void IncrementMutexCounter(WebService webService, string mutexName)
         {
             lock (mutexLock)
             {
                 // Only bumps the counter if the name that failed is still current, so several
                 // threads failing on the same name raise it once.
-                if (GetMutexName(webService) == value)
+                if (GetMutexName(webService) == mutexName)
                 {
                     string key = webService.Name.ToString() + webService.AllParameters;
-                    int num;
-                    if (mutexCounters.TryGetValue(key, out num))
+                    int counter;
+                    if (mutexCounters.TryGetValue(key, out counter))
                     {
-                        mutexCounters[key] = num + 1;
+                        mutexCounters[key] = counter + 1;
                         return;
                     }
                     mutexCounters.Add(key, 1);
@@ -292,22 +292,22 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
             exception = null;
             try
             {
-                T t = this.GetServerContent<T>(webService, username, password);
-                bool flag = true;
+                T content = this.GetServerContent<T>(webService, username, password);
+                bool isValid = true;
                 // Content that fails its own validation is neither cached nor returned, and the
                 // validation error becomes the reported exception.
-                if (t != null && t is IValidatableWebcontent)
+                if (content != null && content is IValidatableWebcontent)
                 {
-                    flag = (t as IValidatableWebcontent).Validate(out exception);
+                    isValid = (content as IValidatableWebcontent).Validate(out exception);
                 }
                 T result;
-                if (flag && t != null && cachesToUpdate != null)
+                if (isValid && content != null && cachesToUpdate != null)
                 {
-                    foreach (IContentCache<T> t2 in cachesToUpdate)
+                    foreach (IContentCache<T> cache in cachesToUpdate)
                     {
                         try
                         {
-                            t2.WriteContent(t, utcTimeStamp);
+                            cache.WriteContent(content, utcTimeStamp);
                         }
                         catch (DeviceConfigException ex)
                         {
@@ -315,9 +315,9 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                         }
                     }
                 }
-                if (flag)
+                if (isValid)
                 {
-                    result = t;
+                    result = content;
                 }
                 else
                 {
@@ -325,35 +325,35 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                 }
                 return result;
             }
-            catch (AuthorizationException ex2)
+            catch (AuthorizationException authorizationException)
             {
-                this.Log(ICSEventId.ICS0005, "Authorization failed: " + ex2.Message, EventKind.Technical, LogLevel.Warning, ex2, "MakeWebRequest");
+                this.Log(ICSEventId.ICS0005, "Authorization failed: " + authorizationException.Message, EventKind.Technical, LogLevel.Warning, authorizationException, "MakeWebRequest");
                 // An authorization failure tries to clear local data, which only happens when the
                 // device is registered and its trusted offline period has run out.
                 this.DeleteCachedContent(false);
-                exception = ex2;
+                exception = authorizationException;
             }
-            catch (BaseException ex3)
+            catch (BaseException baseException)
             {
-                CommonServiceHelper.LogBaseException(ex3, "CacheableContentManager.GetCacheableContent", EventKind.Technical, LogLevel.Error);
-                exception = ex3;
+                CommonServiceHelper.LogBaseException(baseException, "CacheableContentManager.GetCacheableContent", EventKind.Technical, LogLevel.Error);
+                exception = baseException;
             }
-            catch (SerializationException ex4)
+            catch (SerializationException serializationException)
             {
-                this.Log(ICSEventId.ICS0144, "Reason: " + ex4.Message, EventKind.Technical, LogLevel.Error, ex4, "MakeWebRequest");
-                exception = ex4;
+                this.Log(ICSEventId.ICS0144, "Reason: " + serializationException.Message, EventKind.Technical, LogLevel.Error, serializationException, "MakeWebRequest");
+                exception = serializationException;
             }
-            catch (ArgumentNullException ex5)
+            catch (ArgumentNullException argumentNullException)
             {
-                this.Log(ICSEventId.ICS0123, "Reason: " + ex5.Message, EventKind.Technical, LogLevel.Error, ex5, "MakeWebRequest");
+                this.Log(ICSEventId.ICS0123, "Reason: " + argumentNullException.Message, EventKind.Technical, LogLevel.Error, argumentNullException, "MakeWebRequest");
                 // Wrapped so callers see a CommonServiceException instead of the raw argument
                 // error.
-                exception = new CommonServiceException(ICSEventId.ICS0009, ex5);
+                exception = new CommonServiceException(ICSEventId.ICS0009, argumentNullException);
             }
-            catch (CryptographicException ex6)
+            catch (CryptographicException cryptographicException)
             {
-                this.Log(ICSEventId.ICS0010, "Reason: " + ex6.Message, EventKind.Technical, LogLevel.Error, ex6, "MakeWebRequest");
-                exception = ex6;
+                this.Log(ICSEventId.ICS0010, "Reason: " + cryptographicException.Message, EventKind.Technical, LogLevel.Error, cryptographicException, "MakeWebRequest");
+                exception = cryptographicException;
             }
             return default(T);
         }
@@ -362,10 +362,10 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
         {
             Mutex mutex = null;
             exception = null;
-            string value = this.GetMutexName(webService);
+            string mutexName = this.GetMutexName(webService);
             try
             {
-                mutex = new Mutex(false, value);
+                mutex = new Mutex(false, mutexName);
                 // Non-blocking check: the first caller for this name performs the request and
                 // holds the mutex while it runs.
                 if (mutex.WaitOne(0))
@@ -382,24 +382,24 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                 // Other callers wait up to 300000 ms (5 minutes) for the running request to finish
                 // and then return null, so GetContent falls back to the caches it just refilled; a
                 // forced update skips this wait.
-                if (!forceUpdate && mutex.WaitOne(300000))
+                if (!forceUpdate && mutex.WaitOne(ConstantValues.Constants.WebserviceCallTimeout))
                 {
                     mutex.ReleaseMutex();
                 }
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException || ex is WaitHandleCannotBeOpenedException || ex is InvalidOperationException || ex is AbandonedMutexException || ex is ObjectDisposedException)
             {
-                this.IncrementMutexCounter(webService, value);
+                this.IncrementMutexCounter(webService, mutexName);
                 this.Log(ICSEventId.ICS0001, "Failed to check for concurrent web calls. Error while requesting mutex. Exception: " + ex.Message, EventKind.Technical, LogLevel.Warning, ex, "GetContentFromPrimarySource");
             }
-            catch (IOException ex2)
+            catch (IOException ioException)
             {
-                this.IncrementMutexCounter(webService, value);
-                this.Log(ICSEventId.ICS0117, "Failed to check for concurrent web calls. Error while requesting mutex. Exception: " + ex2.Message, EventKind.Technical, LogLevel.Warning, ex2, "GetContentFromPrimarySource");
+                this.IncrementMutexCounter(webService, mutexName);
+                this.Log(ICSEventId.ICS0117, "Failed to check for concurrent web calls. Error while requesting mutex. Exception: " + ioException.Message, EventKind.Technical, LogLevel.Warning, ioException, "GetContentFromPrimarySource");
             }
-            catch (ArgumentException ex3)
+            catch (ArgumentException argumentException)
             {
-                this.Log(ICSEventId.ICS0123, "Failed to check for concurrent web calls. Exception: " + ex3.Message, EventKind.Technical, LogLevel.Warning, ex3, "GetContentFromPrimarySource");
+                this.Log(ICSEventId.ICS0123, "Failed to check for concurrent web calls. Exception: " + argumentException.Message, EventKind.Technical, LogLevel.Warning, argumentException, "GetContentFromPrimarySource");
             }
             finally
             {
@@ -551,8 +551,8 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
             private T LoadContent()
             {
                 Logger.Instance().Log(ICSEventId.ICSNone, "ContentCollector.GetContent", "Getting content from source", EventKind.Technical, LogLevel.Debug);
-                DateTime dateTime;
-                return this.GetContentProtected(this.cachesToUpdate, out dateTime);
+                DateTime utcTimeStamp;
+                return this.GetContentProtected(this.cachesToUpdate, out utcTimeStamp);
             }
         }
 
@@ -571,14 +571,14 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
             protected override T GetContentProtected(IEnumerable<IContentCache<T>> cachesToUpdate, out DateTime utcTimeStamp)
             {
                 utcTimeStamp = cache.UtcTimeStamp;
-                T t = cache.ReadContent();
-                if (t != null && cachesToUpdate != null)
+                T content = cache.ReadContent();
+                if (content != null && cachesToUpdate != null)
                 {
-                    foreach (IContentCache<T> t2 in cachesToUpdate)
+                    foreach (IContentCache<T> cacheToUpdate in cachesToUpdate)
                     {
                         try
                         {
-                            t2.WriteContent(t, utcTimeStamp);
+                            cacheToUpdate.WriteContent(content, utcTimeStamp);
                         }
                         catch (DeviceConfigException ex)
                         {
@@ -586,7 +586,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                         }
                     }
                 }
-                return t;
+                return content;
             }
         }
 

@@ -53,18 +53,18 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
 				_logger?.Log(ICSEventId.ICS0123, "ErrorReportManager.UploadErrorReport", ex.Message, EventKind.Technical, LogLevel.Error, ex);
 				throw;
 			}
-			catch (AuthorizationException ex2)
+			catch (AuthorizationException authorizationException)
 			{
-				_logger?.Log(ICSEventId.ICS0136, "ErrorReportManager.UploadErrorReport", "Authorization failed: " + ex2.Message, EventKind.Technical, LogLevel.Error, ex2);
+				_logger?.Log(ICSEventId.ICS0136, "ErrorReportManager.UploadErrorReport", "Authorization failed: " + authorizationException.Message, EventKind.Technical, LogLevel.Error, authorizationException);
 				// After an authorization failure the cached content is dropped so it is fetched
 				// again, then the original exception is rethrown.
 				_cacheableContentManager.DeleteCachedContent(false);
 				throw;
 			}
-			catch (Exception ex3) when (!(ex3 is CommonServiceException))
+			catch (Exception exception) when (!(exception is CommonServiceException))
 			{
-				_logger?.Log(ICSEventId.ICS0133, "ErrorReportManager.UploadErrorReport", ex3.Message, EventKind.Technical, LogLevel.Error, ex3);
-				throw new CommonServiceException(ICSEventId.ICS0133, ex3);
+				_logger?.Log(ICSEventId.ICS0133, "ErrorReportManager.UploadErrorReport", exception.Message, EventKind.Technical, LogLevel.Error, exception);
+				throw new CommonServiceException(ICSEventId.ICS0133, exception);
 			}
 			finally
 			{
@@ -92,16 +92,16 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
 				_logger?.Log(ICSEventId.ICS0123, "ErrorReportManager.UploadErrorReportOnDemand", ex.Message, EventKind.Technical, LogLevel.Error, ex);
 				throw;
 			}
-			catch (AuthorizationException ex2)
+			catch (AuthorizationException authorizationException)
 			{
-				_logger?.Log(ICSEventId.ICS0136, "ErrorReportManager.UploadErrorReportOnDemand", "Authorization failed: " + ex2.Message, EventKind.Technical, LogLevel.Error, ex2);
+				_logger?.Log(ICSEventId.ICS0136, "ErrorReportManager.UploadErrorReportOnDemand", "Authorization failed: " + authorizationException.Message, EventKind.Technical, LogLevel.Error, authorizationException);
 				_cacheableContentManager.DeleteCachedContent(false);
 				throw;
 			}
-			catch (Exception ex3) when (!(ex3 is CommonServiceException))
+			catch (Exception exception) when (!(exception is CommonServiceException))
 			{
-				_logger?.Log(ICSEventId.ICS0133, "ErrorReportManager.UploadErrorReportOnDemand", ex3.Message, EventKind.Technical, LogLevel.Error, ex3);
-				throw new CommonServiceException(ICSEventId.ICS0133, ex3);
+				_logger?.Log(ICSEventId.ICS0133, "ErrorReportManager.UploadErrorReportOnDemand", exception.Message, EventKind.Technical, LogLevel.Error, exception);
+				throw new CommonServiceException(ICSEventId.ICS0133, exception);
 			}
 			finally
 			{

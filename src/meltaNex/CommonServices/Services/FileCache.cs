@@ -49,15 +49,15 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
 		public virtual T ReadContent()
 		{
 			Log(ICSEventId.ICSNone, "Getting content from file: " + _cacheSetting.FileName, EventKind.Technical, LogLevel.Info, null, "ReadContent");
-			string text = _fileIO.LoadStringFromEncryptedFile(_cacheSetting.FileName, !_cacheSetting.UseXmlExtension, true);
+			string fileContent = _fileIO.LoadStringFromEncryptedFile(_cacheSetting.FileName, !_cacheSetting.UseXmlExtension, true);
 			// A missing or empty file yields null, which means no cached content.
-			if (string.IsNullOrEmpty(text))
+			if (string.IsNullOrEmpty(fileContent))
 			{
 				return null;
 			}
 			try
 			{
-				return SerializationJSON.DeserializeJSON<T>(text);
+				return SerializationJSON.DeserializeJSON<T>(fileContent);
 			}
 			catch (Exception e) when (e is SerializationException || e is InvalidDataContractException || e is CommonServiceException)
 			{
@@ -68,11 +68,11 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
 		public virtual void WriteContent(T content, DateTime utcTimeStamp)
 		{
 			_clientConfigurationManager.SyncClientConfiguration();
-			DateTime? dateTime = GetUtcLastUpdate();
+			DateTime? utcLastUpdate = GetUtcLastUpdate();
 			// Skips the write when the stored timestamp is at least as new as the incoming one and
 			// not in the future. A stamp in the future does not match, so the cache is
 			// overwritten.
-			if (dateTime >= utcTimeStamp && dateTime <= DateTime.UtcNow)
+			if (utcLastUpdate >= utcTimeStamp && utcLastUpdate <= DateTime.UtcNow)
 			{
 				return;
 			}
@@ -84,8 +84,8 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
 				// Every current and obsolete URL gets the new stamp, so later lookups by any of
 				// them agree.
 				string[] allUrlPathsFromCacheSetting = GetAllUrlPathsFromCacheSetting(_cacheSetting, clientConfiguration, _webService.Parameters);
-				string[] array = allUrlPathsFromCacheSetting;
-				foreach (string path in array)
+				string[] urlPaths = allUrlPathsFromCacheSetting;
+				foreach (string path in urlPaths)
 				{
 					clientConfiguration.AddOrUpdateLastAccess(path, utcTimeStamp);
 				}
@@ -113,30 +113,30 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
 				string[] allPaths = GetAllUrlPathsFromCacheSetting(_cacheSetting, clientConfiguration, _webService.Parameters);
 				// Prefix matching also finds entries stored for longer paths that carry
 				// parameters.
-				Models.KeyValuePair<string, DateTime>[] array = clientConfiguration.LastWebserviceAccess.Where((Models.KeyValuePair<string, DateTime> access) => allPaths.Any((string path) => access.Key.StartsWith(path, StringComparison.Ordinal))).ToArray();
-				if (array.Length == 0)
+				Models.KeyValuePair<string, DateTime>[] matchingEntries = clientConfiguration.LastWebserviceAccess.Where((Models.KeyValuePair<string, DateTime> access) => allPaths.Any((string path) => access.Key.StartsWith(path, StringComparison.Ordinal))).ToArray();
+				if (matchingEntries.Length == 0)
 				{
 					return null;
 				}
-				DateTime dateTime = array.Max((Models.KeyValuePair<string, DateTime> pair) => pair.Value);
-				dateTime = DateTime.SpecifyKind(dateTime, DateTimeKind.Utc);
+				DateTime newestTimeStamp = matchingEntries.Max((Models.KeyValuePair<string, DateTime> pair) => pair.Value);
+				newestTimeStamp = DateTime.SpecifyKind(newestTimeStamp, DateTimeKind.Utc);
 				// A timestamp in the future, for example from a changed clock, invalidates the
 				// cache.
-				if (dateTime > DateTime.UtcNow)
+				if (newestTimeStamp > DateTime.UtcNow)
 				{
 					return null;
 				}
 				// The entry for this service's own address must exist and be at least as new as
 				// the newest related entry; otherwise null forces a refresh. SingleOrDefault
 				// throws on duplicates, which the catch turns into null.
-				DateTime? dateTime2 = (from pair in array
+				DateTime? ownTimeStamp = (from pair in matchingEntries
 					where pair.Key == _webService.RelativeWebServiceAddress
 					select (DateTime?)pair.Value).SingleOrDefault();
-				if (!dateTime2.HasValue || dateTime2.Value < dateTime)
+				if (!ownTimeStamp.HasValue || ownTimeStamp.Value < newestTimeStamp)
 				{
 					return null;
 				}
-				return dateTime;
+				return newestTimeStamp;
 			}
 			catch (Exception e) when (e is ArgumentNullException || e is InvalidOperationException)
 			{

@@ -25,8 +25,8 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
 		public override T ReadContent()
 		{
 			Log(ICSEventId.ICSNone, "Getting content from file: " + _cacheSetting.FileName, EventKind.Technical, LogLevel.Info, null, "ReadContent");
-			string text = _fileIO.LoadStringFromEncryptedFile(_cacheSetting.FileName, !_cacheSetting.UseXmlExtension, true);
-			if (string.IsNullOrEmpty(text))
+			string fileContent = _fileIO.LoadStringFromEncryptedFile(_cacheSetting.FileName, !_cacheSetting.UseXmlExtension, true);
+			if (string.IsNullOrEmpty(fileContent))
 			{
 				return null;
 			}
@@ -34,7 +34,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
 			{
 				// The list is returned as T, so any T other than a compatible list type gives
 				// null.
-				object result = SerializationJSON.DeserializeJSON<LocationBasedParameterList>(text).LocationBasedParameters.ToList();
+				object result = SerializationJSON.DeserializeJSON<LocationBasedParameterList>(fileContent).LocationBasedParameters.ToList();
 				return result as T;
 			}
 			catch (Exception e) when (e is ArgumentNullException || e is SerializationException || e is InvalidDataContractException || e is CommonServiceException)
@@ -52,10 +52,10 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
 				return;
 			}
 			_clientConfigurationManager.SyncClientConfiguration();
-			DateTime? dateTime = GetUtcLastUpdate();
+			DateTime? utcLastUpdate = GetUtcLastUpdate();
 			// Same freshness check as the base class: a newer or equal timestamp that is not in
 			// the future skips the write.
-			if (dateTime >= utcTimeStamp && dateTime <= DateTime.UtcNow)
+			if (utcLastUpdate >= utcTimeStamp && utcLastUpdate <= DateTime.UtcNow)
 			{
 				return;
 			}
@@ -70,8 +70,8 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
 				};
 				_fileIO.SaveStringToEncryptedFile(SerializationJSON.SerializeJSON(cachedContent), _cacheSetting.FileName, !_cacheSetting.UseXmlExtension);
 				string[] allUrlPathsFromCacheSetting = GetAllUrlPathsFromCacheSetting(_cacheSetting, clientConfiguration, _webService.Parameters);
-				string[] array = allUrlPathsFromCacheSetting;
-				foreach (string path in array)
+				string[] urlPaths = allUrlPathsFromCacheSetting;
+				foreach (string path in urlPaths)
 				{
 					clientConfiguration.AddOrUpdateLastAccess(path, utcTimeStamp);
 				}
