@@ -37,7 +37,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Models
     /// Static fields initialize in textual order, so this map must stay below every setting it
     /// lists; a call mapped twice makes ToDictionary throw during type initialization.
     /// </summary>
-    private static readonly Dictionary<WebServiceCall, CacheSetting> settingsByCall = ((IEnumerable<CacheSetting>) new CacheSetting[14]
+    private static readonly Dictionary<WebServiceCall, CacheSetting> settingsByCall = new CacheSetting[14]
     {
       CacheSettings.Outlet,
       CacheSettings.OutletConfiguration,
@@ -53,7 +53,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Models
       CacheSettings.InventoryPathV01,
       CacheSettings.TargetOutlet,
       CacheSettings.TargetOutletV02
-    }).SelectMany<CacheSetting, KeyValuePair<WebServiceCall, CacheSetting>>((Func<CacheSetting, IEnumerable<KeyValuePair<WebServiceCall, CacheSetting>>>) (cacheSetting => ((IEnumerable<WebServiceCall>) cacheSetting.WebServiceCalls).Select<WebServiceCall, KeyValuePair<WebServiceCall, CacheSetting>>((Func<WebServiceCall, KeyValuePair<WebServiceCall, CacheSetting>>) (webServiceCall => new KeyValuePair<WebServiceCall, CacheSetting> { Key = webServiceCall, Value = cacheSetting })))).ToDictionary<KeyValuePair<WebServiceCall, CacheSetting>, WebServiceCall, CacheSetting>((Func<KeyValuePair<WebServiceCall, CacheSetting>, WebServiceCall>) (pair => pair.Key), (Func<KeyValuePair<WebServiceCall, CacheSetting>, CacheSetting>) (pair => pair.Value));
+    }.SelectMany(cacheSetting => cacheSetting.WebServiceCalls.Select(webServiceCall => new KeyValuePair<WebServiceCall, CacheSetting> { Key = webServiceCall, Value = cacheSetting })).ToDictionary(pair => pair.Key, pair => pair.Value);
 
     /// <summary>
     /// The same URLs appear as literals in the settings above, so a change must be made in both

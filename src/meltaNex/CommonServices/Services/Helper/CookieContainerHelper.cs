@@ -14,7 +14,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services.Helper
     private static CookieContainer cookieContainer;
     private static Timer refreshTimer;
     /// <summary>
-    /// 7200000 ms is two hours; the timer below uses the same value as a double literal.
+    /// 7200000 ms is two hours, the refresh timer's interval.
     /// </summary>
     private const int RefreshInterval = 7200000;
 
@@ -26,10 +26,10 @@ namespace IXVIVAN.meltaNex.CommonServices.Services.Helper
         return CookieContainerHelper.cookieContainer;
       CookieContainerHelper.cookieContainer = new CookieContainer();
       CookieContainerHelper.AddSmChallengeCookies();
-      CookieContainerHelper.refreshTimer = new Timer() { Interval = 7200000.0 };
+      CookieContainerHelper.refreshTimer = new Timer() { Interval = RefreshInterval };
       // Re-adding a cookie with the same name, domain and path replaces the earlier one, so each
       // tick renews rather than duplicates.
-      CookieContainerHelper.refreshTimer.Elapsed += (ElapsedEventHandler) ((sender, e) => CookieContainerHelper.AddSmChallengeCookies());
+      CookieContainerHelper.refreshTimer.Elapsed += (sender, e) => CookieContainerHelper.AddSmChallengeCookies();
       CookieContainerHelper.refreshTimer.Start();
       return CookieContainerHelper.cookieContainer;
     }
