@@ -448,8 +448,8 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
             }
             catch (Exception ex) when (!IsExcludedException(ex))
             {
-                var logger2 = Logger;
-                logger2?.Log(ICSEventId.ICS0133, "BdrCommonService.GetLocationBasedParameterValue", ex.Message, EventKind.Technical, LogLevel.Error, ex);
+                var logger = Logger;
+                logger?.Log(ICSEventId.ICS0133, "BdrCommonService.GetLocationBasedParameterValue", ex.Message, EventKind.Technical, LogLevel.Error, ex);
                 throw new CommonServiceException(ICSEventId.ICS0133, ex);
             }
             finally
@@ -487,8 +487,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
             var webservice = WebService.GetWebService(interfaceVersion.ServiceCall, environment, false);
             try
             {
-                var logger2 = Logger;
-                logger2?.Log(ICSEventId.ICSNone, "BdrCommonServices.LoadLocationBasedParameter",
+                Logger?.Log(ICSEventId.ICSNone, "BdrCommonServices.LoadLocationBasedParameter",
                     @"Get online Location-Based-Parameter list", EventKind.Technical, LogLevel.Info);
 
                 DownloadLocationBasedParametersAndCreateLocationBasedParameterListObject(webservice, interfaceVersion);
@@ -515,8 +514,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
             }
             catch (SerializationException exception)
             {
-                var logger2 = Logger;
-                logger2?.Log(ICSEventId.ICS0144, "BdrCommonServices.LoadLocationBasedParameter", "Reason: " + exception.Message, EventKind.Technical, LogLevel.Error, exception);
+                Logger?.Log(ICSEventId.ICS0144, "BdrCommonServices.LoadLocationBasedParameter", "Reason: " + exception.Message, EventKind.Technical, LogLevel.Error, exception);
                 if (force || LocationBasedParameterList == null)
                 {
                     throw CommonServiceHelper.HandleSerializationException(exception, "BdrCommonServices.LoadLocationBasedParameter");
@@ -524,14 +522,12 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
             }
             catch (ArgumentException exception)
             {
-                var logger2 = Logger;
-                logger2?.Log(ICSEventId.ICS0123, "BdrCommonServices.LoadLocationBasedParameter", "Reason: " + exception.Message, EventKind.Technical, LogLevel.Error, exception);
+                Logger?.Log(ICSEventId.ICS0123, "BdrCommonServices.LoadLocationBasedParameter", "Reason: " + exception.Message, EventKind.Technical, LogLevel.Error, exception);
                 throw (new CommonServiceException(ICSEventId.ICS0123, exception));
             }
             catch (IOException exception)
             {
-                var logger2 = Logger;
-                logger2?.Log(ICSEventId.ICS0117, "BdrCommonServices.LoadLocationBasedParameter", "Reason: " + exception.Message, EventKind.Technical, LogLevel.Error, exception);
+                Logger?.Log(ICSEventId.ICS0117, "BdrCommonServices.LoadLocationBasedParameter", "Reason: " + exception.Message, EventKind.Technical, LogLevel.Error, exception);
                 throw new CommonServiceException(ICSEventId.ICS0117, exception);
             }
             catch (WebException exception)
@@ -543,21 +539,18 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
                     var res = (HttpWebResponse)exception.Response;
                     if ((res.StatusCode == HttpStatusCode.NotFound || res.StatusCode == HttpStatusCode.ServiceUnavailable))
                     {
-                        var logger2 = Logger;
-                        logger2?.Log(ICSEventId.ICS0003, "BdrCommonServices.LoadLocationBasedParameter", $@"Reason: {exception.Message}", EventKind.Technical, LogLevel.Error, exception);
+                        Logger?.Log(ICSEventId.ICS0003, "BdrCommonServices.LoadLocationBasedParameter", $@"Reason: {exception.Message}", EventKind.Technical, LogLevel.Error, exception);
                         throw (new CommonServiceException(ICSEventId.ICS0003, exception));
                     }
                     else
                     {
-                        var logger2 = Logger;
-                        logger2?.Log(ICSEventId.ICS0133, "BdrCommonServices.LoadLocationBasedParameter", $@"Reason: {exception.Message}", EventKind.Technical, LogLevel.Error, exception);
+                        Logger?.Log(ICSEventId.ICS0133, "BdrCommonServices.LoadLocationBasedParameter", $@"Reason: {exception.Message}", EventKind.Technical, LogLevel.Error, exception);
                         throw (new CommonServiceException(ICSEventId.ICS0133, exception));
                     }
                 }
                 else
                 {
-                    var logger2 = Logger;
-                    logger2?.Log(ICSEventId.ICS0133, "BdrCommonServices.LoadLocationBasedParameter", $@"Reason: {exception.Message}", EventKind.Technical, LogLevel.Error, exception);
+                    Logger?.Log(ICSEventId.ICS0133, "BdrCommonServices.LoadLocationBasedParameter", $@"Reason: {exception.Message}", EventKind.Technical, LogLevel.Error, exception);
                     throw (new CommonServiceException(ICSEventId.ICS0133, exception));
                 }
             }
@@ -893,8 +886,8 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
             }
             catch (CryptographicException cex)
             {
-                var logger2 = Logger;
-                logger2?.Log(ICSEventId.ICS0010, @"BdrCommonService.CreateSecureWebRequest",
+                var logger = Logger;
+                logger?.Log(ICSEventId.ICS0010, @"BdrCommonService.CreateSecureWebRequest",
                     $@"Encryption failed during create secure webrequest: {cex}", EventKind.Technical, LogLevel.Warning, cex);
                 // Every catch here logs and rethrows the original exception, and the public
                 // GetSecureWebRequest overloads then wrap it as ICS0133.
@@ -902,34 +895,34 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
             }
             catch (NotSupportedException nex)
             {
-                var logger2 = Logger;
-                logger2?.Log(ICSEventId.ICS0125, @"BdrCommonService.CreateSecureWebRequest",
+                var logger = Logger;
+                logger?.Log(ICSEventId.ICS0125, @"BdrCommonService.CreateSecureWebRequest",
                     @"The request URL has an invalid scheme (url: " + uri + @"):  {ex}", EventKind.Technical,
                     LogLevel.Error, nex);
                 throw;
             }
             catch (ArgumentNullException nullex)
             {
-                var logger2 = Logger;
-                logger2?.Log(ICSEventId.ICS0123, @"BdrCommonService.CreateSecureWebRequest", nullex.ToString(), EventKind.Technical, LogLevel.Error, nullex);
+                var logger = Logger;
+                logger?.Log(ICSEventId.ICS0123, @"BdrCommonService.CreateSecureWebRequest", nullex.ToString(), EventKind.Technical, LogLevel.Error, nullex);
                 throw;
             }
             catch (SecurityException sex)
             {
-                var logger2 = Logger;
-                logger2?.Log(ICSEventId.ICS0005, @"BdrCommonService.CreateSecureWebRequest", $@"Not allowed to access URL {uri} Reason:  {sex}", EventKind.Technical, LogLevel.Error, sex);
+                var logger = Logger;
+                logger?.Log(ICSEventId.ICS0005, @"BdrCommonService.CreateSecureWebRequest", $@"Not allowed to access URL {uri} Reason:  {sex}", EventKind.Technical, LogLevel.Error, sex);
                 throw;
             }
             catch (EncoderFallbackException encoderex)
             {
-                var logger2 = Logger;
-                logger2?.Log(ICSEventId.ICS0126, @"BdrCommonService.CreateSecureWebRequest", encoderex.ToString(), EventKind.Technical, LogLevel.Warning, encoderex);
+                var logger = Logger;
+                logger?.Log(ICSEventId.ICS0126, @"BdrCommonService.CreateSecureWebRequest", encoderex.ToString(), EventKind.Technical, LogLevel.Warning, encoderex);
                 throw;
             }
             catch (InvalidOperationException invalidOpex)
             {
-                var logger2 = Logger;
-                logger2?.Log(ICSEventId.ICS0005, @"BdrCommonService.CreateSecureWebRequest", invalidOpex.ToString(), EventKind.Technical, LogLevel.Error, invalidOpex);
+                var logger = Logger;
+                logger?.Log(ICSEventId.ICS0005, @"BdrCommonService.CreateSecureWebRequest", invalidOpex.ToString(), EventKind.Technical, LogLevel.Error, invalidOpex);
                 throw;
             }
         }
