@@ -20,29 +20,29 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
 		{
 			try
 			{
-				string text = UpdateProcessManager.GetEntryAssemblyPath(Assembly.GetEntryAssembly());
+				string entryAssemblyPath = UpdateProcessManager.GetEntryAssemblyPath(Assembly.GetEntryAssembly());
 				// This is a copy so GetUpdaterPath can turn restart off without changing the
 				// caller's value.
-				bool flag = restart;
-				string updaterPath = UpdateProcessManager.GetUpdaterPath(ref flag, registryAccess);
-				string text2 = string.Empty;
+				bool restartAfterUpdate = restart;
+				string updaterPath = UpdateProcessManager.GetUpdaterPath(ref restartAfterUpdate, registryAccess);
+				string urlList = string.Empty;
 				if (urls != null)
 				{
 					// Each URL is followed by "|", and a null entry adds only the "|". So URLs a
 					// and b give "a|b|", which the trim below turns into "a|b". An empty array
 					// gives an empty string and skips the trim.
-					text2 = urls.Aggregate(string.Empty, (string current, Uri uri) => current + uri?.ToString() + "|");
-					if (text2.Length > 0)
+					urlList = urls.Aggregate(string.Empty, (string current, Uri uri) => current + uri?.ToString() + "|");
+					if (urlList.Length > 0)
 					{
-						text2 = text2.Substring(0, text2.Length - 1);
+						urlList = urlList.Substring(0, urlList.Length - 1);
 					}
 				}
-				string text3 = arguments ?? string.Empty;
-				string text4 = (flag ? "execute" : "execute_norestart");
+				string extraArguments = arguments ?? string.Empty;
+				string updaterMode = (restartAfterUpdate ? "execute" : "execute_norestart");
 				// The updater receives the mode, then the quoted program path, URL list and extra
 				// arguments, in that order.
-				string arguments2 = text4 + " \"" + text + "\" \"" + text2 + "\" \"" + text3 + "\"";
-				string text5 = Path.Combine(ConfigurationHelper.FindISPIDataPath(), "IXVIVAN\\ISPI\\temp\\MELTANEX\\ISPI Admin Client");
+				string updaterArguments = updaterMode + " \"" + entryAssemblyPath + "\" \"" + urlList + "\" \"" + extraArguments + "\"";
+				string workingDirectory = Path.Combine(ConfigurationHelper.FindISPIDataPath(), "IXVIVAN\\ISPI\\temp\\MELTANEX\\ISPI Admin Client");
 				FileInfo fileInfo = new FileInfo(updaterPath);
 				if (!fileInfo.Exists)
 				{
@@ -53,14 +53,14 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
 					}
 					throw new CommonServiceException(ICSEventId.ICS0122.ToText() + "-UpdateProcessManager.ExecuteSetup Update service EXE not available");
 				}
-				UpdateProcessManager.StartUpdaterService(updaterPath, arguments2, text5);
+				UpdateProcessManager.StartUpdaterService(updaterPath, updaterArguments, workingDirectory);
 			}
 			catch (Exception ex) when (!(ex is BaseException))
 			{
-				Logger logger2 = Logger.Instance();
-				if (logger2 != null)
+				Logger logger = Logger.Instance();
+				if (logger != null)
 				{
-					logger2.Log(ICSEventId.ICS0001, "UpdateProcessManager.ExecuteSetup", ex.Message, EventKind.Technical, LogLevel.Error);
+					logger.Log(ICSEventId.ICS0001, "UpdateProcessManager.ExecuteSetup", ex.Message, EventKind.Technical, LogLevel.Error);
 				}
 				throw new CommonServiceException(ICSEventId.ICS0001, ex);
 			}
@@ -141,11 +141,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
 			}
 			catch (Exception ex) when (ex is InvalidOperationException || ex is Win32Exception)
 			{
-				Logger logger2 = Logger.Instance();
-				if (logger2 != null)
-				{
-					logger2.Log(ICSEventId.ICS0001, "UpdateProcessManager.StartUpdaterService", string.Format("Unable to start update process: {0}", ex), EventKind.Technical, LogLevel.Error, ex);
-				}
+				Logger.Instance()?.Log(ICSEventId.ICS0001, "UpdateProcessManager.StartUpdaterService", string.Format("Unable to start update process: {0}", ex), EventKind.Technical, LogLevel.Error, ex);
 			}
 			finally
 			{
