@@ -160,13 +160,13 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
 
                             if (bOnlyLastLogFile)
                             {
-                                DateTime temp = new FileInfo(file).LastWriteTime;
-                                if (temp <= currentDateTime)
+                                DateTime lastWriteTime = new FileInfo(file).LastWriteTime;
+                                if (lastWriteTime <= currentDateTime)
                                 {
                                     continue;
                                 }
 
-                                currentDateTime = temp;
+                                currentDateTime = lastWriteTime;
                                 singlePathLogFiles.Clear();
                                 singlePathLogFiles.Add(file);
                             }
@@ -800,8 +800,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
 
                 System.Environment.SetEnvironmentVariable("ISPIDATA", fullDataPath, EnvironmentVariableTarget.Machine);
 
-                var logger1 = Logger.Instance();
-                logger1?.Log(ICSEventId.ICSNone, nameof(FileIO) + "." + nameof(SetSelectedDrive), "Setting environment variable ISPIDATA to " + fullDataPath, EventKind.Technical, LogLevel.Info);
+                Logger.Instance()?.Log(ICSEventId.ICSNone, nameof(FileIO) + "." + nameof(SetSelectedDrive), "Setting environment variable ISPIDATA to " + fullDataPath, EventKind.Technical, LogLevel.Info);
                 
                 RefreshISPIDataPath();
 

@@ -38,19 +38,19 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
         /// </summary>
         internal static string GetComputerHostName()
         {
-            string env = string.Empty;
+            string hostName = string.Empty;
             try
             {
-                env = Environment.MachineName;
+                hostName = Environment.MachineName;
                 Logger logger = Logger.Instance();
-                logger?.Log(Logging.ICSEventId.ICSNone, "SystemInformation.GetComputerHostname", "Computer host name: " + env, Logging.EventKind.Technical, Logging.LogLevel.Info);
+                logger?.Log(Logging.ICSEventId.ICSNone, "SystemInformation.GetComputerHostname", "Computer host name: " + hostName, Logging.EventKind.Technical, Logging.LogLevel.Info);
             }
             catch (InvalidOperationException ex)
             {
                 Logger logger = Logger.Instance();
                 logger?.Log(Logging.ICSEventId.ICS0001, "SystemInformation.GetComputerHostname", ex.Message, Logging.EventKind.Technical, Logging.LogLevel.Error, ex);
             }
-            return env;
+            return hostName;
         }
 
         /// <summary>
@@ -200,8 +200,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
             // The file version from the binary's version resource is used, not the assembly
             // version, so the two may differ.
             var entryAssemblyVersion = FileVersionInfo.GetVersionInfo(assemblyInfo.Location).FileVersion;
-            Logger logger2 = Logger.Instance();
-            logger2?.Log(ICSEventId.ICSNone, nameof(SystemInformation) + "." + nameof(GetEntryAssemblyNameAndVersion), $"EntryAssembly: {assemblyInfo}, Version: {entryAssemblyVersion}", EventKind.Technical, LogLevel.Info);
+            Logger.Instance()?.Log(ICSEventId.ICSNone, nameof(SystemInformation) + "." + nameof(GetEntryAssemblyNameAndVersion), $"EntryAssembly: {assemblyInfo}, Version: {entryAssemblyVersion}", EventKind.Technical, LogLevel.Info);
             return Tuple.Create(entryAssemblyName, entryAssemblyVersion);
         }
 
@@ -212,8 +211,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
 
             if (assemblyName == null)
             {
-                Logger logger1 = Logger.Instance();
-                logger1?.Log(ICSEventId.ICS0001, nameof(SystemInformation) + "." + nameof(GetIcsAssemblyNameAndVersion), "Unable to retrieve Assembly Info", EventKind.Technical, LogLevel.Warning);
+                Logger.Instance()?.Log(ICSEventId.ICS0001, nameof(SystemInformation) + "." + nameof(GetIcsAssemblyNameAndVersion), "Unable to retrieve Assembly Info", EventKind.Technical, LogLevel.Warning);
                 return null;
             }
 
@@ -256,8 +254,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
                 // skipped and the WMI sources are used.
                 if (string.IsNullOrEmpty(installLocation))
                 {
-                    Logger logger1 = Logger.Instance();
-                    logger1?.Log(ICSEventId.ICS0123, "SystemInformation.GetSerial", "No install location for ISPI admin Client was determined. ", EventKind.Technical, LogLevel.Warning);
+                    Logger.Instance()?.Log(ICSEventId.ICS0123, "SystemInformation.GetSerial", "No install location for ISPI admin Client was determined. ", EventKind.Technical, LogLevel.Warning);
                 }
                 else
                 {
@@ -281,14 +278,12 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
                     // block the child while this thread waits.
                     serialNumberSelfTest = process.StandardOutput.ReadToEnd().Trim().Replace("\r\n", string.Empty);
                     process.WaitForExit();
-                    Logger logger2 = Logger.Instance();
-                    logger2?.Log(Logging.ICSEventId.ICSNone, "SystemInformation.GetSerial", "Serial number from IMIB: " + serialNumberSelfTest, Logging.EventKind.Technical, Logging.LogLevel.Info);
+                    Logger.Instance()?.Log(Logging.ICSEventId.ICSNone, "SystemInformation.GetSerial", "Serial number from IMIB: " + serialNumberSelfTest, Logging.EventKind.Technical, Logging.LogLevel.Info);
                 }
             }
             catch (Exception ex) when (ex is CommonServiceException || ex is Win32Exception || ex is SystemException)
             {
-                Logger logger3 = Logger.Instance();
-                logger3?.Log(ICSEventId.ICS0001, "SystemInformation.GetSerial", "Could not retrieve IMIB serial number. Calculating serial number using ITOOL...", Logging.EventKind.Technical, Logging.LogLevel.Error, ex);
+                Logger.Instance()?.Log(ICSEventId.ICS0001, "SystemInformation.GetSerial", "Could not retrieve IMIB serial number. Calculating serial number using ITOOL...", Logging.EventKind.Technical, Logging.LogLevel.Error, ex);
             }
             finally
             {
@@ -317,8 +312,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
                         if (!string.IsNullOrEmpty(resultValue))
                         {
                             serialNumber = resultValue;
-                            Logger logger2 = Logger.Instance();
-                            logger2?.Log(ICSEventId.ICSNone, "SystemInformation.GetSerial", "Serial number from system:  " + serialNumber, Logging.EventKind.Technical, Logging.LogLevel.Info);
+                            Logger.Instance()?.Log(ICSEventId.ICSNone, "SystemInformation.GetSerial", "Serial number from system:  " + serialNumber, Logging.EventKind.Technical, Logging.LogLevel.Info);
                         }
                     }
                 }
@@ -329,8 +323,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
             }
             catch (Exception ex) when (ex is ArgumentException || ex is PlatformNotSupportedException)
             {
-                Logger logger4 = Logger.Instance();
-                logger4?.Log(ICSEventId.ICS0001, "SystemInformation.GetSerial", "No serial number Information available ", Logging.EventKind.Technical, Logging.LogLevel.Error, ex);
+                Logger.Instance()?.Log(ICSEventId.ICS0001, "SystemInformation.GetSerial", "No serial number Information available ", Logging.EventKind.Technical, Logging.LogLevel.Error, ex);
             }
 
             return "0";
@@ -449,8 +442,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
                 serialNumber = node.InnerText;
             }
 
-            Logger logger2 = Logger.Instance();
-            logger2?.Log(ICSEventId.ICSNone, "SystemInformation.GetISIDR1SerialNumber", "Serial number from ISIDR1: " + serialNumber, Logging.EventKind.Technical, Logging.LogLevel.Info);
+            Logger.Instance()?.Log(ICSEventId.ICSNone, "SystemInformation.GetISIDR1SerialNumber", "Serial number from ISIDR1: " + serialNumber, Logging.EventKind.Technical, Logging.LogLevel.Info);
 
             return serialNumber;
         }
