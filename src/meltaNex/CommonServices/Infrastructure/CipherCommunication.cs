@@ -73,25 +73,25 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
             // Any ContentType greater than zero requests text/plain; zero or less requests
             // application/json. The body is deserialized as JSON either way.
             var acceptsPlainText = webService.ContentType > 0;
-            T variable;
+            T serverResponse;
 
             try
             {
                 Logger.Instance()?.Log(ICSEventId.ICSNone, "CipherCommunication.GetServerResponse<T>", string.Format("Server response: {0} ", acceptsPlainText), EventKind.Technical, LogLevel.Info);
-                variable = SerializationJSON.DeserializeJSON<T>(SendServerRequest(userName, password, webService, null, acceptsPlainText ? "text/plain" : "application/json"));
+                serverResponse = SerializationJSON.DeserializeJSON<T>(SendServerRequest(userName, password, webService, null, acceptsPlainText ? "text/plain" : "application/json"));
             }
-            catch (Exception exception1) when (exception1 is SerializationException || exception1 is InvalidDataContractException)
+            catch (Exception deserializationException) when (deserializationException is SerializationException || deserializationException is InvalidDataContractException)
             {
-                Logger.Instance()?.Log(ICSEventId.ICS0004, "CipherCommunication.GetServerResponse<T>", exception1.Message, EventKind.Technical, LogLevel.Error, exception1);
-                throw new CommonServiceException(ICSEventId.ICS0004, exception1);
+                Logger.Instance()?.Log(ICSEventId.ICS0004, "CipherCommunication.GetServerResponse<T>", deserializationException.Message, EventKind.Technical, LogLevel.Error, deserializationException);
+                throw new CommonServiceException(ICSEventId.ICS0004, deserializationException);
             }
-            catch (Exception exception2) when (!(exception2 is BaseException))
+            catch (Exception exception) when (!(exception is BaseException))
             {
-                Logger.Instance()?.Log(ICSEventId.ICS0001, "CipherCommunication.GetServerResponse<T>", exception2.Message, EventKind.Technical, LogLevel.Error, exception2);
-                throw new CommonServiceException(ICSEventId.ICS0001, exception2);
+                Logger.Instance()?.Log(ICSEventId.ICS0001, "CipherCommunication.GetServerResponse<T>", exception.Message, EventKind.Technical, LogLevel.Error, exception);
+                throw new CommonServiceException(ICSEventId.ICS0001, exception);
             }
 
-            return variable;
+            return serverResponse;
         }
 
         public string SendDataToServer(string userName, SecureString password, WebService webService, object dataToSend)
@@ -110,22 +110,22 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
                     throw new CommonServiceException(ICSEventId.ICS0123.ToText() + " CipherCommunication.SendServerRequest");
                 }
 
-                Dictionary<String, String> dictionary = CreateAuthorizationHeaders(userName, password, webService.IsDealerspeed);
-                dictionary = SystemInformation.CreateAdditionalAppInfoHeaders(dictionary);
+                Dictionary<String, String> headerDictionary = CreateAuthorizationHeaders(userName, password, webService.IsDealerspeed);
+                headerDictionary = SystemInformation.CreateAdditionalAppInfoHeaders(headerDictionary);
                 // Services flagged for ciphering skip the plain attempt entirely; others try plain
                 // first and fall back only on CipheringUncipheredRequestException.
                 if (webService.Ciphering)
-                    return this.SendCipherHttpWebRequest(userName, password, webService, dictionary, accept, "application/json; charset=utf-8", dataToSend);
+                    return this.SendCipherHttpWebRequest(userName, password, webService, headerDictionary, accept, "application/json; charset=utf-8", dataToSend);
 
                 string httpResponse;
                 try
                 {
-                    httpResponse = this.SendHttpWebRequest(webService, dictionary, accept, "application/json; charset=utf-8", dataToSend);
+                    httpResponse = this.SendHttpWebRequest(webService, headerDictionary, accept, "application/json; charset=utf-8", dataToSend);
                 }
                 catch (CipheringUncipheredRequestException ex)
                 {
                     Logger.Instance()?.Log(ICSEventId.ICS0015, "CipherCommunication.SendServerRequest", ex.Message, EventKind.Technical, LogLevel.Warning, ex);
-                    return this.SendCipherHttpWebRequest(userName, password, webService, dictionary, accept, "application/json; charset=utf-8", dataToSend);
+                    return this.SendCipherHttpWebRequest(userName, password, webService, headerDictionary, accept, "application/json; charset=utf-8", dataToSend);
                 }
                 return httpResponse;
             }
@@ -198,18 +198,18 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
             CheckCredentials(userName, password, "CipherCommunication.CreateAuthorizationHeaders");
             try
             {
-                Byte[] bytes = CipherCommunication.GetHttpWebRequestHeaderFieldAuthorizationFor(userName, password);
-                Dictionary<String, String> dictionary = new Dictionary<String, String>();
+                Byte[] credentialBytes = CipherCommunication.GetHttpWebRequestHeaderFieldAuthorizationFor(userName, password);
+                Dictionary<String, String> headerDictionary = new Dictionary<String, String>();
                 if (isDealerspeed)
                 {
                     // For Dealerspeed services the fixed PROXY_USER pair goes in Authorization and
                     // the user's credentials move to DS-Authorization.
-                    dictionary.Add("Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("PROXY_USER:PROXY_PASSWORD")));
-                    dictionary.Add("DS-Authorization", "Basic " + Convert.ToBase64String(bytes));
+                    headerDictionary.Add("Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("PROXY_USER:PROXY_PASSWORD")));
+                    headerDictionary.Add("DS-Authorization", "Basic " + Convert.ToBase64String(credentialBytes));
                 }
                 else
-                    dictionary.Add("Authorization", "Basic " + Convert.ToBase64String(bytes));
-                return dictionary;
+                    headerDictionary.Add("Authorization", "Basic " + Convert.ToBase64String(credentialBytes));
+                return headerDictionary;
             }
             catch (Exception ex) when (!(ex is BaseException))
             {
@@ -505,12 +505,12 @@ namespace IXVIVAN.meltaNex.CommonServices.Infrastructure
 
                 // Builds "user:" as UTF-8 followed by the password bytes, e.g. "anna" and "pw"
                 // give the 7 bytes of "anna:pw" before Base64 encoding.
-                Byte[] bytes = Encoding.UTF8.GetBytes(userName + ":");
-                Byte[] asByteArray = password.GetAsByteArray();
-                Byte[] destinationArray = new Byte[bytes.Length + asByteArray.Length];
-                Array.Copy(bytes, 0, destinationArray, 0, bytes.Length);
-                Array.Copy(asByteArray, 0, destinationArray, bytes.Length, asByteArray.Length);
-                return destinationArray;
+                Byte[] userNameBytes = Encoding.UTF8.GetBytes(userName + ":");
+                Byte[] passwordBytes = password.GetAsByteArray();
+                Byte[] credentialBytes = new Byte[userNameBytes.Length + passwordBytes.Length];
+                Array.Copy(userNameBytes, 0, credentialBytes, 0, userNameBytes.Length);
+                Array.Copy(passwordBytes, 0, credentialBytes, userNameBytes.Length, passwordBytes.Length);
+                return credentialBytes;
             }
             catch (Exception ex) when (!(ex is BaseException))
             {
