@@ -84,14 +84,14 @@ namespace IXVIVAN.meltaNex.CommonServices.Exceptions
         }
 
         /// <summary>
-        /// A missing map entry leaves text null, so the message ends with ": " and nothing after
+        /// A missing map entry leaves eventText null, so the message ends with ": " and nothing after
         /// it. The inner exception is not used in the text.
         /// </summary>
         private static string BuildMessage(ICSEventId icsEventId, Exception inner)
         {
-            string text;
-            EventIDText.Map.TryGetValue(icsEventId, out text);
-            return icsEventId.ToText() + ": " + text;
+            string eventText;
+            EventIDText.Map.TryGetValue(icsEventId, out eventText);
+            return icsEventId.ToText() + ": " + eventText;
         }
     }
 }

@@ -42,8 +42,8 @@ namespace IXVIVAN.meltaNex.CommonServices.Models
     public void AddParams(string[] param)
     {
       this.paramSuffix = string.Empty;
-      foreach (string str in param)
-        this.paramSuffix = this.paramSuffix + "_" + str;
+      foreach (string paramValue in param)
+        this.paramSuffix = this.paramSuffix + "_" + paramValue;
     }
 
     private static IReadOnlyList<T> ToReadOnlyList<T>(IEnumerable<T> items)
@@ -57,7 +57,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Models
     /// The suffix fills {0}, so "TargetOutlet{0}" becomes "TargetOutlet_123_45"; patterns without
     /// {0} ignore it, and before AddParams the placeholder becomes empty.
     /// </summary>
-    public string FileName => string.Format(this.fileNameFormat, (object) this.paramSuffix);
+    public string FileName => string.Format(this.fileNameFormat, this.paramSuffix);
 
     public bool UseXmlExtension { get; }
 

@@ -418,12 +418,12 @@ namespace IXVIVAN.meltaNex.CommonServices.Models
             if (string.IsNullOrEmpty(driveName))
                 return null;
             
-            var di = new DriveInfo(driveName.ToUpper());
+            var driveInfo = new DriveInfo(driveName.ToUpper());
 
-            if (!IsValidDrive(di))
+            if (!IsValidDrive(driveInfo))
                 return null;
             
-            return di;
+            return driveInfo;
         }
 
         /// <summary>

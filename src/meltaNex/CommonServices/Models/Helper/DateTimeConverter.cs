@@ -16,10 +16,10 @@ namespace IXVIVAN.meltaNex.CommonServices.Models.Helper
             try
             {
                 string[] inFormat = { "yyyyMMdd" };
-                DateTime dateTime;
-                if (DateTime.TryParseExact(installedDate, inFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out dateTime))
+                DateTime parsedDate;
+                if (DateTime.TryParseExact(installedDate, inFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out parsedDate))
                 {
-                    installedDate = dateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                    installedDate = parsedDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 }
                 else
                 {
@@ -41,9 +41,9 @@ namespace IXVIVAN.meltaNex.CommonServices.Models.Helper
             // Formats are tried in order, so an eight-digit value valid both as yyyyMMdd and
             // ddMMyyyy is read as yyyyMMdd.
             string[] inFormat = { "yyyyMMdd", "ddMMyyyy", "dd.MM.yyyy", "MM/dd/yyyy" };
-            if (DateTime.TryParseExact(installedDate, inFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dateTime))
+            if (DateTime.TryParseExact(installedDate, inFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsedDate))
             {
-                installedDate = dateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                installedDate = parsedDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
             else
             {

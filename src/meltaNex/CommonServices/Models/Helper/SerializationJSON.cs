@@ -98,10 +98,10 @@ namespace IXVIVAN.meltaNex.CommonServices.Models.Helper
             {
                 // Reads with the declared type T, whereas SerializeJSON writes with the runtime
                 // type.
-                DataContractJsonSerializer binder = new DataContractJsonSerializer(typeof(T));
+                DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(T));
                 try
                 {
-                    return (T)binder.ReadObject(ms);
+                    return (T)serializer.ReadObject(ms);
                 }
                 catch (SerializationException ex)
                 {
