@@ -52,9 +52,9 @@ namespace IXVIVAN.meltaNex.CommonServices.Services
 				{
 					_logger?.Log(ICSEventId.ICS0001, "ConfigurationBasicManager.ConfigurationBasic.get", "Could not load server configuration.", EventKind.Technical, LogLevel.Fatal, exception);
 				}
-				catch (Exception exception2) when (exception2 is CommonServiceException)
+				catch (Exception exception) when (exception is CommonServiceException)
 				{
-					_logger?.Log(ICSEventId.ICS0001, "ConfigurationBasicManager.ConfigurationBasic.get", exception2.Message, EventKind.Technical, LogLevel.Error, exception2);
+					_logger?.Log(ICSEventId.ICS0001, "ConfigurationBasicManager.ConfigurationBasic.get", exception.Message, EventKind.Technical, LogLevel.Error, exception);
 				}
 				// Load failures are logged and turned into null, so callers of the getter must
 				// handle a missing configuration.
