@@ -182,6 +182,26 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
         }
 
         [Fact]
+        public void RemoveInlineDeletesTheExecutionBreakFilesOfTheStoredVersion()
+        {
+            const string RheingoldKey = @"HKEY_LOCAL_MACHINE\Software\IXVIVANGroup\ISPI\Rheingold";
+            var folder = TestEnvironment.NewFolder("executionbreak");
+            var other = TestEnvironment.WriteFile(folder, "ExecutionBreak_4-49-00.xml", "older");
+            Registry.SetValue(RheingoldKey, "IXVIVAN.Rheingold.ExecutionBreak.Path", folder);
+
+            // Without a stored version no file matches, and the run still ends.
+            Assert.Contains("The inline data were removed.", Launcher(string.Empty, "remove-inline"));
+            Assert.True(File.Exists(other));
+
+            Registry.SetValue(RheingoldKey, "IXVIVAN.Rheingold.ExecutionBreak.Version", "4.50.10");
+            var versioned = TestEnvironment.WriteFile(folder, "ExecutionBreak_4-50-10.xml", "current");
+            Assert.Contains("The inline data were removed.", Launcher(string.Empty, "remove-inline"));
+            Assert.False(File.Exists(versioned));
+            Assert.True(File.Exists(other));
+            Assert.Null(new IstaRegistry().GetExecutionBreakVersion());
+        }
+
+        [Fact]
         public void ScheduleWithoutAutoKeepsTheSavedAutomaticSetting()
         {
             Launcher(string.Empty, "schedule", "--days", "Sunday", "--time", "06:45", "--auto", "on");

@@ -16,7 +16,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
             {
                 foreach (var file in new DirectoryInfo(installationFolder).GetFiles())
                 {
-                    if (file.Name.Contains(version))
+                    if (version != null && file.Name.Contains(version))
                     {
                         try
                         {
