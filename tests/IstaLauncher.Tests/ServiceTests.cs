@@ -83,6 +83,7 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
         [Theory]
         [InlineData("4.50.11", "1=new,2=keep,3=added 4.50.11")]
         [InlineData("4.50.09", null)]
+        [InlineData(null, null)]
         public void DeltaDatabaseUpdateAppliesDeltaInfoRowsOnlyToAnOlderBuild(string deltaVersion, string expected)
         {
             var root = TestEnvironment.NewFolder("delta");
@@ -90,9 +91,16 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             var temp = Path.Combine(root, "Temp");
             var original = Path.Combine(install, "SQLiteDBs", "STREAMDATAPRIMITIVE_DEDE.sqlite");
             CreateStreamDatabase(original, "4.50.10", "INSERT INTO STREAMDATAPRIMITIVE VALUES (1, 'old'), (2, 'keep')");
-            CreateStreamDatabase(Path.Combine(temp, "ISTA-DATA-DELTA", "ISTA", "SQLiteDeltaDBs", "STREAMDATAPRIMITIVE_DEDE_Delta.sqlite"), deltaVersion,
+            var delta = Path.Combine(temp, "ISTA-DATA-DELTA", "ISTA", "SQLiteDeltaDBs", "STREAMDATAPRIMITIVE_DEDE_Delta.sqlite");
+            CreateStreamDatabase(delta, deltaVersion,
                 "INSERT INTO STREAMDATAPRIMITIVE VALUES (1, 'new'), (3, 'added')",
                 "INSERT INTO DELTA_INFO VALUES (1, 'STREAMDATAPRIMITIVE_DEDE', 'ID', 'CHANGED'), (3, 'STREAMDATAPRIMITIVE_DEDE', 'ID', 'NEW')");
+            if (deltaVersion == null)
+            {
+                // A delta file that cannot be read is refused like one of the wrong build.
+                File.WriteAllText(delta, "no database");
+            }
+
             var manager = new DeltaDbUpdateManager(temp, install, Package("ISTA-DATA-DELTA", "DIAGNOSE_DATA_DELTA"), null, new Database());
 
             if (expected == null)

@@ -299,6 +299,8 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl.IstaDatabaseUtils
             {
                 TricLogger.ErrorException("DatabaseInformation.GetStreamDataPrimitiveInformation", exc);
                 returnObject.IsAccessible = false;
+                returnObject.FilePath = fileUri;
+                returnObject.VersionString = version;
             }
 
             return returnObject;
@@ -384,6 +386,8 @@ namespace IXVIVAN.BelviVex.IstaLauncherService.Impl.IstaDatabaseUtils
             {
                 TricLogger.ErrorException("DatabaseInformation.GetXmlValuePrimitiveInformation()", exc);
                 returnObject.IsAccessible = false;
+                returnObject.FilePath = fileUri;
+                returnObject.VersionString = version;
             }
 
             return returnObject;
