@@ -228,6 +228,11 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             requirements.CheckSharedStorageAccess(true);
             Assert.Equal(1, asked);
             Assert.True(NetUtils.ConnectionToShareExists(folder, true));
+
+            // A shared storage path that is no network share is reported as not available.
+            var localBackend = Fake<IOnlineUpdateMeltaNexService>.With((name, args) => name == "GetMeltaNexSharedStoragePath" ? Path.Combine(folder, "gone") : (object)false);
+            var local = new IstaInstallationRequirements(registry, new IstaLaucherServiceImpl(), localBackend, callback);
+            Assert.Throws<IstaLauncherCore.Classes.Exceptions.SharedStorageNotAvailableException>(() => local.CheckSharedStorageAccess(true));
         }
     }
 }

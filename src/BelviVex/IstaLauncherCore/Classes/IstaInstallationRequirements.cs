@@ -110,7 +110,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
                 installationProcessCallback.ShowModalProgressDialogUntilTaskTermination(checkAccessTask1, null);
             }
 
-            bool sharedStorageAvailable = checkAccessTask1.Result;
+            bool sharedStorageAvailable = checkAccessTask1.GetAwaiter().GetResult();
             TricLogger.Debug(nameof(IstaInstallationRequirements) + ".CheckSharedStorageAccess()", $"Check access task 1 returned with '{sharedStorageAvailable}'.");
             if (sharedStorageAvailable)
                 return;
