@@ -9,6 +9,7 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
     using IXVIVAN.meltaNex.CommonServices.Helper;
     using IXVIVAN.meltaNex.CommonServices.Infrastructure;
     using IXVIVAN.meltaNex.CommonServices.Models;
+    using IXVIVAN.meltaNex.CommonServices.Models.Helper;
     using Xunit;
 
     public class CommonServicesTests
@@ -91,6 +92,14 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             Assert.True(WithOutletProperties(null).IsUseCiphering);
             Assert.False(WithOutletProperties().IsUseCiphering);
             Assert.True(WithOutletProperties("USE_CLIENT_CIPHERING", "true").IsUseCiphering);
+        }
+
+        [Fact]
+        public void ObsoletePackageListKeepsTheFileNameText()
+        {
+            var list = SerializationJSON.DeserializeJSON<DataObsoletePackageList>(
+                "{\"package\":[{\"id\":\"7\",\"packetVersion\":\"4.50.10\",\"language\":\"de-DE\",\"fileName\":\"ISTA-DATA-DE_4.50.10.istapkg\"}]}");
+            Assert.Equal("ISTA-DATA-DE_4.50.10.istapkg", list.DataPackageItems.Single().FileName);
         }
     }
 }

@@ -44,7 +44,7 @@ namespace IXVIVAN.meltaNex.CommonServices.Models
         ///     The filename.
         /// </value>
         [DataMember(Name = "fileName")]
-        internal bool FileName { get; set; }
+        internal string FileName { get; set; }
 
 
         #endregion
