@@ -95,6 +95,16 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
         }
 
         [Fact]
+        public void EachCallersParametersNameItsOwnCacheFile()
+        {
+            var first = CacheSettings.GetCacheSetting(WebServiceCall.GetOutletDataContext, new[] { "12345", "01" });
+            CacheSettings.GetCacheSetting(WebServiceCall.GetOutletDataContext, new[] { "67890", "02" });
+
+            Assert.Equal("TargetOutlet_12345_01", first.FileName);
+            Assert.Equal("TargetOutlet", CacheSettings.GetCacheSetting(WebServiceCall.GetOutletDataContext).FileName);
+        }
+
+        [Fact]
         public void ObsoletePackageListKeepsTheFileNameText()
         {
             var list = SerializationJSON.DeserializeJSON<DataObsoletePackageList>(

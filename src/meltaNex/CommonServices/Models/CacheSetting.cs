@@ -36,14 +36,16 @@ namespace IXVIVAN.meltaNex.CommonServices.Models
     }
 
     /// <summary>
-    /// Each call rebuilds the suffix from scratch, for example ["123","45"] gives "_123_45"; an
-    /// empty array gives an empty suffix.
+    /// Returns a copy whose suffix is built from the parameters, for example ["123","45"] gives
+    /// "_123_45"; an empty array gives an empty suffix. This instance stays unchanged.
     /// </summary>
-    public void AddParams(string[] param)
+    public CacheSetting AddParams(string[] param)
     {
-      this.paramSuffix = string.Empty;
+      CacheSetting cacheSetting = (CacheSetting) this.MemberwiseClone();
+      cacheSetting.paramSuffix = string.Empty;
       foreach (string paramValue in param)
-        this.paramSuffix = this.paramSuffix + "_" + paramValue;
+        cacheSetting.paramSuffix = cacheSetting.paramSuffix + "_" + paramValue;
+      return cacheSetting;
     }
 
     private static IReadOnlyList<T> ToReadOnlyList<T>(IEnumerable<T> items)

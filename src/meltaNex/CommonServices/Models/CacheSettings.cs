@@ -12,10 +12,9 @@ namespace IXVIVAN.meltaNex.CommonServices.Models
     public static CacheSetting GetCacheSetting(WebServiceCall webServiceCall, string[] param = null)
     {
       CacheSetting cacheSetting = CacheSettings.settingsByCall[webServiceCall];
-      // The returned instance is shared, so parameters set here stay on it for later callers that
-      // pass none.
+      // The mapped instance is shared, so parameters go on a copy for this caller alone.
       if (param != null)
-        cacheSetting.AddParams(param);
+        cacheSetting = cacheSetting.AddParams(param);
       return cacheSetting;
     }
 
