@@ -410,6 +410,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes.IstaDatabaseUtils
             catch (Exception e)
             {
                 TricLogger.ErrorException(TricLogger.CurrentMethod(),e);
+                throw;
             }
             return recordsDeleted;
 
