@@ -3,6 +3,7 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using System.IO.Compression;
     using System.Linq;
     using System.Net;
     using IXVIVAN.BelviVex.IstaLauncher.Contract;
@@ -199,6 +200,29 @@ namespace IXVIVAN.BelviVex.IstaLauncher.Tests
             Assert.False(File.Exists(versioned));
             Assert.True(File.Exists(other));
             Assert.Null(new IstaRegistry().GetExecutionBreakVersion());
+        }
+
+        [Fact]
+        public void InlinePackageIsUnpackedIntoTheExecutionBreakFolderAndOnlyItsOwnDownloadIsCleanedUp()
+        {
+            var folder = TestEnvironment.NewFolder("executionbreak");
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\IXVIVANGroup\ISPI\Rheingold", "IXVIVAN.Rheingold.ExecutionBreak.Path", folder);
+            var zip = Path.Combine(TestEnvironment.NewFolder("zip"), "inline.zip");
+            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                archive.CreateEntryFromFile(TestEnvironment.WriteFile(TestEnvironment.NewFolder("src"), "ExecutionBreak_4-50-10.xml", "break"), "ExecutionBreak_4-50-10.xml");
+            }
+
+            TestEnvironment.WriteFile(share, "IXVIVAN_ISPI_ISTA-META_ISTA-INLINE.xml", CoreTests.MetaXml(
+                CoreTests.PackageXml("ISTA-INLINE", "INLINE_PACKAGE", "ISTA-INLINE.zip", 10, "<data>" + Convert.ToBase64String(File.ReadAllBytes(zip)) + "</data>")
+                    .Replace("<packageType>", "<packageType inlineType=\"EXECUTIONBREAK\">")));
+            // A download of another package whose name starts with the inline package's name.
+            var other = TestEnvironment.WriteFile(IstaInstallationRequirements.ExpandEnvironementVariablePath(new IstaRegistry().GetDownloadLocation()), "ISTA-INLINE-RULES_4.50.10.istapkg", "kept");
+
+            var output = Launcher("y\n", "install");
+            Assert.True(File.Exists(Path.Combine(folder, "ExecutionBreak_4-50-10.xml")), output);
+            Assert.True(File.Exists(other));
+            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(other), "ISTA-INLINE.zip")));
         }
 
         [Fact]

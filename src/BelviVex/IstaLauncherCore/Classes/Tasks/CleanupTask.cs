@@ -38,9 +38,9 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes.Tasks
             {
                 if (package.Type.Value == PackageTypeBase.InlinePackage)
                 {
-                    // Inline packages may leave several files, so every file whose name starts
-                    // with the package name is removed, e.g. "Pkg" also matches "PkgData.bin".
-                    foreach (string filePath in Directory.GetFiles(downloadLocation, package.PackageName + "*"))
+                    // Inline package data are written as the package name plus an extension, so
+                    // every "Pkg.*" file is removed, but not "PkgData.bin" of another package.
+                    foreach (string filePath in Directory.GetFiles(downloadLocation, package.PackageName + ".*"))
                     {
                         File.Delete(filePath);
                         filesCount++;
