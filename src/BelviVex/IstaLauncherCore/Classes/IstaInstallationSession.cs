@@ -364,7 +364,15 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
                 {
                     CurrentTask = task;
                     task.Start();
-                    task.Wait();
+                    try
+                    {
+                        task.Wait();
+                    }
+                    catch (AggregateException exp)
+                    {
+                        // The task stays failed, and the remaining cleanup tasks still run.
+                        TricLogger.WarningException($"{nameof(IstaInstallationSession)}.{nameof(Cleanup)}", exp);
+                    }
                 }
             }
             catch (Exception exp)
