@@ -61,6 +61,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
         private bool isIstapVersionVisible;
         private bool isSwiDataInstalled;
         private bool programmingDataAvailable;
+        private Task uninstallationTask;
 
         #endregion
 
@@ -496,10 +497,15 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
                                 {
                                     return new Tuple<bool, int>(false, 0); //Installation aborted by user for uninstalling old version
                                 }
-                                // UninstallIsta starts its own session and returns at once. The
-                                // install session below then starts while the uninstall may still
-                                // be running.
+                                // UninstallIsta starts its own session and returns at once, so
+                                // the install session below waits until the uninstall has ended.
+                                this.uninstallationTask = null;
                                 this.UninstallIsta();
+                                if (this.uninstallationTask == null)
+                                {
+                                    return new Tuple<bool, int>(false, 0); //Uninstalling aborted by user because ISTA is running
+                                }
+                                this.installationProcessCallback.ShowModalProgressDialogUntilTaskTermination(this.uninstallationTask, null);
                             }
 
                         }
@@ -507,7 +513,13 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
                         {
                             if (isForceUnInstallNecessary)
                             {
+                                this.uninstallationTask = null;
                                 this.UninstallIsta();
+                                if (this.uninstallationTask == null)
+                                {
+                                    return new Tuple<bool, int>(false, 0);
+                                }
+                                this.uninstallationTask.Wait();
                             }
                         }
 
@@ -692,7 +704,7 @@ namespace IXVIVAN.BelviVex.IstaLauncherCore.Classes
             currentInstallationSession.IsActive = true;
             var installationUpdateTask = new Task(InstallationUpdateTaskAction, currentInstallationSession);
 
-            installationUpdateTask.ContinueWith(this.FinalizeInstallationUpdateTask, currentInstallationSession);
+            this.uninstallationTask = installationUpdateTask.ContinueWith(this.FinalizeInstallationUpdateTask, currentInstallationSession);
             installationUpdateTask.Start();
 
             this.IstaInstallationSession = currentInstallationSession;
